@@ -1,0 +1,6 @@
+namespace KSARS.Visuals
+{
+    internal static partial class RenderCompatibility
+    {
+    }
+}
