@@ -1,0 +1,8 @@
+using KSARS.Visuals;
+using Xunit;
+
+namespace KSARS.Tests;
+
+public class RelativisticOpticsTests
+{
+}
