@@ -19,8 +19,8 @@ internal readonly record struct ThermalSample(double X, double Y, double Z, doub
 internal sealed class ThermalSpectrumTable
 {
 	internal const string ResourceName = "KSARS.ThermalTable.v2.bin";
-	internal const string ArtifactSha256 = "396CA9CAC5004A5F43F680C553FD5F3160920A81FA09489BB86192D077A18B4A";
-	private const string SourceSha256 = "FA663E3535A7E0763A745993A1F0A192EB0275AC46AD2D1BEFD7626841E713C1";
+	internal const string ArtifactSha256 = "76E5163924C418F49E5A0861FAB48DCC36CA276CC0140FE21039A14283611114";
+	private const string SourceSha256 = "E25A42F273EB6BEC32E5F7143C7EC168ABA7FACFB9CE034AD5E40A6AC5CD2BD1";
 	private const int Count = 1024;
 	private const double MinimumKelvin = 1.0;
 	private const double MaximumKelvin = 1.0e8;
