@@ -14,6 +14,9 @@ using System.Collections.Generic;
 
 namespace KSARS.Visuals
 {
+    /// <summary>A recorded capture's color and depth images, rest-tile projection and body id, as bound by SyncBodies.</summary>
+    internal readonly record struct AtlasTileSource(RenderImage Image, RenderImage DepthImage, AtlasProjection Projection, string BodyId);
+
     internal sealed class AtlasCompositeProbe : IDisposable
     {
         /// <summary>
@@ -305,7 +308,7 @@ void main()
                 // no depth attachment.
                 _target = new RenderTarget(renderer, "KSARS_AtlasComposite_Target",
                     new VkExtent2D(CompositeWidth, CompositeHeight),
-                    VkFormat.R32G32B32A32Sfloat, VkFormat.Undefined, 1, VkSampleCountFlags.N1, true);
+                    VkFormat.R32G32B32A32Sfloat, VkFormat.Undefined, 1, VkSampleCountFlags._1, true);
 
                 // Host-coherent memory, so writes through Map in SyncBodies need no explicit
                 // flush.
@@ -463,13 +466,13 @@ void main()
                 {
                     Sampler = Program.LinearClampedSampler,
                     ImageView = sourceI.Image.ImageView,
-                    ImageLayout = VkImageLayout.ShaderReadOnly,
+                    ImageLayout = VkImageLayout.ShaderReadOnlyOptimal,
                 };
                 depthInfos[i] = new VkDescriptorImageInfo
                 {
                     Sampler = Program.PointClampedSampler,
                     ImageView = sourceI.DepthImage.ImageView,
-                    ImageLayout = VkImageLayout.DepthStencilReadOnly,
+                    ImageLayout = VkImageLayout.DepthStencilReadOnlyOptimal,
                 };
             }
             // Checked before anything is written. On failure, the buffer, the descriptors and the
@@ -562,7 +565,7 @@ void main()
             // preserve the exact backend that returned this texture reference.
             var backend = ImGuiBackend.Vulkan;
             Backend = backend;
-            Texture = backend.AddTexture(Program.LinearClampedSampler, _target.ColorImage.ImageView, VkImageLayout.ShaderReadOnly);
+            Texture = backend.AddTexture(Program.LinearClampedSampler, _target.ColorImage.ImageView, VkImageLayout.ShaderReadOnlyOptimal);
             TextureRegistered = true;
         }
 

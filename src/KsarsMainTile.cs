@@ -453,7 +453,7 @@ internal static class DescriptorPoolSupport
             .Select(pair => new VkDescriptorPoolSize
             {
                 Type = pair.Key,
-                DescriptorCount = pair.Value
+                DescriptorCount = (uint)pair.Value
             })
             .ToArray();
     }
@@ -776,6 +776,65 @@ internal sealed class NativeCelestialCaptureAdapter : RenderTechnique
             VkPolygonMode.Fill, RenderingPresets.ReverseZDepthStencil.DepthTestWrite,
             Brutal.VulkanApi.Abstractions.Presets.BlendState.BlendColorAlpha,
             ref Pipeline);
+    }
+
+    /// <summary>
+    /// Records one distant sphere into the context target with direct BeginRendering/EndRendering,
+    /// then restores the global viewport.
+    /// </summary>
+    internal void Record(CommandBuffer commandBuffer, ObjectCaptureContext context, in DistantSphereData data)
+    {
+        if (_disposed) throw new ObjectDisposedException(nameof(NativeCelestialCaptureAdapter));
+        ArgumentNullException.ThrowIfNull(context);
+        // The pipeline was built for the target passed to the base constructor, so another target
+        // object is rejected.
+        if (!ReferenceEquals(context.Target, RenderPassInfo))
+            throw new InvalidOperationException("Record target must be the context target this adapter was built for");
+
+        // Stays false unless EndRendering runs.
+        RecordingRecovered = false;
+        var began = false;
+        var ended = false;
+        try
+        {
+            try
+            {
+                // Color and depth are both cleared to zero, the far end of reverse Z.
+                context.Target.BeginRendering(commandBuffer, new VkClearValue(), new VkClearValue(),
+                    VkAttachmentLoadOp.Clear, VkAttachmentLoadOp.Clear);
+                began = true;
+                commandBuffer.BindPipeline(VkPipelineBindPoint.Graphics, Pipeline);
+                commandBuffer.SetViewport(0, stackalloc[] { new VkViewport { Width = context.TileSize, Height = context.TileSize, MinDepth = 0f, MaxDepth = 1f } });
+                commandBuffer.SetScissor(0, stackalloc[] { new VkRect2D(context.Target.Extent) });
+
+                // Sets in layout order. The material's one dynamic offset is zero, where its only
+                // record is written.
+                Span<VkDescriptorSet> sets = [context.GlobalSet, _textureSystem.DescriptorSet, context.MaterialSet];
+                Span<Brutal.ByteSize32> offsets = [(Brutal.ByteSize32)Brutal.ByteSize.Zero];
+                commandBuffer.BindDescriptorSets(VkPipelineBindPoint.Graphics, PipelineLayout, 0, sets, offsets);
+                commandBuffer.PushConstants(PipelineLayout, VkShaderStageFlags.Fragment | VkShaderStageFlags.Vertex, Brutal.ByteSize.Zero, data);
+
+                _mesh.BindIndices(commandBuffer);
+                _mesh.BindVertexStream(commandBuffer, RenderCore.Mesh.MeshAttribute.Position, 0);
+                _mesh.BindVertexStream(commandBuffer, RenderCore.Mesh.MeshAttribute.Normal, 1);
+                _mesh.BindVertexStream(commandBuffer, RenderCore.Mesh.MeshAttribute.TextureCoords, 2);
+                commandBuffer.DrawIndexed(_mesh.IndexCount);
+            }
+            finally
+            {
+                if (began)
+                {
+                    context.Target.EndRendering(commandBuffer);
+                    ended = true;
+                }
+            }
+        }
+        finally
+        {
+            // Runs on every path, so the game's viewport is always back in place.
+            Program.SetViewport(commandBuffer);
+            if (ended) RecordingRecovered = true;
+        }
     }
 
     public override void Dispose()

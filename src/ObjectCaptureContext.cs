@@ -42,7 +42,7 @@ internal sealed class ObjectCaptureContext : IDisposable
 		try
 		{
 			Target = new RenderTarget(renderer, $"{name}_Target", new VkExtent2D(tileSize, tileSize),
-				VkFormat.R32g32b32a32Sfloat, VkFormat.D32Sfloat, 1, VkSampleCountFlags.X1, true);
+				VkFormat.R32G32B32A32Sfloat, VkFormat.D32Sfloat, 1, VkSampleCountFlags._1, true);
 
 			// The four blocks are packed back to back: camera at 0, then lighting, celestial and
 			// vessel. WriteSnapshot reuses the offsets stored here.

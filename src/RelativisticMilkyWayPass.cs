@@ -6,7 +6,7 @@ using Brutal.Pointers.Extensions;
 using Brutal.VulkanApi;
 using Brutal.ShaderCApi;
 using Brutal.VulkanApi.Abstractions;
-using KSARS.Core;
+using Core;
 using KSA;
 using KSA.Rendering;
 namespace KSARS.Visuals

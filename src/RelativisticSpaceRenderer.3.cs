@@ -354,7 +354,7 @@ namespace KSARS.Visuals
                 s_constraintLogged = false;
             }
             // Freeze (archive) the existing captures before any new source records for this frame.
-            if (s_captureGeneration.TryConsume(supportsMultipleGenerations: true))
+            if (s_captureGeneration.TryConsume(hasValidSnapshot: true))
                 ArchiveFrozenSources();
             // The solar probe records before any star capture uses the shared observer/camera objects.
             TryRecordSolarSource(snapshot, commandBuffer);

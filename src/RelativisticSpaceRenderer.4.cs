@@ -41,7 +41,7 @@ internal static partial class RelativisticSpaceRenderer
             // The body the camera is near is never a source, and a body already captured is not
             // taken twice.
             if (body == observed || s_captures.Any(capture => capture.Body == body)) continue;
-            if (!TryBuildSourceCandidate(snapshot, observer, textureStreamer, observerForward, tanHalfFov, body, requireObservedVisible: false, out var candidate, out var candidateReason, out var heightFallback))
+            if (!TryBuildSourceCandidate(snapshot, observer, textureStreamer, observerForward, tanHalfFov, body, requireNativeSpherePixels: false, out var candidate, out var candidateReason, out var heightFallback))
             {
                 // Each rejection overwrites the reason, so after the loop it names the last body
                 // rejected.

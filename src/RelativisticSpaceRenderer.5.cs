@@ -74,10 +74,10 @@ internal static partial class RelativisticSpaceRenderer
             ref var slot = ref probe.Slots[slots];
             // A capture context is created once per slot, named by sync slot and slot index. On
             // later frames only WriteSnapshot refreshes its data.
-            slot.Context ??= new ObjectCaptureContext(renderer, SourceTileSize, $"KSARS_MainProbe_F{syncSlot}S{slots}", in candidate.Camera, in snapshot.LightingData, in snapshot.CelestialData, in snapshot.VesselData, in snapshot.Constants, in candidate.Material);
-            slot.Context.WriteSnapshot(in candidate.Camera, in snapshot.LightingData, in snapshot.CelestialData, in snapshot.VesselData, in snapshot.Constants, in candidate.Material);
+            slot.Context ??= new ObjectCaptureContext(renderer, SourceTileSize, $"KSARS_MainProbe_F{syncSlot}S{slots}", candidate.Camera, snapshot.LightingData, snapshot.CelestialData, snapshot.VesselData, snapshot.Constants, candidate.Material);
+            slot.Context.WriteSnapshot(candidate.Camera, snapshot.LightingData, snapshot.CelestialData, snapshot.VesselData, snapshot.Constants, candidate.Material);
             slot.Adapter ??= new NativeCelestialCaptureAdapter(renderer, slot.Context);
-            slot.Adapter.Record(commandBuffer, slot.Context, in candidate.DrawData);
+            slot.Adapter.Record(commandBuffer, slot.Context, candidate.DrawData);
             slot.Body = candidate.Body; slot.BodyId = candidate.BodyId; slot.Projection = candidate.Projection; slot.HeightFallback = candidate.HeightFallback;
             probe.Bodies.Add(candidate.Body); slots++;
         }

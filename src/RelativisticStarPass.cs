@@ -519,7 +519,7 @@ internal sealed class RelativisticStarPass : IDisposable
         try
         {
             using var options = ShaderC.PInvoke.shaderc_compile_options_initialize();
-            options.SetOptimizationLevel(OptimizationLevel.level_performance);
+            options.SetOptimizationLevel(OptimizationLevel.Performance);
             using CompilationResult result = compiler.Compile(
                 source, kind, name, "main", options);
             if (result.GetCompilationStatus() != CompilationStatus.Success)

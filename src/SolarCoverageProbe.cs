@@ -104,7 +104,7 @@ void main()
         {
             _target = new RenderTarget(renderer, "KSARS_SolarCoverage_Target",
                 new VkExtent2D(SourceTileSize, SourceTileSize),
-                VkFormat.R32g32b32a32Sfloat, VkFormat.D32Sfloat, 1, VkSampleCountFlags.D1, true);
+                VkFormat.R32G32B32A32Sfloat, VkFormat.D32Sfloat, 1, VkSampleCountFlags._1, true);
 
             // A single oversized triangle from vertex indices 0..2 gives positions (0,0), (2,0)
             // and (0,2), which covers the viewport with uv in 0..1. That is why no vertex input is
@@ -119,8 +119,8 @@ void main()
     gl_Position = vec4(pos * 2.0 - 1.0, 0.0, 1.0);
 }
 """;
-            _vertexModule = CompileModule(vertex, ShaderKind.Vertex, "SolarCoverage.vert");
-            _fragmentModule = CompileModule(FragmentSource, ShaderKind.Fragment, "SolarCoverage.frag");
+            _vertexModule = CompileModule(vertex, ShaderKind.VertexShader, "SolarCoverage.vert");
+            _fragmentModule = CompileModule(FragmentSource, ShaderKind.FragmentShader, "SolarCoverage.frag");
             // Compare is Always with writes on, so every fragment's gl_FragDepth replaces the
             // cleared value. The pipeline takes a pointer to this struct, so it is owned here
             // until Dispose.

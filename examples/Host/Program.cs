@@ -1,0 +1,35 @@
+// Host example: does the game's part. It loads the mod before the game starts, runs frames, draws the
+// mod's GUI in each GUI frame, prints the status and shuts down.
+// Usage: Host [scene.txt] [--frames N] [--rebuild-at N] [--gui "label=value"]...
+using Brutal.ImGuiApi;
+using KSARS;
+
+string scene = Path.Combine(AppContext.BaseDirectory, "scene.txt");
+int frames = 3, rebuildAt = -1;
+for (int i = 0; i < args.Length; i++)
+{
+    switch (args[i])
+    {
+        case "--frames": frames = int.Parse(args[++i]); break;
+        case "--rebuild-at": rebuildAt = int.Parse(args[++i]); break;
+        case "--gui":
+            string[] input = args[++i].Split('=', 2);
+            ImGui.Inputs[input[0]] = input.Length > 1 ? input[1] : "";
+            break;
+        default: scene = args[i]; break;
+    }
+}
+
+KsarsMod.Load();
+var game = new KSA.Program([scene]);
+for (int frame = 0; frame < frames; frame++)
+{
+    if (frame == rebuildAt) game.RebuildRenderer(true);
+    game.RunFrame(1.0 / 60.0);
+    ImGui.Frame.Clear();
+    KsarsMod.DrawGui();
+}
+foreach (string line in ImGui.Frame) Console.WriteLine("gui: " + line);
+Console.WriteLine("status: " + KsarsMod.Status);
+game.Dispose();
+KsarsMod.Unload();

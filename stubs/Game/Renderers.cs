@@ -1,0 +1,450 @@
+// Stand-in for the game's renderers (KSA, KSA.Rendering.Sun, KSA.Rendering.Lighting): each records its commands as plain calls in the shapes the mod reads.
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+using Brutal;
+using Brutal.Numerics;
+using Brutal.VulkanApi;
+using Brutal.VulkanApi.Abstractions;
+using KSA.Rendering;
+using KSA.Rendering.Lighting;
+using RenderCore.Mesh;
+using RenderCore.Systems;
+
+namespace KSA
+{
+    [StructLayout(LayoutKind.Sequential)]
+    public struct InstanceData { public float4 data; public float4x4 model; }
+
+    public static class MeshRenderTechnique
+    {
+        [StructLayout(LayoutKind.Sequential)]
+        public struct Ubo { public float4x4 view, proj; public float time, exposure, pad0, pad1; }
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    public struct DistantSphereData { public float4x4 WorldMatrix; public float EmissiveStrength; public float Pad0, Pad1, Pad2; }
+
+    [StructLayout(LayoutKind.Sequential)]
+    public struct DistantSphereMaterialData
+    {
+        public int DiffuseTextureId, NormalTextureId, HeightTextureId, SamplerClampId, ScatteringTextureId, SurgeTextureId, RingTextureId, UseRingShadows;
+        public float MinHeight, MaxHeight, MeanDiffuseLuminosity, Pad0;
+        public float3 RingNormal;
+        public float Pad1;
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    public struct SunFlareData
+    {
+        public float2 ScreenspaceSunPosition;
+        public float ScreenspaceSunRadius, ScreenspaceGlowRadius, SunDot, SunDepth, SunGlowRadiusMultiplier, InnerGlowRadiusScalar;
+        public float3 SunColor;
+        public float AspectRatio;
+        public int ScreenWidth, ScreenHeight, ShowFlare;
+        public float FlareIntensity;
+        public int lensOrbFlags;
+        public float GhostOrbMultiplier, BentOrbMultiplier, AllFlareColorScalar, OrbSizeModifier, Pad0, Pad1, Pad2;
+    }
+
+    // Mesh instances queued during the frame and recorded when the frame flushes them.
+    public static class MeshBuckets
+    {
+        private static readonly List<(SimpleVkMesh Mesh, ViewHandle View, InstanceData Instance)> s_queue = new();
+        public static void DrawMeshInstanceAllPasses(SimpleVkMesh mesh, ViewHandle view, InstanceData instance) => s_queue.Add((mesh, view, instance));
+
+        public static void Flush(CommandBuffer commandBuffer)
+        {
+            foreach (var (mesh, view, instance) in s_queue)
+            {
+                commandBuffer.Record("MeshInstance", mesh.Name, view, instance);
+                mesh.BindIndices(commandBuffer);
+                commandBuffer.DrawIndexed(mesh.IndexCount);
+            }
+            s_queue.Clear();
+        }
+    }
+
+    public sealed class DeviceVector
+    {
+        public List<InstanceData> Items { get; } = new();
+        public int Count => Items.Count;
+        public void Add(InstanceData item) => Items.Add(item);
+        public void Clear() => Items.Clear();
+    }
+
+    // Bodies too small for a sphere become sprites; larger ones get RenderSphereThisFrame for the viewport's slot.
+    public static class StaticCelestialDistanceRendering
+    {
+        private static readonly Dictionary<int, DeviceVector> s_sprites = new();
+        public static DeviceVector Sprites(int frameIndex) => s_sprites.TryGetValue(frameIndex, out var v) ? v : s_sprites[frameIndex] = new DeviceVector();
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static void UpdateRenderData(IViewport viewport, int frameIndex)
+        {
+            Camera camera = viewport.GetCamera();
+            DeviceVector sprites = Sprites(frameIndex);
+            sprites.Clear();
+            AppendStars(sprites, camera);
+            int slot = viewport.ShaderSlot;
+            foreach (Astronomical body in Universe.CurrentSystem?.All ?? [])
+            {
+                StaticCelestial? sphere = body as StaticCelestial;
+                if (sphere != null) sphere.RenderSphereThisFrame[slot] = false;
+                IOrbiter? orbiter = body as IOrbiter;
+                if (orbiter == null) continue;
+                double3 ego = camera.GetPositionEgo(orbiter);
+                float blend = SpriteSphereBlend(camera.GetObjectDiameterPixels(2 * orbiter.MeanRadius * GetApparentSizeScale(orbiter), ego.Length()));
+                if (sphere != null && blend > 0) sphere.RenderSphereThisFrame[slot] = true;
+                if (blend < 1) sprites.Add(new InstanceData { data = new float4(1, 1, 1, 1 - blend), model = float4x4.CreateTranslation(float3.Pack(ref ego)) });
+            }
+        }
+
+        private static void AppendStars(DeviceVector sprites, Camera camera)
+        {
+            foreach (var star in Universe.CurrentSystem?.All.OfType<StellarBody>() ?? [])
+            {
+                double3 ego = camera.GetPositionEgo(star);
+                sprites.Add(new InstanceData { data = new float4(1, 1, 1, 1), model = float4x4.CreateTranslation(float3.Pack(ref ego)) });
+            }
+        }
+
+        public static double GetApparentSizeScale(IOrbiter orbiter) => 1.0;
+        public static float SpriteSphereBlend(double pixels) => (float)Math.Clamp((pixels - 6) / 6, 0, 1);
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static void Run(CommandBuffer commandBuffer, IViewport viewport, int frameIndex)
+        {
+            commandBuffer.Record("DistantSprites", GlobalShaderBindings.DescriptorSet(viewport.ShaderSlot), Sprites(frameIndex).Items.ToArray());
+            commandBuffer.Draw(6, Sprites(frameIndex).Count);
+        }
+    }
+
+    public sealed class DistantSphereRenderer
+    {
+        public static ByteSize MaterialStride => ByteSize.Of(256);
+
+        private DistantSphereMaterialData _material = new()
+        {
+            HeightTextureId = -1, SamplerClampId = 0, ScatteringTextureId = 1, SurgeTextureId = 2, RingTextureId = -1, MeanDiffuseLuminosity = 0.3f
+        };
+
+        public void Draw(CommandBuffer commandBuffer, IViewport viewport, StaticCelestial body, int frameIndex)
+        {
+            double3 ego = viewport.GetCamera().GetPositionEgo(body);
+            var rotation = body.GetCcf2Cce();
+            var data = new DistantSphereData
+            {
+                WorldMatrix = float4x4.CreateScale((float)body.MeanRadius) * float4x4.CreateFromQuaternion(floatQuat.Pack(ref rotation, v => (float)v))
+                    * float4x4.CreateTranslation(float3.Pack(ref ego))
+            };
+            commandBuffer.Record("DistantSphere", body.Id, GlobalShaderBindings.DescriptorSet(viewport.ShaderSlot), _material);
+            commandBuffer.PushConstants(default, VkShaderStageFlags.Vertex | VkShaderStageFlags.Fragment, ByteSize.Zero, data);
+            commandBuffer.DrawIndexed(ModLibrary.Get<MeshReference>("Sphere").DeviceMesh.IndexCount);
+        }
+    }
+
+    public static class PrePassRenderer
+    {
+        public static void CopyDepthImageToSrc(CommandBuffer commandBuffer, RenderTarget target) => commandBuffer.Record(nameof(CopyDepthImageToSrc), target.DepthImage?.ImageView);
+    }
+
+    public static class OverallBloomRenderer
+    {
+        public static void Render(CommandBuffer commandBuffer, RenderTarget target) => commandBuffer.Record("OverallBloom", target.ColorImage?.ImageView);
+    }
+
+    internal static class VesselPass
+    {
+        internal static void Color(CommandBuffer commandBuffer, string pass, VkDescriptorSet globalSet, CascadedShadowSystem shadows)
+            => commandBuffer.Record(pass, globalSet, shadows.ShadowMapSet);
+        internal static void Depth(CommandBuffer commandBuffer, string pass, CascadedShadowSystem shadows, int cascade)
+            => commandBuffer.Record(pass, shadows.ShadowMapSet, cascade);
+    }
+
+    public static class GenericMeshRenderer
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static void WriteCommands(CommandBuffer commandBuffer, IViewport viewport, int frameIndex)
+            => VesselPass.Color(commandBuffer, "GenericMesh", GlobalShaderBindings.DescriptorSet(viewport.ShaderSlot), Program.GetCSMSystem());
+    }
+
+    public static class PartModelRenderer
+    {
+        public static class ColorData
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            public static void WriteCommands(CommandBuffer commandBuffer, IViewport viewport, int frameIndex)
+                => VesselPass.Color(commandBuffer, "PartModelColor", GlobalShaderBindings.DescriptorSet(viewport.ShaderSlot), Program.GetCSMSystem());
+        }
+
+        public static class DepthData
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            public static void AddCommandsCSM(CommandBuffer commandBuffer, IViewport viewport, int frameIndex, int cascade)
+                => VesselPass.Depth(commandBuffer, "PartModelDepth", Program.GetCSMSystem(), cascade);
+        }
+    }
+
+    public static class PartModelGlass
+    {
+        public static class Shared
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            public static void WriteCommandsColor(CommandBuffer commandBuffer, IViewport viewport, int frameIndex)
+                => VesselPass.Color(commandBuffer, "PartModelGlass", GlobalShaderBindings.DescriptorSet(viewport.ShaderSlot), Program.GetCSMSystem());
+        }
+    }
+
+    public static class SplineRenderer
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static void WriteCommands(CommandBuffer commandBuffer, IViewport viewport, int frameIndex)
+            => VesselPass.Color(commandBuffer, "SplineColor", GlobalShaderBindings.DescriptorSet(viewport.ShaderSlot), Program.GetCSMSystem());
+
+        public static class DepthData
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            public static void AddCommandsCSM(CommandBuffer commandBuffer, IViewport viewport, int frameIndex, int cascade)
+                => VesselPass.Depth(commandBuffer, "SplineDepth", Program.GetCSMSystem(), cascade);
+        }
+    }
+
+    public sealed class PlanetTransparenciesRenderer
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void UpdateRingMeshes(CommandBuffer inCommandBuffer, IViewport inViewport, int frameIndex)
+            => inCommandBuffer.Record(nameof(UpdateRingMeshes), inViewport.ShaderSlot, frameIndex);
+    }
+
+    // The media passes work from the camera's position relative to the planet they draw.
+    public sealed class OceanRenderer
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Render(CommandBuffer commandBuffer, IViewport viewport, AtmosphericBody planet)
+        {
+            Camera camera = viewport.GetCamera();
+            double3 cameraRelative = camera.PositionEcl - planet.GetPositionEcl();
+            commandBuffer.Record("Ocean", planet.Id, cameraRelative);
+        }
+    }
+
+    public sealed class AtmosphereRenderer
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void RenderWithCompute(CommandBuffer commandBuffer, IViewport viewport, AtmosphericBody planet)
+        {
+            Camera camera = viewport.GetCamera();
+            double3 cameraRelative = camera.PositionEcl - planet.GetPositionEcl();
+            commandBuffer.Record("Atmosphere", planet.Id, cameraRelative);
+        }
+    }
+
+    public sealed class CloudRenderer
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void UpdateShadowVolume(CommandBuffer commandBuffer, IViewport viewport, AtmosphericBody planet)
+        {
+            Camera camera = viewport.GetCamera();
+            double3 cameraRelative = camera.PositionEcl - planet.GetPositionEcl();
+            commandBuffer.Record("CloudShadowVolume", planet.Id, cameraRelative);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void RenderWithCompute(CommandBuffer commandBuffer, IViewport viewport, AtmosphericBody planet)
+        {
+            Camera camera = viewport.GetCamera();
+            double3 cameraRelative = camera.PositionEcl - planet.GetPositionEcl();
+            commandBuffer.Record("Clouds", planet.Id, cameraRelative);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void RenderVolumetricTrailsOnly(CommandBuffer commandBuffer, IViewport viewport, AtmosphericBody planet)
+        {
+            Camera camera = viewport.GetCamera();
+            double3 cameraRelative = camera.PositionEcl - planet.GetPositionEcl();
+            commandBuffer.Record("CloudTrails", planet.Id, cameraRelative);
+        }
+    }
+
+    public sealed class PlanetRenderer
+    {
+        public CelestialTextureStreamer TextureStreamer { get; } = new();
+        public Dictionary<Celestial, int> CelestialIndices { get; } = new();
+    }
+
+    public sealed class MilkyWayRenderer : IDisposable
+    {
+        private readonly DescriptorPoolEx _pool;
+        private readonly DescriptorSetLayoutEx _textureSetLayout;
+        private readonly VkDescriptorSet _textureSet;
+        private readonly VkPipelineLayout _layout;
+
+        public MilkyWayRenderer(Core.Renderer renderer)
+        {
+            _textureSetLayout = renderer.Device.CreateDescriptorSetLayout(new DescriptorSetLayoutEx.CreateInfo
+            {
+                Bindings = [new() { Binding = 0, DescriptorType = VkDescriptorType.CombinedImageSampler, DescriptorCount = 1, StageFlags = VkShaderStageFlags.Fragment }]
+            });
+            _pool = renderer.Device.CreateDescriptorPool(new DescriptorPoolEx.CreateInfo { MaxSets = 1, PoolSizes = [new() { Type = VkDescriptorType.CombinedImageSampler, DescriptorCount = 1 }] });
+            _textureSet = renderer.Device.AllocateDescriptorSet(_pool, _textureSetLayout);
+            _layout = renderer.Device.CreatePipelineLayout([GlobalShaderBindings.DescriptorSetLayout, _textureSetLayout]);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void RenderMilkyWay(CommandBuffer commandBuffer, IViewport viewport, int frameIndex)
+        {
+            commandBuffer.BindDescriptorSets(VkPipelineBindPoint.Graphics, _layout, 0, [GlobalShaderBindings.DescriptorSet(viewport.ShaderSlot), _textureSet]);
+            commandBuffer.Draw(4);
+        }
+
+        public void Dispose() { _pool.Dispose(); _textureSetLayout.Dispose(); }
+    }
+
+    public class InstancedStarTechnique
+    {
+        private readonly List<(float3 Direction, float InverseParsecs, byte Scale, byte4 Color)> _stars = new();
+        public int StarCount => _stars.Count;
+
+        public void AddStar(float3 direction, float inverseParsecs, byte scale, byte4 color) => _stars.Add((direction, inverseParsecs, scale, color));
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public virtual void Render(CommandBuffer commandBuffer, IViewport viewport, int frameIndex)
+        {
+            commandBuffer.Record("Stars", GlobalShaderBindings.DescriptorSet(viewport.ShaderSlot));
+            commandBuffer.Draw(6, _stars.Count);
+        }
+    }
+
+    public struct StarRecord { public float3 Direction; public float InverseParsecs; public byte Scale; public byte4 Color; }
+
+    public sealed class Mod(string id)
+    {
+        public string Id { get; } = id;
+        public List<StarRecord> Stars { get; } = new();
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void LoadStarBinaries(InstancedStarTechnique technique)
+        {
+            foreach (StarRecord star in Stars)
+                technique.AddStar(star.Direction, star.InverseParsecs, star.Scale, star.Color);
+        }
+    }
+
+    // Sun flare data per (slot, frame) in one mapped buffer; the compute passes read it.
+    public sealed class SunbloomRenderer : IDisposable
+    {
+        private readonly int _frameCount;
+        private readonly BufferEx _sunflareBuffers;
+        private readonly MappedMemory _sunflareMemory;
+        private readonly VkPipelineLayout _layout;
+
+        public SunbloomRenderer(Core.Renderer renderer, int frameCount)
+        {
+            _frameCount = frameCount;
+            _sunflareBuffers = renderer.Allocator.CreateBuffer(new BufferEx.CreateInfo
+            {
+                Name = "SunFlareData", BufferUsage = VkBufferUsageFlags.UniformBuffer, BufferSize = ByteSize.Of<SunFlareData>(8 * frameCount),
+                AllocRequiredProperties = VkMemoryPropertyFlags.HostVisible | VkMemoryPropertyFlags.HostCoherent
+            });
+            _sunflareMemory = _sunflareBuffers.Map();
+            _layout = renderer.Device.CreatePipelineLayout([GlobalShaderBindings.DescriptorSetLayout]);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Render(CommandBuffer commandBuffer, IViewport viewport, int frameIndex)
+        {
+            if (Universe.WorldSun is not { } sun) return;
+            UpdateShaderPass(ComputeFlare(sun, viewport), viewport, frameIndex);
+            commandBuffer.BindDescriptorSets(VkPipelineBindPoint.Compute, _layout, 0, [GlobalShaderBindings.DescriptorSet(viewport.ShaderSlot)]);
+            commandBuffer.Dispatch(1, 1, 1);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void UpdateShaderPass(SunFlareData data, IViewport viewport, int frameIndex)
+            => _sunflareMemory.Offset(ByteSize.Of<SunFlareData>(viewport.ShaderSlot * _frameCount + frameIndex)).As<SunFlareData>() = data;
+
+        private static SunFlareData ComputeFlare(StellarBody sun, IViewport viewport)
+        {
+            UboCameraData view = GlobalShaderBindings.CameraData(viewport.ShaderSlot);
+            Camera camera = viewport.GetCamera();
+            double3 ego = camera.GetPositionEgo(sun);
+            double distance = ego.Length();
+            float4 clip = float4.Transform(new float4(float3.Pack(ref ego), 1), view.ViewProjection);
+            float w = clip.W != 0 ? clip.W : 1;
+            float radius = (float)(camera.GetObjectDiameterPixels(2 * sun.MeanRadius, distance) / 2);
+            return new SunFlareData
+            {
+                ScreenspaceSunPosition = new float2(clip.X / w * 0.5f + 0.5f, clip.Y / w * 0.5f + 0.5f), ScreenspaceSunRadius = radius, ScreenspaceGlowRadius = 4 * radius,
+                SunDot = (float)(double3.Dot(camera.GetForwardEcl(), ego) / distance), SunDepth = clip.Z / w, SunGlowRadiusMultiplier = 4, InnerGlowRadiusScalar = 1,
+                SunColor = new float3(1, 1, 1), AspectRatio = view.AspectRatio, ScreenWidth = view.ScreenWidth, ScreenHeight = view.ScreenHeight, ShowFlare = 1,
+                FlareIntensity = 1, GhostOrbMultiplier = 1, BentOrbMultiplier = 1, AllFlareColorScalar = 1, OrbSizeModifier = 1
+            };
+        }
+
+        public void Dispose()
+        {
+            _sunflareMemory.Unmap();
+            _sunflareBuffers.Dispose();
+        }
+    }
+}
+
+namespace KSA.Rendering.Sun
+{
+    public sealed class SunMeshRenderable(SimpleVkMesh mesh)
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Draw(ViewHandle view, float4x4 model)
+            => MeshBuckets.DrawMeshInstanceAllPasses(mesh, view, new InstanceData { data = new float4(1, 1, 1, 1), model = model });
+    }
+
+    // Queues the sun mesh (4 mean radii) while the camera is within StartShowingDistOf; farther out the sunbloom draws the disk.
+    public sealed class SunRenderer(SunMeshRenderable mesh)
+    {
+        public static double StartShowingDistOf(StellarBody sun) => 88 * sun.MeanRadius;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Draw(ViewHandle view)
+        {
+            StellarBody? sun = Universe.WorldSun;
+            Camera? camera = Program.RenderedViewport?.GetCamera();
+            if (sun == null || camera == null) return;
+            double3 ego = camera.GetPositionEgo(sun);
+            if (ego.Length() >= StartShowingDistOf(sun)) return;
+            mesh.Draw(view, float4x4.CreateScale((float)(4 * sun.MeanRadius)) * float4x4.CreateTranslation(float3.Pack(ref ego)));
+        }
+    }
+}
+
+namespace KSA.Rendering.Lighting
+{
+    public readonly record struct CascadedShadowSettings(int CascadeCount);
+
+    public sealed class CascadedShadowSystem : IDisposable
+    {
+        public CascadedShadowSystem(Program program, GpuTextureSystem textures, int pointSampler, int linearSampler, CascadedShadowSettings settings)
+        {
+            CurrentSettings = settings;
+            Samplers = (pointSampler, linearSampler);
+        }
+
+        public CascadedShadowSettings CurrentSettings { get; }
+        public int CascadeCount => CurrentSettings.CascadeCount;
+        public List<int> CascadesToRenderThisFrame { get; } = new();
+        public VkDescriptorSet ShadowMapSet { get; private set; } = new(Vk.NewHandle());
+        public (int Point, int Linear) Samplers { get; }
+        public double3 LightEgo { get; private set; }
+
+        public void UpdateUniforms(ref Camera camera, double3 lightEgo, int frameIndex)
+        {
+            LightEgo = lightEgo;
+            CascadesToRenderThisFrame.Clear();
+            for (int i = 0; i < CascadeCount; i++) CascadesToRenderThisFrame.Add(i);
+        }
+
+        public void BeginCascade(CommandBuffer commandBuffer, int cascade, bool clearColor) => commandBuffer.Record(nameof(BeginCascade), ShadowMapSet, cascade, clearColor);
+        public void EndCascade(CommandBuffer commandBuffer, int cascade) => commandBuffer.Record(nameof(EndCascade), ShadowMapSet, cascade);
+        public void DispatchPostFilterPass(CommandBuffer commandBuffer) => commandBuffer.Record(nameof(DispatchPostFilterPass), ShadowMapSet);
+        public void Dispose() => ShadowMapSet = default;
+    }
+}
