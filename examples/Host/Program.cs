@@ -20,6 +20,12 @@ for (int i = 0; i < args.Length; i++)
     }
 }
 
+if (!File.Exists(scene))
+{
+    Console.Error.WriteLine($"Host: no scene file '{scene}'");
+    return 1;
+}
+
 KsarsMod.Load();
 var game = new KSA.Program([scene]);
 for (int frame = 0; frame < frames; frame++)
@@ -33,3 +39,4 @@ foreach (string line in ImGui.Frame) Console.WriteLine("gui: " + line);
 Console.WriteLine("status: " + KsarsMod.Status);
 game.Dispose();
 KsarsMod.Unload();
+return 0;
