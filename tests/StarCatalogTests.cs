@@ -76,4 +76,27 @@ public class StarCatalogTests
 		Assert.Null(StarCatalog.Snapshot(_technique));
 		Assert.Equal(3u, Assert.Single(StarCatalog.Snapshot(other)!).PackedRgb);
 	}
+
+	[Fact]
+	public void ResetOnAnotherThread_DiscardsInnermostScope()
+	{
+		var scope = StarCatalog.Begin(_source, _technique);
+		var other = new Thread(StarCatalog.Reset);
+		other.Start();
+		other.Join();
+		Assert.False(StarCatalog.Complete(scope, true));
+		Assert.Contains("stale", StarCatalog.Failure);
+		Assert.Null(StarCatalog.Snapshot(_technique));
+	}
+
+	[Fact]
+	public void Snapshot_KeepsFirstPublishOrderOfSources()
+	{
+		Assert.True(Publish(new OpticalVector(1, 0, 0), 1));
+		var other = StarCatalog.Begin(new object(), _technique)!;
+		other.Add(new OpticalVector(0, 1, 0), 1, 2);
+		Assert.True(StarCatalog.Complete(other, true));
+		Assert.True(Publish(new OpticalVector(1, 0, 0), 3));
+		Assert.Equal([3u, 2u], StarCatalog.Snapshot(_technique)!.Select(entry => entry.PackedRgb));
+	}
 }
