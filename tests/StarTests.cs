@@ -30,6 +30,7 @@ public class StarTests
 		string scene = HostRun.Scene(149896229);
 		File.AppendAllLines(scene, ["star 0 0 0 0.5 3 255 255 255"]);
 		string output = HostRun.Run([scene]);
+		File.Delete(scene);
 		Assert.Contains("0 raw records across 0 source(s); degraded: star catalog batch discarded: invalid record", output);
 		Assert.DoesNotContain("star probe presented", output);
 	}
