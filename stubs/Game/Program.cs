@@ -247,6 +247,7 @@ namespace KSA
                 _atmosphere.RenderWithCompute(commandBuffer, viewport, planet);
                 _clouds.UpdateShadowVolume(commandBuffer, viewport, planet);
                 _clouds.RenderWithCompute(commandBuffer, viewport, planet);
+                _clouds.RenderVolumetricTrailsOnly(commandBuffer, viewport, planet);
                 _ocean.Render(commandBuffer, viewport, planet);
             }
             PartModelRenderer.ColorData.WriteCommands(commandBuffer, viewport, frameIndex);

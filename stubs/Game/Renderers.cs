@@ -156,7 +156,10 @@ namespace KSA
     internal static class VesselPass
     {
         internal static void Color(CommandBuffer commandBuffer, string pass, VkDescriptorSet globalSet, CascadedShadowSystem shadows)
-            => commandBuffer.Record(pass, globalSet, shadows.ShadowMapSet);
+        {
+            commandBuffer.Record(pass, globalSet, shadows.ShadowMapSet);
+            commandBuffer.BindDescriptorSets(VkPipelineBindPoint.Graphics, default, 0, [globalSet, shadows.ShadowMapSet]);
+        }
         internal static void Depth(CommandBuffer commandBuffer, string pass, CascadedShadowSystem shadows, int cascade)
             => commandBuffer.Record(pass, shadows.ShadowMapSet, cascade);
     }
