@@ -81,7 +81,9 @@ namespace KSA
         public float NearPlane { get; set; } = 0.1f;
         public float FarPlane { get; set; } = 1e12f;
 
-        public Celestial? GetEffectiveNearbyCelestial() => NearbyCelestial;
+        // The nearby body counts (native close-range rendering, not its distant sphere) only below one radius of altitude.
+        public Celestial? GetEffectiveNearbyCelestial()
+            => NearbyCelestial is { } body && (body.Position - PositionEcl).Length() < 2 * body.MeanRadius ? body : null;
         public double3 GetForwardEcl() => Double3Ex.Transform(new double3(0, 0, -1), Rotation);
 
         [MethodImpl(MethodImplOptions.NoInlining)]

@@ -143,7 +143,7 @@ namespace KSA
                 }
         }
 
-        // Acquires the next frame slot, then fills the main viewport's uniform data and distant-body data for it.
+        // Acquires the next frame slot, then fills the main viewport's uniform data, distant-body data and sun flare data for it.
         [MethodImpl(MethodImplOptions.NoInlining)]
         public FrameAcquireResult OnPreRender(double deltaTime)
         {
@@ -153,6 +153,7 @@ namespace KSA
             GlobalShaderBindings._currentFrame = result.Frame.FrameIndex;
             UpdateShaderData(deltaTime, MainViewport!);
             StaticCelestialDistanceRendering.UpdateRenderData(MainViewport!, ResourceFrameIndex);
+            _sunbloomRenderer.Update(MainViewport!, ResourceFrameIndex);
             return result;
         }
 

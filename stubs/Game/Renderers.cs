@@ -350,11 +350,16 @@ namespace KSA
             _layout = renderer.Device.CreatePipelineLayout([GlobalShaderBindings.DescriptorSetLayout]);
         }
 
+        // Writes the viewport's flare data for the frame before rendering starts; Render only draws from it.
+        public void Update(IViewport viewport, int frameIndex)
+        {
+            if (Universe.WorldSun is { } sun) UpdateShaderPass(ComputeFlare(sun, viewport), viewport, frameIndex);
+        }
+
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Render(CommandBuffer commandBuffer, IViewport viewport, int frameIndex)
         {
-            if (Universe.WorldSun is not { } sun) return;
-            UpdateShaderPass(ComputeFlare(sun, viewport), viewport, frameIndex);
+            if (Universe.WorldSun is null) return;
             commandBuffer.BindDescriptorSets(VkPipelineBindPoint.Compute, _layout, 0, [GlobalShaderBindings.DescriptorSet(viewport.ShaderSlot)]);
             commandBuffer.Dispatch(1, 1, 1);
         }
