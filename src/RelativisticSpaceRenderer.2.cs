@@ -553,5 +553,37 @@ internal static partial class RelativisticSpaceRenderer
     internal static void DrawProbeGui()
     {
         DrawSpeedOverrideControls();
+        // A queued generation freezes the current captures at the next recorded frame.
+        if (ImGui.Button("Recapture sources"))
+        {
+            s_captureGeneration.TryQueue();
+        }
+        // Mode 0 is the plain composite; 1-6 are the shader's debug views of body 0-3.
+        ImGui.SliderInt("composite debug mode", ref s_compositeDebugMode, 0, 6);
+        ImGui.SliderInt("composite debug body", ref s_compositeDebugBody, 0, AtlasCompositeProbe.MaxBodies - 1);
+        foreach (var capture in s_captures)
+        {
+            DrawPreview("source " + capture.BodyId, capture.TextureRegistered, capture.Texture, 256f, 256f);
+        }
+        if (s_solarCapture is { } solar)
+        {
+            DrawPreview("solar " + solar.SunId, solar.TextureRegistered, solar.Texture, 256f, 256f);
+            if (solar.Coverage is { } coverage) DrawPreview("solar coverage", coverage.TextureRegistered, coverage.Texture, 256f, 256f);
+            if (solar.DepthInspection is { } depth) DrawPreview("solar depth inspection", depth.TextureRegistered, depth.Texture, 768f, 256f);
+        }
+        if (s_previewComposite is { } composite)
+        {
+            DrawPreview("composite", composite.TextureRegistered, composite.Texture, AtlasCompositeProbe.CompositeWidth, composite.CompositeHeight);
+        }
+    }
+
+    private static void DrawPreview(string caption, bool registered, ImTextureRef texture, float width, float height)
+    {
+        if (!registered)
+        {
+            return;
+        }
+        ImGui.Text(caption);
+        ImGui.Image(texture, new float2(width, height));
     }
 }

@@ -339,6 +339,7 @@ namespace KSARS.Visuals
                 return;
             }
             s_lastSnapshot = snapshot;
+            UpdateAxisDiagnostic(snapshot, EffectiveObserver(snapshot));
             // The message is logged once for each run of constrained frames. An unconstrained
             // frame re-arms it.
             if (snapshot.Observer.WasConstrained)

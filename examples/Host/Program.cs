@@ -30,6 +30,9 @@ for (int frame = 0; frame < frames; frame++)
     KsarsMod.DrawGui();
 }
 foreach (string line in ImGui.Frame) Console.WriteLine("gui: " + line);
+// The push constants that the last frame recorded, as 32-bit words (the stand-in command buffer keeps them).
+foreach (var (_, record) in KSA.Program.GetRenderer()!.AllSyncObjects[game.ResourceFrameIndex].CommandBuffer.Records.Where(r => r.Name == "PushConstants"))
+    Console.WriteLine("push: " + string.Join(" ", System.Runtime.InteropServices.MemoryMarshal.Cast<byte, int>((byte[])record[3]!).ToArray()));
 Console.WriteLine("status: " + KsarsMod.Status);
 game.Dispose();
 KsarsMod.Unload();

@@ -58,6 +58,13 @@ public static class ImGui
         Add(FormattableString.Invariant($"{Shown(label)}: {value:R}"));
         return changed;
     }
+    public static bool SliderInt(string label, ref int value, int min, int max)
+    {
+        bool changed = Take(label, s => int.Parse(s, CultureInfo.InvariantCulture), ref value);
+        Add(FormattableString.Invariant($"{Shown(label)}: {value}"));
+        return changed;
+    }
+    public static void Image(ImTextureRef texture, Brutal.Numerics.float2 size) => Add(FormattableString.Invariant($"[image {texture.Id} {size.X}x{size.Y}]"));
 }
 
 // Keeps every registered texture until it is removed.
