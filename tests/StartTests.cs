@@ -47,7 +47,7 @@ public class StartTests
         string status = s_run.Value.Single(l => l.StartsWith("status: "));
         string withoutStars = Lines(HostRun.Run([Path.Combine(AppContext.BaseDirectory, "scene.txt")], ("KSARS_STAR_PROBE", "0"))).Single(l => l.StartsWith("status: "));
         Assert.StartsWith("status: startup observed before allocation; 8 baseline slots;", status);
-        foreach (string part in new[] { "| main probe ", "| main solar ", "| solar probe recorded ", "| solar glare ", "| milky way probe ",
+        foreach (string part in new[] { "| main view override ", "| main solar ", "| solar probe recorded ", "| solar glare ", "| milky way probe ",
             "| vessel lighting probe presented:", "| vessel shadow probe presented:", "| media probe active:", "| 3 raw records across 1 source(s); raw" })
         {
             Assert.Contains(part, status);
