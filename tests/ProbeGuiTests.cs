@@ -5,6 +5,7 @@ using Xunit;
 
 namespace KSARS.Tests;
 
+[Collection("Mod statics")]
 public class ProbeGuiTests
 {
     [Fact]
@@ -28,10 +29,10 @@ public class ProbeGuiTests
     public void PreviewsAreShownAndTheChosenDebugViewReachesTheComposite()
     {
         string output = HostRun.Run(["--gui", "composite debug mode=3", "--gui", "composite debug body=1"]);
-        foreach (string preview in new[] { "source Moon", "solar Sun", "solar coverage", "solar depth inspection", "composite" })
+        foreach (string preview in new[] { "source Earth", "source Moon", "solar Sun", "solar coverage", "solar depth inspection", "composite" })
             Assert.Matches($"gui: {preview}\ngui: \\[image \\d+ ", output);
         // Composite push constants: observer direction and q, then body count, debug mode, debug body.
-        Assert.Matches(new Regex(@"^push: (\S+ ){4}1 3 1 0$", RegexOptions.Multiline), output);
+        Assert.Matches(new Regex(@"^push: (\S+ ){4}2 3 1 0$", RegexOptions.Multiline), output);
     }
 
     /// <summary>The speed widgets' line in the next frame shows the stored beta and the gamma worked out from it.</summary>
@@ -43,8 +44,15 @@ public class ProbeGuiTests
     [InlineData("gamma##gammaInput", "0.5", "gamma (log): 1  betaInput: 0  gamma: 1")]
     public void SpeedInputsAreConvertedAndClamped(string label, string typed, string next)
     {
-        Draw((label, typed));
-        Assert.Equal(next, Draw()[2]);
+        try
+        {
+            Draw((label, typed));
+            Assert.Equal(next, Draw()[2]);
+        }
+        finally
+        {
+            Draw(("Override observer speed", "false"));
+        }
     }
 
     private static List<string> Draw(params (string Label, string Value)[] inputs)

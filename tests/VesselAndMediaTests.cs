@@ -15,10 +15,17 @@ public sealed class VesselAndMediaRuns
 	public string Moving { get; } = HostRun.Run([]);
 	public string Rest { get; }
 
+	// The vessel 1.5 Earth radii from Earth's centre (-y), moving along +x at beta 0.5: Earth's
+	// atmosphere, clouds and ocean are drawn from the camera's position relative to it.
+	public string NearPlanet { get; }
+
 	public VesselAndMediaRuns()
 	{
 		string scene = HostRun.Scene(0);
 		Rest = HostRun.Run([scene]);
+		File.WriteAllLines(scene, File.ReadAllLines(Path.Combine(AppContext.BaseDirectory, "scene.txt"))
+			.Select(line => line.StartsWith("vehicle ") ? "vehicle Ship 149597870700 -9556500 0 149896229 0 0" : line));
+		NearPlanet = HostRun.Run([scene]);
 		File.Delete(scene);
 	}
 }
@@ -27,6 +34,7 @@ public sealed class VesselAndMediaRuns
 /// Vessel lighting, vessel shadows and apparent body positions. One class: the media tests set the
 /// mod's static install flag and the game's main viewport.
 /// </summary>
+[Collection("Mod statics")]
 public class VesselAndMediaTests(VesselAndMediaRuns runs) : IClassFixture<VesselAndMediaRuns>
 {
 	private const double C = 299_792_458.0;
@@ -64,6 +72,9 @@ public class VesselAndMediaTests(VesselAndMediaRuns runs) : IClassFixture<Vessel
 		Assert.Matches(@"media probe active: .*sunbloom apparent-bound=yes \(1 anchors\), relativistic disk/bloom data=yes; transforms=[1-9]\d* transpiledCalls=5 shadingRest=3;", runs.Moving);
 		Assert.Contains("transforms=0 transpiledCalls=5 shadingRest=3;", runs.Rest);
 		Assert.DoesNotContain("media probe disabled", runs.Moving + runs.Rest);
+		// Earth straight ahead of the camera at rest (+y) is seen at 60 degrees from the motion (+x).
+		foreach (string pass in new[] { "Ocean", "Atmosphere", "CloudShadowVolume", "Clouds", "CloudTrails" })
+			Assert.Contains($"media: {pass} Earth camera=(-4778250, -8276172, -0)", runs.NearPlanet);
 	}
 
 	// Eye at the origin; sun at +y (seen at 60 degrees from the motion), planet behind at 135 degrees.
