@@ -11,22 +11,20 @@ namespace Brutal
         public static unsafe ByteSize Of<T>(int count) where T : unmanaged => new((long)sizeof(T) * count);
         public static ByteSize Of(long bytes) => new(bytes);
         public static ByteSize operator +(ByteSize a, ByteSize b) => new(a.Bytes + b.Bytes);
-        public static ByteSize operator -(ByteSize a, ByteSize b) => new(a.Bytes - b.Bytes);
         public static ByteSize operator *(ByteSize a, long n) => new(a.Bytes * n);
         public static explicit operator long(ByteSize s) => s.Bytes;
         public static explicit operator ulong(ByteSize s) => (ulong)s.Bytes;
         public static explicit operator ByteSize(long bytes) => new(bytes);
-        public override string ToString() => $"{Bytes} B";
     }
 
     public readonly record struct ByteSize32(uint Bytes)
     {
-        public static implicit operator ByteSize32(ByteSize s) => new(checked((uint)s.Bytes));
+        public static implicit operator ByteSize32(ByteSize s) => new((uint)s.Bytes);
     }
 
     public readonly record struct ByteSize64(ulong Bytes)
     {
-        public static implicit operator ByteSize64(ByteSize s) => new(checked((ulong)s.Bytes));
+        public static implicit operator ByteSize64(ByteSize s) => new((ulong)s.Bytes);
     }
 }
 
@@ -49,7 +47,6 @@ namespace Brutal.Pointers.Extensions
     {
         // Only for spans over memory that does not move (stackalloc, native or pinned).
         public static T* AsPointer<T>(this Span<T> span) where T : unmanaged => (T*)Unsafe.AsPointer(ref MemoryMarshal.GetReference(span));
-        public static T* AsPointer<T>(this ReadOnlySpan<T> span) where T : unmanaged => (T*)Unsafe.AsPointer(ref MemoryMarshal.GetReference(span));
     }
 }
 
@@ -63,7 +60,6 @@ namespace Brutal.Collections
         public int Allocate()
         {
             int i = Array.IndexOf(_used, false);
-            if (i < 0) throw new InvalidOperationException("index pool exhausted");
             _used[i] = true;
             return i;
         }

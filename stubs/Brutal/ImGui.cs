@@ -1,10 +1,10 @@
-// Stand-in for the engine's Brutal.ImGuiApi: ImGui writes the frame as text lines (Frame) and answers widgets from Inputs, keyed by label; the Vulkan backend keeps its textures.
+// Stand-in for the engine's Brutal.ImGuiApi: ImGui writes the frame as text lines (Frame) and answers widgets from Inputs, keyed by label.
 using System.Globalization;
 using Brutal.VulkanApi;
 
 namespace Brutal.ImGuiApi;
 
-[Flags] public enum ImGuiSliderFlags { None = 0, AlwaysClamp = 0x10, Logarithmic = 0x20 }
+[Flags] public enum ImGuiSliderFlags { AlwaysClamp = 0x10, Logarithmic = 0x20 }
 
 public readonly record struct ImTextureRef(nint Id);
 
@@ -45,14 +45,14 @@ public static class ImGui
         Add($"[{(value ? "x" : " ")}] {Shown(label)}");
         return changed;
     }
-    public static bool SliderFloat(string label, ref float value, float min, float max, string? format = null, ImGuiSliderFlags flags = 0)
+    public static bool SliderFloat(string label, ref float value, float min, float max, string? format, ImGuiSliderFlags flags)
     {
         bool changed = Take(label, s => float.Parse(s, CultureInfo.InvariantCulture), ref value);
         if (changed && flags.HasFlag(ImGuiSliderFlags.AlwaysClamp)) value = Math.Clamp(value, min, max);
         Add(FormattableString.Invariant($"{Shown(label)}: {value}"));
         return changed;
     }
-    public static bool InputDouble(string label, ref double value, double step = 0, double stepFast = 0, string? format = null)
+    public static bool InputDouble(string label, ref double value, double step, double stepFast, string? format)
     {
         bool changed = Take(label, s => double.Parse(s, CultureInfo.InvariantCulture), ref value);
         Add(FormattableString.Invariant($"{Shown(label)}: {value:R}"));
@@ -67,15 +67,9 @@ public static class ImGui
     public static void Image(ImTextureRef texture, Brutal.Numerics.float2 size) => Add(FormattableString.Invariant($"[image {texture.Id} {size.X}x{size.Y}]"));
 }
 
-// Keeps every registered texture until it is removed.
+// Hands out a fresh id per registered texture.
 public sealed class ImGuiBackendVulkanImpl
 {
-    public readonly Dictionary<ImTextureRef, (VkSampler Sampler, VkImageView View, VkImageLayout Layout)> Textures = new();
-    public ImTextureRef AddTexture(VkSampler sampler, VkImageView view, VkImageLayout layout)
-    {
-        var texture = new ImTextureRef(Vk.NewHandle());
-        Textures[texture] = (sampler, view, layout);
-        return texture;
-    }
-    public void RemoveTexture(ImTextureRef texture) => Textures.Remove(texture);
+    public ImTextureRef AddTexture(VkSampler sampler, VkImageView view, VkImageLayout layout) => new(Vk.NewHandle());
+    public void RemoveTexture(ImTextureRef texture) { }
 }

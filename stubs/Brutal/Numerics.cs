@@ -1,30 +1,22 @@
-// Stand-in for the engine's Brutal.Numerics: plain sequential value types; matrices follow System.Numerics (row vectors, v * M).
+// Stand-in for the engine's Brutal.Numerics: plain value types (C# structs are sequential); matrices follow System.Numerics (row vectors, v * M).
 using System.Numerics;
 using System.Runtime.CompilerServices;
-using System.Runtime.InteropServices;
 
 namespace Brutal.Numerics;
 
-[StructLayout(LayoutKind.Sequential)]
 public struct float2(float x, float y)
 {
     public float X = x, Y = y;
     public static float2 operator +(float2 a, float2 b) => new(a.X + b.X, a.Y + b.Y);
-    public static float2 operator -(float2 a, float2 b) => new(a.X - b.X, a.Y - b.Y);
     public static float2 operator *(float2 a, float s) => new(a.X * s, a.Y * s);
 }
 
-[StructLayout(LayoutKind.Sequential)]
 public struct float3(float x, float y, float z)
 {
     public float X = x, Y = y, Z = z;
     public static float3 Pack(ref double3 v) => new((float)v.X, (float)v.Y, (float)v.Z);
-    public static float3 operator +(float3 a, float3 b) => new(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
-    public static float3 operator -(float3 a, float3 b) => new(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
-    public static float3 operator *(float3 a, float s) => new(a.X * s, a.Y * s, a.Z * s);
 }
 
-[StructLayout(LayoutKind.Sequential)]
 public struct float4(float x, float y, float z, float w)
 {
     public float X = x, Y = y, Z = z, W = w;
@@ -36,11 +28,8 @@ public struct float4(float x, float y, float z, float w)
         return new(r.X, r.Y, r.Z, r.W);
     }
     public static float4 operator /(float4 a, float s) => new(a.X / s, a.Y / s, a.Z / s, a.W / s);
-    public static float4 operator *(float4 a, float s) => new(a.X * s, a.Y * s, a.Z * s, a.W * s);
-    public static float4 operator +(float4 a, float4 b) => new(a.X + b.X, a.Y + b.Y, a.Z + b.Z, a.W + b.W);
 }
 
-[StructLayout(LayoutKind.Sequential)]
 public struct double3(double x, double y, double z)
 {
     public double X = x, Y = y, Z = z;
@@ -56,32 +45,27 @@ public struct double3(double x, double y, double z)
     public static double3 operator /(double3 a, double s) => new(a.X / s, a.Y / s, a.Z / s);
 }
 
-[StructLayout(LayoutKind.Sequential)]
 public struct int4(int x, int y, int z, int w)
 {
     public int X = x, Y = y, Z = z, W = w;
 }
 
-[StructLayout(LayoutKind.Sequential)]
 public struct byte4(byte r, byte g, byte b, byte a) // an RGBA colour, red first
 {
     public byte R = r, G = g, B = b, A = a;
 }
 
-[StructLayout(LayoutKind.Sequential)]
 public struct floatQuat(float x, float y, float z, float w)
 {
     public float X = x, Y = y, Z = z, W = w;
     public static floatQuat Pack(ref doubleQuat q, Func<double, float> narrow) => new(narrow(q.X), narrow(q.Y), narrow(q.Z), narrow(q.W));
 }
 
-[StructLayout(LayoutKind.Sequential)]
 public struct doubleQuat(double x, double y, double z, double w)
 {
     public double X = x, Y = y, Z = z, W = w;
 }
 
-[StructLayout(LayoutKind.Sequential)]
 public struct float4x4
 {
     public float M11, M12, M13, M14, M21, M22, M23, M24, M31, M32, M33, M34, M41, M42, M43, M44;

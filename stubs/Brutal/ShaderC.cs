@@ -5,9 +5,9 @@ using System.Text.RegularExpressions;
 
 namespace Brutal.ShaderCApi;
 
-public enum ShaderKind { VertexShader, FragmentShader, ComputeShader, GlslVertexShader, GlslFragmentShader, GlslComputeShader }
+public enum ShaderKind { VertexShader, FragmentShader, GlslVertexShader, GlslFragmentShader, GlslComputeShader }
 public enum OptimizationLevel { Performance }
-public enum CompilationStatus { Success, InvalidStage, CompilationError, InternalError }
+public enum CompilationStatus { Success, CompilationError }
 
 public static class ShaderC
 {
@@ -20,8 +20,7 @@ public static class ShaderC
 
 public sealed class CompileOptions : IDisposable
 {
-    public OptimizationLevel OptimizationLevel { get; private set; }
-    public void SetOptimizationLevel(OptimizationLevel level) => OptimizationLevel = level;
+    public void SetOptimizationLevel(OptimizationLevel level) { }
     public void Dispose() { }
 }
 
@@ -48,16 +47,8 @@ public sealed class Compiler : IDisposable
             string stderr = process.StandardError.ReadToEnd().Replace("in.glsl", name);
             process.WaitForExit();
             if (process.ExitCode != 0)
-            {
-                var summary = Regex.Match(stderr, @"(\d+) errors? generated");
-                int errors = summary.Success ? int.Parse(summary.Groups[1].Value) : Math.Max(1, Regex.Matches(stderr, ": error:").Count);
-                return new CompilationResult(CompilationStatus.CompilationError, errors, stderr, []);
-            }
+                return new CompilationResult(CompilationStatus.CompilationError, Math.Max(1, Regex.Matches(stderr, ": error:").Count), stderr, []);
             return new CompilationResult(CompilationStatus.Success, 0, stderr, File.ReadAllBytes(Path.Combine(dir, "out.spv")));
-        }
-        catch (System.ComponentModel.Win32Exception e)
-        {
-            return new CompilationResult(CompilationStatus.InternalError, 1, "glslc could not be run: " + e.Message, []);
         }
         finally
         {
@@ -67,24 +58,14 @@ public sealed class Compiler : IDisposable
     public void Dispose() { }
 }
 
-public sealed unsafe class CompilationResult : IDisposable
+public sealed unsafe class CompilationResult(CompilationStatus status, int errors, string message, byte[] spirv) : IDisposable
 {
-    readonly CompilationStatus _status;
-    readonly int _errors;
-    readonly string _message;
-    readonly int _length;
-    byte* _bytes;
-    internal CompilationResult(CompilationStatus status, int errors, string message, byte[] spirv)
-    {
-        _status = status; _errors = errors; _message = message; _length = spirv.Length;
-        _bytes = (byte*)NativeMemory.Alloc((nuint)Math.Max(1, spirv.Length));
-        spirv.CopyTo(new Span<byte>(_bytes, spirv.Length));
-    }
-    public CompilationStatus GetCompilationStatus() => _status;
-    public CULong GetNumErrors() => new((nuint)_errors);
-    public string GetErrorMessage() => _message;
-    public CULong GetLength() => new((nuint)_length);
+    GCHandle _pin = GCHandle.Alloc(spirv, GCHandleType.Pinned);
+    public CompilationStatus GetCompilationStatus() => status;
+    public CULong GetNumErrors() => new((nuint)errors);
+    public string GetErrorMessage() => message;
+    public CULong GetLength() => new((nuint)spirv.Length);
     // Valid until Dispose.
-    public byte* GetBytes() => _bytes;
-    public void Dispose() { NativeMemory.Free(_bytes); _bytes = null; }
+    public byte* GetBytes() => (byte*)_pin.AddrOfPinnedObject();
+    public void Dispose() => _pin.Free();
 }

@@ -26,11 +26,10 @@ public sealed unsafe class BufferEx : IDisposable
     readonly byte[] _bytes;
     public BufferEx(in CreateInfo info)
     {
-        Name = info.Name; Usage = info.BufferUsage; BufferSize = info.BufferSize;
-        _bytes = GC.AllocateArray<byte>(checked((int)info.BufferSize.Bytes), pinned: true);
+        Name = info.Name; BufferSize = info.BufferSize;
+        _bytes = GC.AllocateArray<byte>((int)info.BufferSize.Bytes, pinned: true);
     }
     public string Name { get; }
-    public VkBufferUsageFlags Usage { get; }
     public ByteSize BufferSize { get; }
     public VkBuffer VkBuffer { get; private set; } = new(Vk.NewHandle());
     public Span<byte> Bytes => _bytes;
@@ -50,16 +49,8 @@ public sealed unsafe class MappedMemory
     readonly byte* _ptr;
     readonly long _length;
     internal MappedMemory(BufferEx buffer, byte* ptr, long length) { _buffer = buffer; _ptr = ptr; _length = length; }
-    public MappedMemory Offset(ByteSize offset)
-    {
-        if (offset.Bytes < 0 || offset.Bytes > _length) throw new ArgumentOutOfRangeException(nameof(offset));
-        return new MappedMemory(_buffer, _ptr + offset.Bytes, _length - offset.Bytes);
-    }
-    public ref T As<T>() where T : unmanaged
-    {
-        if (sizeof(T) > _length) throw new InvalidOperationException($"{typeof(T).Name} does not fit in {_length} mapped bytes of {_buffer.Name}");
-        return ref *(T*)_ptr;
-    }
+    public MappedMemory Offset(ByteSize offset) => new(_buffer, _ptr + offset.Bytes, _length - offset.Bytes);
+    public ref T As<T>() where T : unmanaged => ref *(T*)_ptr;
     public Span<T> AsSpan<T>() where T : unmanaged => new(_ptr, (int)(_length / sizeof(T)));
     public void Unmap() => _buffer.Mappings--;
 }
@@ -69,14 +60,10 @@ public sealed class DescriptorSetLayoutEx : IDisposable
     public ref struct CreateInfo { public ReadOnlySpan<VkDescriptorSetLayoutBinding> Bindings; }
     public DescriptorSetLayoutEx(CreateInfo info)
     {
-        Bindings = info.Bindings.ToArray();
-        var counts = new Dictionary<VkDescriptorType, int>();
-        foreach (var b in Bindings) counts[b.DescriptorType] = counts.GetValueOrDefault(b.DescriptorType) + b.DescriptorCount;
-        Descriptors = counts;
+        foreach (var b in info.Bindings) Descriptors[b.DescriptorType] = Descriptors.GetValueOrDefault(b.DescriptorType) + b.DescriptorCount;
     }
     public VkDescriptorSetLayout Handle { get; private set; } = new(Vk.NewHandle());
-    public VkDescriptorSetLayoutBinding[] Bindings { get; }
-    public IReadOnlyDictionary<VkDescriptorType, int> Descriptors { get; }
+    public Dictionary<VkDescriptorType, int> Descriptors { get; } = new();
     public void Dispose() => Handle = default;
     public static implicit operator VkDescriptorSetLayout(DescriptorSetLayoutEx? layout) => layout?.Handle ?? default;
 }
@@ -84,12 +71,7 @@ public sealed class DescriptorSetLayoutEx : IDisposable
 public sealed class DescriptorPoolEx : IDisposable
 {
     public ref struct CreateInfo { public int MaxSets; public ReadOnlySpan<VkDescriptorPoolSize> PoolSizes; }
-    public DescriptorPoolEx(CreateInfo info) { MaxSets = info.MaxSets; PoolSizes = info.PoolSizes.ToArray(); }
-    public VkDescriptorPool Handle { get; private set; } = new(Vk.NewHandle());
-    public int MaxSets { get; }
-    public VkDescriptorPoolSize[] PoolSizes { get; }
-    public readonly List<VkDescriptorSet> Sets = new();
-    public void Dispose() { Handle = default; Sets.Clear(); }
+    public void Dispose() { }
 }
 
 public static class NullExtensions
@@ -105,13 +87,8 @@ public static class DescriptorSetLayoutExExtensions
 
 public static class DescriptorPoolExExtensions
 {
-    public static DescriptorPoolEx CreateDescriptorPool(this Device device, DescriptorPoolEx.CreateInfo info, VkAllocationCallbacks? allocator = null) => new(info);
-    public static VkDescriptorSet AllocateDescriptorSet(this Device device, DescriptorPoolEx pool, DescriptorSetLayoutEx layout)
-    {
-        var set = new VkDescriptorSet(Vk.NewHandle());
-        pool.Sets.Add(set);
-        return set;
-    }
+    public static DescriptorPoolEx CreateDescriptorPool(this Device device, DescriptorPoolEx.CreateInfo info, VkAllocationCallbacks? allocator = null) => new();
+    public static VkDescriptorSet AllocateDescriptorSet(this Device device, DescriptorPoolEx pool, DescriptorSetLayoutEx layout) => new(Vk.NewHandle());
 }
 
 public static class DeviceExtensions
@@ -122,54 +99,39 @@ public static class DeviceExtensions
 
 public static class ShaderModuleExtensions
 {
-    public static VkShaderModule FromSpirv(this Device device, byte[] spirv, VkAllocationCallbacks? allocator = null)
-    {
-        if (spirv.Length < 20 || spirv.Length % 4 != 0 || BitConverter.ToUInt32(spirv, 0) != 0x07230203)
-            throw new ArgumentException("not SPIR-V", nameof(spirv));
-        var module = new VkShaderModule(Vk.NewHandle());
-        device.ShaderModules[module] = spirv;
-        return module;
-    }
+    public static VkShaderModule FromSpirv(this Device device, byte[] spirv, VkAllocationCallbacks? allocator = null) => new(Vk.NewHandle());
 }
 
-// Fixed pipeline states, each owned in native memory for the life of the process.
+// Fixed pipeline states, each owned in native memory for the life of the process; nothing reads their contents.
 public static class Presets
 {
     public static class ShaderStage
     {
-        public static VkPipelineShaderStageCreateInfo Vertex(VkShaderModule module) => new() { Stage = VkShaderStageFlags.Vertex, Module = module };
-        public static VkPipelineShaderStageCreateInfo Fragment(VkShaderModule module) => new() { Stage = VkShaderStageFlags.Fragment, Module = module };
-        public static VkPipelineShaderStageCreateInfo Compute(VkShaderModule module) => new() { Stage = VkShaderStageFlags.Compute, Module = module };
+        public static VkPipelineShaderStageCreateInfo Vertex(VkShaderModule module) => default;
+        public static VkPipelineShaderStageCreateInfo Fragment(VkShaderModule module) => default;
+        public static VkPipelineShaderStageCreateInfo Compute(VkShaderModule module) => default;
     }
     public static class InputAssembly
     {
-        public static readonly PtrOwner<VkPipelineInputAssemblyStateCreateInfo> TriangleList = new(new() { Topology = VkPrimitiveTopology.TriangleList });
-        public static readonly PtrOwner<VkPipelineInputAssemblyStateCreateInfo> TriangleStrip = new(new() { Topology = VkPrimitiveTopology.TriangleStrip });
+        public static readonly PtrOwner<VkPipelineInputAssemblyStateCreateInfo> TriangleList = new(default), TriangleStrip = new(default);
     }
     public static class Rasterization
     {
         public static class Fill
         {
-            public static readonly PtrOwner<VkPipelineRasterizationStateCreateInfo> CullNone = new(new() { PolygonMode = VkPolygonMode.Fill, CullMode = VkCullModeFlags.None, LineWidth = 1 });
+            public static readonly PtrOwner<VkPipelineRasterizationStateCreateInfo> CullNone = new(default);
         }
     }
     public static class DepthStencil
     {
-        public static readonly PtrOwner<VkPipelineDepthStencilStateCreateInfo> NoDepthTest = new(new() { DepthCompareOp = VkCompareOp.Always });
+        public static readonly PtrOwner<VkPipelineDepthStencilStateCreateInfo> NoDepthTest = new(default);
     }
     public static class BlendAttachment
     {
-        const VkColorComponentFlags All = VkColorComponentFlags.R | VkColorComponentFlags.G | VkColorComponentFlags.B | VkColorComponentFlags.A;
-        public static readonly PtrOwner<VkPipelineColorBlendAttachmentState> BlendNone = new(new() { ColorWriteMask = All });
-        public static readonly PtrOwner<VkPipelineColorBlendAttachmentState> BlendColorAlpha = new(new()
-        {
-            BlendEnable = true, SrcColorBlendFactor = VkBlendFactor.SrcAlpha, DstColorBlendFactor = VkBlendFactor.OneMinusSrcAlpha, ColorBlendOp = VkBlendOp.Add,
-            SrcAlphaBlendFactor = VkBlendFactor.One, DstAlphaBlendFactor = VkBlendFactor.OneMinusSrcAlpha, AlphaBlendOp = VkBlendOp.Add, ColorWriteMask = All,
-        });
+        public static readonly PtrOwner<VkPipelineColorBlendAttachmentState> BlendNone = new(default);
     }
-    public static unsafe class BlendState
+    public static class BlendState
     {
-        public static readonly PtrOwner<VkPipelineColorBlendStateCreateInfo> BlendNone = new(new() { AttachmentCount = 1, Attachments = BlendAttachment.BlendNone });
-        public static readonly PtrOwner<VkPipelineColorBlendStateCreateInfo> BlendColorAlpha = new(new() { AttachmentCount = 1, Attachments = BlendAttachment.BlendColorAlpha });
+        public static readonly PtrOwner<VkPipelineColorBlendStateCreateInfo> BlendNone = new(default), BlendColorAlpha = new(default);
     }
 }

@@ -9,37 +9,43 @@ public static class Vk
     public static nint NewHandle() => (nint)Interlocked.Increment(ref s_last);
 }
 
-public readonly record struct VkBuffer(nint VkHandle) { public bool IsNull() => VkHandle == 0; public bool IsNotNull() => VkHandle != 0; }
-public readonly record struct VkImage(nint VkHandle) { public bool IsNull() => VkHandle == 0; public bool IsNotNull() => VkHandle != 0; }
-public readonly record struct VkImageView(nint VkHandle) { public bool IsNull() => VkHandle == 0; public bool IsNotNull() => VkHandle != 0; }
-public readonly record struct VkSampler(nint VkHandle) { public bool IsNull() => VkHandle == 0; public bool IsNotNull() => VkHandle != 0; }
-public readonly record struct VkDescriptorSet(nint VkHandle) { public bool IsNull() => VkHandle == 0; public bool IsNotNull() => VkHandle != 0; }
-public readonly record struct VkDescriptorSetLayout(nint VkHandle) { public bool IsNull() => VkHandle == 0; public bool IsNotNull() => VkHandle != 0; }
-public readonly record struct VkDescriptorPool(nint VkHandle) { public bool IsNull() => VkHandle == 0; public bool IsNotNull() => VkHandle != 0; }
-public readonly record struct VkPipeline(nint VkHandle) { public bool IsNull() => VkHandle == 0; public bool IsNotNull() => VkHandle != 0; }
-public readonly record struct VkPipelineLayout(nint VkHandle) { public bool IsNull() => VkHandle == 0; public bool IsNotNull() => VkHandle != 0; }
-public readonly record struct VkPipelineCache(nint VkHandle) { public bool IsNull() => VkHandle == 0; public bool IsNotNull() => VkHandle != 0; }
-public readonly record struct VkShaderModule(nint VkHandle) { public bool IsNull() => VkHandle == 0; public bool IsNotNull() => VkHandle != 0; }
-public readonly record struct VkFence(nint VkHandle) { public bool IsNull() => VkHandle == 0; public bool IsNotNull() => VkHandle != 0; }
+// Each handle type is its own struct; IsNull/IsNotNull serve them all.
+public interface IVkHandle { nint VkHandle { get; } }
+public static class VkHandleExtensions
+{
+    public static bool IsNull<T>(this T handle) where T : struct, IVkHandle => handle.VkHandle == 0;
+    public static bool IsNotNull<T>(this T handle) where T : struct, IVkHandle => handle.VkHandle != 0;
+}
+public readonly record struct VkBuffer(nint VkHandle) : IVkHandle;
+public readonly record struct VkImage(nint VkHandle) : IVkHandle;
+public readonly record struct VkImageView(nint VkHandle) : IVkHandle;
+public readonly record struct VkSampler(nint VkHandle) : IVkHandle;
+public readonly record struct VkDescriptorSet(nint VkHandle) : IVkHandle;
+public readonly record struct VkDescriptorSetLayout(nint VkHandle) : IVkHandle;
+public readonly record struct VkPipeline(nint VkHandle) : IVkHandle;
+public readonly record struct VkPipelineLayout(nint VkHandle) : IVkHandle;
+public readonly record struct VkPipelineCache(nint VkHandle) : IVkHandle;
+public readonly record struct VkShaderModule(nint VkHandle) : IVkHandle;
+public readonly record struct VkFence(nint VkHandle) : IVkHandle;
 
 public enum VkResult { Success = 0 }
 public enum VkFormat { Undefined = 0, R16G16B16A16Sfloat = 97, R32G32B32A32Sfloat = 109, B10G11R11UfloatPack32 = 122, D32Sfloat = 126 }
-[Flags] public enum VkSampleCountFlags { _1 = 1, _2 = 2, _4 = 4, _8 = 8 }
-public enum VkImageLayout { Undefined = 0, General = 1, ColorAttachmentOptimal = 2, DepthStencilAttachmentOptimal = 3, DepthStencilReadOnlyOptimal = 4, ShaderReadOnlyOptimal = 5 }
+[Flags] public enum VkSampleCountFlags { _1 = 1 }
+public enum VkImageLayout { General = 1, ColorAttachmentOptimal = 2, DepthStencilReadOnlyOptimal = 4, ShaderReadOnlyOptimal = 5 }
 [Flags] public enum VkImageUsageFlags { Sampled = 4, Storage = 8, ColorAttachment = 0x10, DepthStencilAttachment = 0x20 }
 [Flags] public enum VkBufferUsageFlags { UniformBuffer = 0x10, StorageBuffer = 0x20, IndexBuffer = 0x40, VertexBuffer = 0x80 }
-[Flags] public enum VkMemoryPropertyFlags { DeviceLocal = 1, HostVisible = 2, HostCoherent = 4 }
+[Flags] public enum VkMemoryPropertyFlags { HostVisible = 2, HostCoherent = 4 }
 [Flags] public enum VkShaderStageFlags { Vertex = 1, Fragment = 0x10, Compute = 0x20, AllGraphics = 0x1F }
 public enum VkDescriptorType { CombinedImageSampler = 1, StorageImage = 3, UniformBuffer = 6, StorageBuffer = 7, UniformBufferDynamic = 8 }
 public enum VkPipelineBindPoint { Graphics = 0, Compute = 1 }
-public enum VkAttachmentLoadOp { Load = 0, Clear = 1, DontCare = 2 }
-public enum VkAttachmentStoreOp { Store = 0, DontCare = 1 }
-public enum VkPrimitiveTopology { TriangleList = 3, TriangleStrip = 4 }
-[Flags] public enum VkCullModeFlags { None = 0, Back = 2 }
-public enum VkFrontFace { CounterClockwise = 0, Clockwise = 1 }
+public enum VkAttachmentLoadOp { Load = 0, Clear = 1 }
+public enum VkAttachmentStoreOp { Store = 0 }
+public enum VkPrimitiveTopology { TriangleList = 3 }
+[Flags] public enum VkCullModeFlags { Back = 2 }
+public enum VkFrontFace { CounterClockwise = 0 }
 public enum VkPolygonMode { Fill = 0 }
-public enum VkCompareOp { Never = 0, Less = 1, Equal = 2, LessOrEqual = 3, Greater = 4, NotEqual = 5, GreaterOrEqual = 6, Always = 7 }
-public enum VkBlendFactor { Zero = 0, One = 1, SrcAlpha = 6, OneMinusSrcAlpha = 7 }
+public enum VkCompareOp { Greater = 4, GreaterOrEqual = 6, Always = 7 }
+public enum VkBlendFactor { One = 1, OneMinusSrcAlpha = 7 }
 public enum VkBlendOp { Add = 0 }
 [Flags] public enum VkColorComponentFlags { R = 1, G = 2, B = 4, A = 8 }
 public enum VkVertexInputRate { Vertex = 0, Instance = 1 }
@@ -57,12 +63,12 @@ public struct VkDescriptorBufferInfo { public VkBuffer Buffer; public ByteSize64
 public struct VkDescriptorImageInfo { public VkSampler Sampler; public VkImageView ImageView; public VkImageLayout ImageLayout; }
 public unsafe struct VkWriteDescriptorSet
 {
-    public VkDescriptorSet DstSet; public int DstBinding, DstArrayElement, DescriptorCount; public VkDescriptorType DescriptorType;
+    public VkDescriptorSet DstSet; public int DstBinding, DescriptorCount; public VkDescriptorType DescriptorType;
     public VkDescriptorImageInfo* ImageInfo; public VkDescriptorBufferInfo* BufferInfo;
 }
 public struct VkSpecializationMapEntry { public int ConstantID; public ByteSize32 Offset; public ByteSize64 Size; }
 public unsafe struct VkSpecializationInfo { public int MapEntryCount; public VkSpecializationMapEntry* MapEntries; public ByteSize64 DataSize; public void* Data; }
-public unsafe struct VkPipelineShaderStageCreateInfo { public VkShaderStageFlags Stage; public VkShaderModule Module; public VkSpecializationInfo* SpecializationInfo; }
+public unsafe struct VkPipelineShaderStageCreateInfo { public VkSpecializationInfo* SpecializationInfo; }
 public struct VkPipelineVertexInputStateCreateInfo { public int VertexBindingDescriptionCount, VertexAttributeDescriptionCount; }
 public struct VkPipelineInputAssemblyStateCreateInfo { public VkPrimitiveTopology Topology; }
 public struct VkPipelineRasterizationStateCreateInfo { public VkPolygonMode PolygonMode; public VkCullModeFlags CullMode; public VkFrontFace FrontFace; public float LineWidth; }
@@ -93,10 +99,9 @@ public unsafe struct VkRenderingInfo
     public VkRect2D RenderArea; public int LayerCount, ColorAttachmentCount; public VkRenderingAttachmentInfo* ColorAttachments;
 }
 
-// The device hands out fresh handles and keeps the SPIR-V of each shader module.
+// The device hands out fresh handles.
 public sealed class Device
 {
-    public readonly Dictionary<VkShaderModule, byte[]> ShaderModules = new();
     public VkPipeline CreateGraphicsPipeline(VkPipelineCache cache, in VkGraphicsPipelineCreateInfo info, VkAllocationCallbacks? allocator = null) => new(Vk.NewHandle());
     public VkResult CreateComputePipelines(VkPipelineCache cache, ReadOnlySpan<VkComputePipelineCreateInfo> infos, VkAllocationCallbacks? allocator, Span<VkPipeline> pipelines)
     {
@@ -106,7 +111,7 @@ public sealed class Device
     public void UpdateDescriptorSets(ReadOnlySpan<VkWriteDescriptorSet> writes, ReadOnlySpan<VkCopyDescriptorSet> copies = default) { }
     public void DestroyPipeline(VkPipeline pipeline, VkAllocationCallbacks? allocator = null) { }
     public void DestroyPipelineLayout(VkPipelineLayout layout, VkAllocationCallbacks? allocator = null) { }
-    public void DestroyShaderModule(VkShaderModule module, VkAllocationCallbacks? allocator = null) => ShaderModules.Remove(module);
+    public void DestroyShaderModule(VkShaderModule module, VkAllocationCallbacks? allocator = null) { }
 }
 
 public static class VkDeviceExtensions
@@ -134,12 +139,7 @@ public sealed class CommandBuffer
     public void SetViewport(int first, ReadOnlySpan<VkViewport> viewports) => Record(nameof(SetViewport), first, viewports.ToArray());
     public void SetScissor(int first, ReadOnlySpan<VkRect2D> scissors) => Record(nameof(SetScissor), first, scissors.ToArray());
     public void BindVertexBuffer(int binding, BufferEx buffer) => Record(nameof(BindVertexBuffer), binding, buffer);
-    public unsafe void BeginRendering(in VkRenderingInfo info)
-    {
-        var colors = new VkRenderingAttachmentInfo[info.ColorAttachmentCount];
-        for (int i = 0; i < colors.Length; i++) colors[i] = info.ColorAttachments[i];
-        Record(nameof(BeginRendering), info.RenderArea, colors);
-    }
+    public void BeginRendering(in VkRenderingInfo info) => Record(nameof(BeginRendering), info.RenderArea);
     public void EndRendering() => Record(nameof(EndRendering));
 }
 
