@@ -13,7 +13,7 @@ namespace KSA
         public double3 Position, Velocity;
         public string Id { get; set; } = "";
         public double MeanRadius { get; set; }
-        public Astronomical? Parent { get; set; }
+        public Astronomical? Parent { get; }
         public double3 GetPositionEcl() => Position;
         public double3 GetVelocityEcl() => Velocity;
     }
@@ -21,21 +21,19 @@ namespace KSA
     public class Celestial : Astronomical { }
 
     public sealed class RingsReference { public double3 Normal = new(0, 0, 1); }
-    public sealed class BodyTemplate { public RingsReference? RingsReference { get; set; } }
+    public sealed class BodyTemplate { public RingsReference? RingsReference { get; } }
 
     public class StaticCelestial : Celestial, IOrbiter
     {
         private DistantSphereRenderer _distantRenderer = new();
         public bool[] RenderSphereThisFrame = new bool[8];
-        public BodyTemplate BodyTemplate { get; set; } = new();
-        public doubleQuat Rotation = new(0, 0, 0, 1);
-        public doubleQuat GetCcf2Cce() => Rotation;
+        public BodyTemplate BodyTemplate { get; } = new();
+        public doubleQuat GetCcf2Cce() => new(0, 0, 0, 1);
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void RenderSphere(IViewport viewport, Brutal.VulkanApi.CommandBuffer commandBuffer, int frameIndex)
         {
-            int slot = viewport.ShaderSlot;
-            if ((uint)slot < (uint)RenderSphereThisFrame.Length && RenderSphereThisFrame[slot])
+            if (RenderSphereThisFrame[viewport.ShaderSlot])
                 _distantRenderer.Draw(commandBuffer, viewport, this, frameIndex);
         }
     }
@@ -44,17 +42,16 @@ namespace KSA
     public class StellarBody : Celestial { }
 
     public readonly record struct NavBallFrame(string Name) { public string ToPlayerString() => Name; }
-    public sealed class NavBallData { public NavBallFrame Frame { get; set; } = new("Orbit"); }
-    public sealed class NavBallMarkerData { public bool VelocityValid { get; set; } public double3 VelocityDirHelm { get; set; } }
+    public sealed class NavBallData { public NavBallFrame Frame { get; } = new("Orbit"); }
+    public sealed class NavBallMarkerData { public bool VelocityValid { get; } public double3 VelocityDirHelm { get; } }
 
     public class Vehicle : Astronomical, IOrbiter
     {
-        public bool IsDisposed { get; set; }
+        public bool IsDisposed { get; }
         public Vehicle? BubbleLeader { get; set; }
         public NavBallData NavBallData { get; } = new();
         public NavBallMarkerData NavBallMarkerData { get; } = new();
-        public doubleQuat Helm2Cce = new(0, 0, 0, 1);
-        public doubleQuat GetHelm2Cce() => Helm2Cce;
+        public doubleQuat GetHelm2Cce() => new(0, 0, 0, 1);
     }
 
     public sealed class CelestialSystem { public List<Astronomical> All { get; } = new(); }
@@ -75,11 +72,11 @@ namespace KSA
         public object? Following { get; set; }
         public Celestial? NearbyCelestial { get; set; }
         public doubleQuat Rotation = new(0, 0, 0, 1);
-        public bool Orthographic { get; set; }
+        public bool Orthographic { get; }
         public (int X, int Y) FramebufferSize { get; set; } = (1920, 1080);
-        public float VerticalFov { get; set; } = 1.0471976f;
-        public float NearPlane { get; set; } = 0.1f;
-        public float FarPlane { get; set; } = 1e12f;
+        public float VerticalFov { get; } = 1.0471976f;
+        public float NearPlane { get; } = 0.1f;
+        public float FarPlane { get; } = 1e12f;
 
         // The nearby body counts (native close-range rendering, not its distant sphere) only below one radius of altitude.
         public Celestial? GetEffectiveNearbyCelestial()

@@ -1,5 +1,4 @@
 // Stand-in for the engine's Core, RenderCore, RenderCore.Mesh, RenderCore.Systems and Planet.Render.Core: renderer and frame slots, render techniques, meshes; the engine's vertex input (Brutal.VulkanApi.Abstractions).
-using System.Runtime.InteropServices;
 using Brutal.Memory;
 using Brutal.Numerics;
 using Brutal.VulkanApi;
@@ -16,7 +15,7 @@ namespace Core
     }
 
     // One SyncObjects per frame in flight; AcquireFrame moves to the next slot and resets its command buffer.
-    public sealed class Renderer : KSADeviceContextEx, IDisposable
+    public sealed class Renderer : KSADeviceContextEx
     {
         private int _slot = -1;
 
@@ -29,27 +28,20 @@ namespace Core
         }
 
         public int MaxFramesInFlight { get; }
-        public VkExtent2D Extent { get; set; }
+        public VkExtent2D Extent { get; }
         public SyncObjects[] AllSyncObjects { get; }
         private SyncObjects SyncObjects => AllSyncObjects[Math.Max(_slot, 0)];
-        public PtrOwner<VkPipelineDynamicStateCreateInfo> DynamicStateInfo { get; } = new(new() { DynamicStateCount = 2 });
-        public PtrOwner<VkPipelineViewportStateCreateInfo> ViewportState { get; } = new(new() { ViewportCount = 1, ScissorCount = 1 });
-        public bool SwapchainRebuildPending { get; set; }
+        public PtrOwner<VkPipelineDynamicStateCreateInfo> DynamicStateInfo { get; } = new(default);
+        public PtrOwner<VkPipelineViewportStateCreateInfo> ViewportState { get; } = new(default);
 
         public RenderCore.FrameAcquireResult AcquireFrame()
         {
             _slot = (_slot + 1) % MaxFramesInFlight;
             SyncObjects.CommandBuffer.Records.Clear();
-            return new(true, new RenderCore.AcquiredFrame(SyncObjects.CommandBuffer, _slot));
+            return new(new RenderCore.AcquiredFrame(SyncObjects.CommandBuffer, _slot));
         }
 
-        public void AcknowledgeSwapchainRebuild() => SwapchainRebuildPending = false;
-
-        public void Dispose()
-        {
-            DynamicStateInfo.Dispose();
-            ViewportState.Dispose();
-        }
+        public void AcknowledgeSwapchainRebuild() { }
     }
 
     public static class PipelineCaches
@@ -61,7 +53,7 @@ namespace Core
 namespace RenderCore
 {
     public readonly record struct AcquiredFrame(CommandBuffer CommandBuffer, int FrameIndex);
-    public readonly record struct FrameAcquireResult(bool Success, AcquiredFrame Frame);
+    public readonly record struct FrameAcquireResult(AcquiredFrame Frame);
 
     public static class ReverseDepthBufferUtils
     {
@@ -84,43 +76,28 @@ namespace RenderCore
 
         protected RenderTechnique(string name, Core.Renderer renderer, RenderTarget renderPassInfo, ShaderReference[] shaders, Span<VkSpecializationInfo> specializations)
         {
-            Name = name;
             Renderer = renderer;
             RenderPassInfo = renderPassInfo;
-            Shaders = shaders;
         }
 
-        public string Name { get; }
         public Core.Renderer Renderer { get; }
         public RenderTarget RenderPassInfo { get; }
-        public ShaderReference[] Shaders { get; }
         public VkPipelineLayout PipelineLayout { get; set; }
 
         public void RebuildFrameResources() => OnRebuildFrameResources();
         protected virtual void OnRebuildFrameResources() { }
         protected virtual VertexInput MakeVertexInput() => new(0, 0);
 
-        protected unsafe void CreatePipeline(VkPrimitiveTopology topology, VkCullModeFlags cullMode, VkFrontFace frontFace, VkPolygonMode polygonMode,
+        // The stand-in device reads no create info, so only the vertex input is made (the mod's override runs).
+        protected void CreatePipeline(VkPrimitiveTopology topology, VkCullModeFlags cullMode, VkFrontFace frontFace, VkPolygonMode polygonMode,
             PtrOwner<VkPipelineDepthStencilStateCreateInfo> depthStencil, PtrOwner<VkPipelineColorBlendStateCreateInfo> blend, ref VkPipeline pipeline)
         {
-            if (!pipeline.IsNull()) Renderer.Device.DestroyPipeline(pipeline);
             using var vertexInput = MakeVertexInput();
-            var assembly = new VkPipelineInputAssemblyStateCreateInfo { Topology = topology };
-            var raster = new VkPipelineRasterizationStateCreateInfo { PolygonMode = polygonMode, CullMode = cullMode, FrontFace = frontFace, LineWidth = 1 };
-            var info = new VkGraphicsPipelineCreateInfo
-            {
-                VertexInputState = (VkPipelineVertexInputStateCreateInfo*)vertexInput, InputAssemblyState = &assembly, RasterizationState = &raster,
-                DepthStencilState = depthStencil, ColorBlendState = blend, DynamicState = Renderer.DynamicStateInfo, ViewportState = Renderer.ViewportState,
-                Layout = PipelineLayout
-            };
-            RenderPassInfo.SetupGraphicsPipeline(ref info);
-            pipeline = Renderer.Device.CreateGraphicsPipeline(Core.PipelineCaches.Shared, info);
+            pipeline = Renderer.Device.CreateGraphicsPipeline(Core.PipelineCaches.Shared, default);
         }
 
         public virtual void Dispose()
         {
-            if (!Pipeline.IsNull()) Renderer.Device.DestroyPipeline(Pipeline);
-            if (!PipelineLayout.IsNull()) Renderer.Device.DestroyPipelineLayout(PipelineLayout);
             Pipeline = default;
             PipelineLayout = default;
         }
@@ -155,24 +132,14 @@ namespace Planet.Render.Core
 
 namespace Brutal.VulkanApi.Abstractions
 {
-    // Counts bindings and attributes (one location per 16 bytes of T) into the create info it converts to.
-    public sealed unsafe class VertexInput(int maxBindings, int maxAttributes) : IDisposable
+    // Converts to a vertex input create info; the stand-in device reads none, so the bindings added are not kept.
+    public sealed unsafe class VertexInput : IDisposable
     {
         private readonly PtrOwner<VkPipelineVertexInputStateCreateInfo> _info = new(default);
 
-        public VertexInput AddAttributeBinding<T>(int binding, int location) where T : unmanaged
-            => AddBindingWithAttributes<T>(binding, location, VkVertexInputRate.Vertex);
-
-        public VertexInput AddBindingWithAttributes<T>(int binding, int location, VkVertexInputRate rate) where T : unmanaged
-        {
-            ref var info = ref _info.Value;
-            int attributes = (sizeof(T) + 15) / 16;
-            if (info.VertexBindingDescriptionCount >= maxBindings || info.VertexAttributeDescriptionCount + attributes > maxAttributes)
-                throw new InvalidOperationException("vertex input capacity exceeded");
-            info.VertexBindingDescriptionCount++;
-            info.VertexAttributeDescriptionCount += attributes;
-            return this;
-        }
+        public VertexInput(int maxBindings, int maxAttributes) { }
+        public VertexInput AddAttributeBinding<T>(int binding, int location) where T : unmanaged => this;
+        public VertexInput AddBindingWithAttributes<T>(int binding, int location, VkVertexInputRate rate) where T : unmanaged => this;
 
         public static implicit operator VkPipelineVertexInputStateCreateInfo*(VertexInput input) => input._info;
         public void Dispose() => _info.Dispose();

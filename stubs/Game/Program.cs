@@ -14,12 +14,9 @@ namespace KSA
 {
     public static class GameSettings
     {
-        public static int MilkyWayQuality = 1;
-        public static VkSampleCountFlags SampleCount = VkSampleCountFlags._1;
-        public static bool VesselInCascadeShadows = true;
-        public static int GetMilkyWayQuality() => MilkyWayQuality;
-        public static VkSampleCountFlags GetSampleCount() => SampleCount;
-        public static bool ShowVesselInCascadeShadows() => VesselInCascadeShadows;
+        public static int GetMilkyWayQuality() => 1;
+        public static VkSampleCountFlags GetSampleCount() => VkSampleCountFlags._1;
+        public static bool ShowVesselInCascadeShadows() => true;
     }
 
     public sealed class Program : IDisposable
@@ -51,17 +48,16 @@ namespace KSA
         public static RenderTarget? OffscreenTarget { get; private set; }
         public static VkSampler LinearClampedSampler { get; } = new(Vk.NewHandle());
         public static VkSampler PointClampedSampler { get; } = new(Vk.NewHandle());
-        public static object? Editor { get; set; }
+        public static object? Editor { get; }
         public static Vehicle? ControlledVehicle { get; set; }
         public GpuTextureSystem TextureSystem { get; }
         public UiCoverageMask UiCoverageMask { get; }
-        public Mod CoreMod { get; } = new("Core");
+        public Mod CoreMod { get; } = new();
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public Program(IReadOnlyList<string> args)
         {
             _renderer = new Core.Renderer(3, new VkExtent2D(1920, 1080));
-            Universe.CurrentSystem ??= new CelestialSystem();
             GlobalShaderBindings.Initialize(_renderer, _renderer.MaxFramesInFlight);
             GlobalShaderBindings.CreateDescriptors(_renderer, VkShaderStageFlags.AllGraphics | VkShaderStageFlags.Compute);
             for (int i = 0; i < 8; i++)
@@ -85,7 +81,7 @@ namespace KSA
             _csm = new CascadedShadowSystem(this, TextureSystem, _shadowPointSamplerHandle, _shadowSamplerHandle, new CascadedShadowSettings(4));
             _sunRenderer = new SunRenderer(new SunMeshRenderable(ModLibrary.Get<MeshReference>("Sphere").DeviceMesh));
             _sunbloomRenderer = new SunbloomRenderer(_renderer, _renderer.MaxFramesInFlight);
-            if (args.Count > 0) Scene.Load(args[0], MainViewport!.GetCamera(), CoreMod);
+            Scene.Load(args[0], MainViewport!.GetCamera(), CoreMod);
             Instance = this;
             CoreMod.LoadStarBinaries(_starTechnique);
         }
@@ -96,31 +92,27 @@ namespace KSA
             {
                 Name = name, BufferUsage = usage, BufferSize = size, AllocRequiredProperties = VkMemoryPropertyFlags.HostVisible | VkMemoryPropertyFlags.HostCoherent
             });
-            foreach (var shader in new[] { "DistantSphereVert", "DistantSphereFrag", "SunVert", "SunFrag" }) ModLibrary.Add(shader, new ShaderReference(shader));
+            foreach (var shader in new[] { "DistantSphereVert", "DistantSphereFrag", "SunVert", "SunFrag" }) ModLibrary.Add(shader, new ShaderReference());
             var streams = new[] { Buffer("Sphere_Position", Brutal.ByteSize.Of<float3>(1024), VkBufferUsageFlags.VertexBuffer),
                 Buffer("Sphere_Normal", Brutal.ByteSize.Of<float3>(1024), VkBufferUsageFlags.VertexBuffer), Buffer("Sphere_TextureCoords", Brutal.ByteSize.Of<float2>(1024), VkBufferUsageFlags.VertexBuffer) };
-            ModLibrary.Add("Sphere", new MeshReference("Sphere", new SimpleVkMesh("Sphere", 6144, Buffer("Sphere_Indices", Brutal.ByteSize.Of<int>(6144), VkBufferUsageFlags.IndexBuffer), streams)));
-            ModLibrary.Add("NoiseTex", Texture(renderer, "NoiseTex", false, 0));
-            TextureReference.EmptyCubemap = Texture(renderer, "EmptyCubemap", true, 1);
+            ModLibrary.Add("Sphere", new MeshReference(new SimpleVkMesh("Sphere", 6144, Buffer("Sphere_Indices", Brutal.ByteSize.Of<int>(6144), VkBufferUsageFlags.IndexBuffer), streams)));
+            ModLibrary.Add("NoiseTex", Texture(false, 0));
+            TextureReference.EmptyCubemap = Texture(true, 1);
         }
 
-        private static TextureReference Texture(Core.Renderer renderer, string name, bool cubemap, int bindlessHandle)
+        private static TextureReference Texture(bool cubemap, int bindlessHandle)
         {
-            var info = new RenderImageCreateInfo
-            {
-                Name = name, Allocator = renderer.Allocator, Device = renderer.Device, Width = 256, Height = 256, Depth = 1, MipLevels = 1, ArrayLayers = cubemap ? 6 : 1,
-                Format = VkFormat.R16G16B16A16Sfloat, Usage = VkImageUsageFlags.Sampled, Kind = RenderImageKind.Color, Samples = VkSampleCountFlags._1
-            };
-            return new TextureReference(name, new RenderImage(ref info), new TextureAsset(new TextureData(cubemap)), bindlessHandle);
+            var info = new RenderImageCreateInfo { Width = 256, Height = 256, Format = VkFormat.R16G16B16A16Sfloat, Samples = VkSampleCountFlags._1 };
+            return new TextureReference(new RenderImage(ref info), new TextureAsset(new TextureData(cubemap)), bindlessHandle);
         }
 
         public static Core.Renderer? GetRenderer() => _renderer;
         public static PlanetRenderer? GetPlanetRenderer() => _planetRenderer;
-        public static CascadedShadowSystem GetCSMSystem() => _csm ?? throw new InvalidOperationException("no cascaded shadow system");
+        public static CascadedShadowSystem GetCSMSystem() => _csm!;
 
         public static void SetViewport(CommandBuffer commandBuffer)
         {
-            var extent = OffscreenTarget?.Extent ?? _renderer!.Extent;
+            var extent = OffscreenTarget!.Extent;
             commandBuffer.SetViewport(0, [new VkViewport { Width = extent.Width, Height = extent.Height, MaxDepth = 1 }]);
             commandBuffer.SetScissor(0, [new VkRect2D(extent)]);
         }
@@ -148,7 +140,6 @@ namespace KSA
         public FrameAcquireResult OnPreRender(double deltaTime)
         {
             var result = _renderer!.AcquireFrame();
-            if (!result.Success) return result;
             ResourceFrameIndex = result.Frame.FrameIndex;
             GlobalShaderBindings._currentFrame = result.Frame.FrameIndex;
             UpdateShaderData(deltaTime, MainViewport!);
@@ -159,8 +150,7 @@ namespace KSA
 
         public void RunFrame(double deltaTime)
         {
-            var result = OnPreRender(deltaTime);
-            if (result.Success) RenderGame(result.Frame, deltaTime);
+            RenderGame(OnPreRender(deltaTime).Frame, deltaTime);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -179,8 +169,7 @@ namespace KSA
             {
                 ViewProjection = view * projection, View = view, Projection = projection, InverseView = inverseView, InverseProjection = inverseProjection,
                 CameraPosition = new float4(0, 0, 0, 1), NearPlane = camera.NearPlane, FarPlane = camera.FarPlane, AspectRatio = aspect,
-                ScreenWidth = camera.FramebufferSize.X, ScreenHeight = camera.FramebufferSize.Y, PbrExposure = 1, Time = (float)_time, SimSpeed = 1,
-                Frame = ++_frame, DeltaTime = (float)deltaTime, GalacticPlane = float4x4.Identity
+                ScreenWidth = camera.FramebufferSize.X, ScreenHeight = camera.FramebufferSize.Y, PbrExposure = 1, Time = (float)_time, Frame = ++_frame
             };
 
             var lighting = new UboLightingData();
@@ -203,7 +192,7 @@ namespace KSA
 
             var celestial = new UboCelestialData();
             _planetRenderer!.CelestialIndices.Clear();
-            foreach (var body in Universe.CurrentSystem?.All.OfType<Celestial>() ?? [])
+            foreach (var body in Universe.CurrentSystem!.All.OfType<Celestial>())
             {
                 if (celestial.BodyCount == 24) break;
                 double3 ego = camera.GetPositionEgo(body);
@@ -211,14 +200,6 @@ namespace KSA
                 celestial.Bodies[celestial.BodyCount++] = new CelestialBody(float3.Pack(ref ego), (float)body.MeanRadius);
             }
             _celestialData[slot] = celestial;
-
-            var vessel = new UboVesselData();
-            if (camera.Following is Vehicle vehicle)
-            {
-                double3 ego = camera.GetPositionEgo(vehicle), velocity = vehicle.GetVelocityEcl();
-                vessel = new UboVesselData { PositionEgo = new float4(float3.Pack(ref ego), 1), VelocityEcl = new float4(float3.Pack(ref velocity), 0) };
-            }
-            _vesselData[slot] = vessel;
         }
 
         // The main viewport's frame: shadows, sources, the offscreen pass, then sunbloom, bloom and anti-aliasing preparation.
@@ -230,7 +211,6 @@ namespace KSA
             IViewport viewport = MainViewport!;
             RenderTarget target = OffscreenTarget!;
             RenderedViewport = viewport;
-            GlobalShaderBindings.Upload(viewport.ShaderSlot);
             RenderShadowCascades(commandBuffer, viewport, frameIndex);
             _planetTransparencies.UpdateRingMeshes(commandBuffer, viewport, frameIndex);
             RenderImageEx.ClearDepthImages(target, commandBuffer);
@@ -240,7 +220,7 @@ namespace KSA
             RenderViewport(commandBuffer, viewport, frameIndex);
             _sunRenderer.Draw(new ViewHandle(viewport.ShaderSlot));
             StaticCelestialDistanceRendering.Run(commandBuffer, viewport, frameIndex);
-            foreach (Astronomical body in Universe.CurrentSystem?.All ?? [])
+            foreach (Astronomical body in Universe.CurrentSystem!.All)
                 if (body is StaticCelestial celestial)
                     celestial.RenderSphere(viewport, commandBuffer, frameIndex);
             if (viewport.GetCamera().GetEffectiveNearbyCelestial() is AtmosphericBody planet)
@@ -267,13 +247,12 @@ namespace KSA
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void RenderViewport(CommandBuffer commandBuffer, IViewport viewport, int frameIndex)
         {
-            _milkyWayRenderer?.RenderMilkyWay(commandBuffer, viewport, frameIndex);
+            _milkyWayRenderer!.RenderMilkyWay(commandBuffer, viewport, frameIndex);
             _starTechnique.Render(commandBuffer, viewport, frameIndex);
         }
 
         private void RenderShadowCascades(CommandBuffer commandBuffer, IViewport viewport, int frameIndex)
         {
-            if (!GameSettings.ShowVesselInCascadeShadows()) return;
             var csm = GetCSMSystem();
             Camera camera = viewport.GetCamera();
             csm.UpdateUniforms(ref camera, _sunPositionEgo, frameIndex);
@@ -300,29 +279,8 @@ namespace KSA
             _renderer.Device.WaitIdle();
         }
 
+        // The mod's prefix releases what it owns; the stand-in's own objects need no release before exit.
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void Dispose()
-        {
-            if (Instance != this) return;
-            _renderer!.Device.WaitIdle();
-            _sunbloomRenderer.Dispose();
-            _csm?.Dispose();
-            _milkyWayRenderer?.Dispose();
-            OffscreenTarget?.Dispose();
-            UiCoverageMask.Dispose();
-            TextureSystem.Dispose();
-            GlobalShaderBindings.Dispose();
-            ViewportRegistry.Reset();
-            ModLibrary.Clear();
-            _renderer.Dispose();
-            Instance = null;
-            MainViewport = null;
-            RenderedViewport = null;
-            OffscreenTarget = null;
-            _renderer = null;
-            _milkyWayRenderer = null;
-            _planetRenderer = null;
-            _csm = null;
-        }
+        public void Dispose() { }
     }
 }

@@ -67,7 +67,6 @@ namespace KSA
     public sealed class DeviceVector
     {
         public List<InstanceData> Items { get; } = new();
-        public int Count => Items.Count;
         public void Add(InstanceData item) => Items.Add(item);
         public void Clear() => Items.Clear();
     }
@@ -75,18 +74,16 @@ namespace KSA
     // Bodies too small for a sphere become sprites; larger ones get RenderSphereThisFrame for the viewport's slot.
     public static class StaticCelestialDistanceRendering
     {
-        private static readonly Dictionary<int, DeviceVector> s_sprites = new();
-        public static DeviceVector Sprites(int frameIndex) => s_sprites.TryGetValue(frameIndex, out var v) ? v : s_sprites[frameIndex] = new DeviceVector();
+        private static readonly DeviceVector s_sprites = new();
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void UpdateRenderData(IViewport viewport, int frameIndex)
         {
             Camera camera = viewport.GetCamera();
-            DeviceVector sprites = Sprites(frameIndex);
-            sprites.Clear();
-            AppendStars(sprites, camera);
+            s_sprites.Clear();
+            AppendStars(s_sprites, camera);
             int slot = viewport.ShaderSlot;
-            foreach (Astronomical body in Universe.CurrentSystem?.All ?? [])
+            foreach (Astronomical body in Universe.CurrentSystem!.All)
             {
                 StaticCelestial? sphere = body as StaticCelestial;
                 if (sphere != null) sphere.RenderSphereThisFrame[slot] = false;
@@ -95,13 +92,13 @@ namespace KSA
                 double3 ego = camera.GetPositionEgo(orbiter);
                 float blend = SpriteSphereBlend(camera.GetObjectDiameterPixels(2 * orbiter.MeanRadius * GetApparentSizeScale(orbiter), ego.Length()));
                 if (sphere != null && blend > 0) sphere.RenderSphereThisFrame[slot] = true;
-                if (blend < 1) sprites.Add(new InstanceData { data = new float4(1, 1, 1, 1 - blend), model = float4x4.CreateTranslation(float3.Pack(ref ego)) });
+                if (blend < 1) s_sprites.Add(new InstanceData { data = new float4(1, 1, 1, 1 - blend), model = float4x4.CreateTranslation(float3.Pack(ref ego)) });
             }
         }
 
         private static void AppendStars(DeviceVector sprites, Camera camera)
         {
-            foreach (var star in Universe.CurrentSystem?.All.OfType<StellarBody>() ?? [])
+            foreach (var star in Universe.CurrentSystem!.All.OfType<StellarBody>())
             {
                 double3 ego = camera.GetPositionEgo(star);
                 sprites.Add(new InstanceData { data = new float4(1, 1, 1, 1), model = float4x4.CreateTranslation(float3.Pack(ref ego)) });
@@ -114,8 +111,8 @@ namespace KSA
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void Run(CommandBuffer commandBuffer, IViewport viewport, int frameIndex)
         {
-            commandBuffer.Record("DistantSprites", GlobalShaderBindings.DescriptorSet(viewport.ShaderSlot), Sprites(frameIndex).Items.ToArray());
-            commandBuffer.Draw(6, Sprites(frameIndex).Count);
+            commandBuffer.Record("DistantSprites", GlobalShaderBindings.DescriptorSet(viewport.ShaderSlot), s_sprites.Items.ToArray());
+            commandBuffer.Draw(6, s_sprites.Items.Count);
         }
     }
 
@@ -156,10 +153,7 @@ namespace KSA
     internal static class VesselPass
     {
         internal static void Color(CommandBuffer commandBuffer, string pass, VkDescriptorSet globalSet, CascadedShadowSystem shadows)
-        {
-            commandBuffer.Record(pass, globalSet, shadows.ShadowMapSet);
-            commandBuffer.BindDescriptorSets(VkPipelineBindPoint.Graphics, default, 0, [globalSet, shadows.ShadowMapSet]);
-        }
+            => commandBuffer.Record(pass, globalSet, shadows.ShadowMapSet);
         internal static void Depth(CommandBuffer commandBuffer, string pass, CascadedShadowSystem shadows, int cascade)
             => commandBuffer.Record(pass, shadows.ShadowMapSet, cascade);
     }
@@ -224,49 +218,29 @@ namespace KSA
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Render(CommandBuffer commandBuffer, IViewport viewport, AtmosphericBody planet)
-        {
-            Camera camera = viewport.GetCamera();
-            double3 cameraRelative = camera.PositionEcl - planet.GetPositionEcl();
-            commandBuffer.Record("Ocean", planet.Id, cameraRelative);
-        }
+            => commandBuffer.Record("Ocean", planet.Id, viewport.GetCamera().PositionEcl - planet.GetPositionEcl());
     }
 
     public sealed class AtmosphereRenderer
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void RenderWithCompute(CommandBuffer commandBuffer, IViewport viewport, AtmosphericBody planet)
-        {
-            Camera camera = viewport.GetCamera();
-            double3 cameraRelative = camera.PositionEcl - planet.GetPositionEcl();
-            commandBuffer.Record("Atmosphere", planet.Id, cameraRelative);
-        }
+            => commandBuffer.Record("Atmosphere", planet.Id, viewport.GetCamera().PositionEcl - planet.GetPositionEcl());
     }
 
     public sealed class CloudRenderer
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void UpdateShadowVolume(CommandBuffer commandBuffer, IViewport viewport, AtmosphericBody planet)
-        {
-            Camera camera = viewport.GetCamera();
-            double3 cameraRelative = camera.PositionEcl - planet.GetPositionEcl();
-            commandBuffer.Record("CloudShadowVolume", planet.Id, cameraRelative);
-        }
+            => commandBuffer.Record("CloudShadowVolume", planet.Id, viewport.GetCamera().PositionEcl - planet.GetPositionEcl());
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void RenderWithCompute(CommandBuffer commandBuffer, IViewport viewport, AtmosphericBody planet)
-        {
-            Camera camera = viewport.GetCamera();
-            double3 cameraRelative = camera.PositionEcl - planet.GetPositionEcl();
-            commandBuffer.Record("Clouds", planet.Id, cameraRelative);
-        }
+            => commandBuffer.Record("Clouds", planet.Id, viewport.GetCamera().PositionEcl - planet.GetPositionEcl());
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void RenderVolumetricTrailsOnly(CommandBuffer commandBuffer, IViewport viewport, AtmosphericBody planet)
-        {
-            Camera camera = viewport.GetCamera();
-            double3 cameraRelative = camera.PositionEcl - planet.GetPositionEcl();
-            commandBuffer.Record("CloudTrails", planet.Id, cameraRelative);
-        }
+            => commandBuffer.Record("CloudTrails", planet.Id, viewport.GetCamera().PositionEcl - planet.GetPositionEcl());
     }
 
     public sealed class PlanetRenderer
@@ -275,54 +249,39 @@ namespace KSA
         public Dictionary<Celestial, int> CelestialIndices { get; } = new();
     }
 
-    public sealed class MilkyWayRenderer : IDisposable
+    public sealed class MilkyWayRenderer
     {
-        private readonly DescriptorPoolEx _pool;
         private readonly DescriptorSetLayoutEx _textureSetLayout;
         private readonly VkDescriptorSet _textureSet;
-        private readonly VkPipelineLayout _layout;
 
-        public MilkyWayRenderer(Core.Renderer renderer)
-        {
-            _textureSetLayout = renderer.Device.CreateDescriptorSetLayout(new DescriptorSetLayoutEx.CreateInfo
-            {
-                Bindings = [new() { Binding = 0, DescriptorType = VkDescriptorType.CombinedImageSampler, DescriptorCount = 1, StageFlags = VkShaderStageFlags.Fragment }]
-            });
-            _pool = renderer.Device.CreateDescriptorPool(new DescriptorPoolEx.CreateInfo { MaxSets = 1, PoolSizes = [new() { Type = VkDescriptorType.CombinedImageSampler, DescriptorCount = 1 }] });
-            _textureSet = renderer.Device.AllocateDescriptorSet(_pool, _textureSetLayout);
-            _layout = renderer.Device.CreatePipelineLayout([GlobalShaderBindings.DescriptorSetLayout, _textureSetLayout]);
-        }
+        public MilkyWayRenderer(Core.Renderer renderer) => (_textureSetLayout, _textureSet) = SamplerSet.Create(renderer, 1, VkShaderStageFlags.Fragment);
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void RenderMilkyWay(CommandBuffer commandBuffer, IViewport viewport, int frameIndex)
         {
-            commandBuffer.BindDescriptorSets(VkPipelineBindPoint.Graphics, _layout, 0, [GlobalShaderBindings.DescriptorSet(viewport.ShaderSlot), _textureSet]);
+            commandBuffer.BindDescriptorSets(VkPipelineBindPoint.Graphics, default, 0, [GlobalShaderBindings.DescriptorSet(viewport.ShaderSlot), _textureSet]);
             commandBuffer.Draw(4);
         }
-
-        public void Dispose() { _pool.Dispose(); _textureSetLayout.Dispose(); }
     }
 
     public class InstancedStarTechnique
     {
-        private readonly List<(float3 Direction, float InverseParsecs, byte Scale, byte4 Color)> _stars = new();
-        public int StarCount => _stars.Count;
+        private int _starCount;
 
-        public void AddStar(float3 direction, float inverseParsecs, byte scale, byte4 color) => _stars.Add((direction, inverseParsecs, scale, color));
+        public void AddStar(float3 direction, float inverseParsecs, byte scale, byte4 color) => _starCount++;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public virtual void Render(CommandBuffer commandBuffer, IViewport viewport, int frameIndex)
         {
             commandBuffer.Record("Stars", GlobalShaderBindings.DescriptorSet(viewport.ShaderSlot));
-            commandBuffer.Draw(6, _stars.Count);
+            commandBuffer.Draw(6, _starCount);
         }
     }
 
     public struct StarRecord { public float3 Direction; public float InverseParsecs; public byte Scale; public byte4 Color; }
 
-    public sealed class Mod(string id)
+    public sealed class Mod
     {
-        public string Id { get; } = id;
         public List<StarRecord> Stars { get; } = new();
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -334,12 +293,11 @@ namespace KSA
     }
 
     // Sun flare data per (slot, frame) in one mapped buffer; the compute passes read it.
-    public sealed class SunbloomRenderer : IDisposable
+    public sealed class SunbloomRenderer
     {
         private readonly int _frameCount;
         private readonly BufferEx _sunflareBuffers;
         private readonly MappedMemory _sunflareMemory;
-        private readonly VkPipelineLayout _layout;
 
         public SunbloomRenderer(Core.Renderer renderer, int frameCount)
         {
@@ -350,7 +308,6 @@ namespace KSA
                 AllocRequiredProperties = VkMemoryPropertyFlags.HostVisible | VkMemoryPropertyFlags.HostCoherent
             });
             _sunflareMemory = _sunflareBuffers.Map();
-            _layout = renderer.Device.CreatePipelineLayout([GlobalShaderBindings.DescriptorSetLayout]);
         }
 
         // Writes the viewport's flare data for the frame before rendering starts; Render only draws from it.
@@ -363,7 +320,7 @@ namespace KSA
         public void Render(CommandBuffer commandBuffer, IViewport viewport, int frameIndex)
         {
             if (Universe.WorldSun is null) return;
-            commandBuffer.BindDescriptorSets(VkPipelineBindPoint.Compute, _layout, 0, [GlobalShaderBindings.DescriptorSet(viewport.ShaderSlot)]);
+            commandBuffer.BindDescriptorSets(VkPipelineBindPoint.Compute, default, 0, [GlobalShaderBindings.DescriptorSet(viewport.ShaderSlot)]);
             commandBuffer.Dispatch(1, 1, 1);
         }
 
@@ -388,12 +345,6 @@ namespace KSA
                 FlareIntensity = 1, GhostOrbMultiplier = 1, BentOrbMultiplier = 1, AllFlareColorScalar = 1, OrbSizeModifier = 1
             };
         }
-
-        public void Dispose()
-        {
-            _sunflareMemory.Unmap();
-            _sunflareBuffers.Dispose();
-        }
     }
 }
 
@@ -415,8 +366,8 @@ namespace KSA.Rendering.Sun
         public void Draw(ViewHandle view)
         {
             StellarBody? sun = Universe.WorldSun;
-            Camera? camera = Program.RenderedViewport?.GetCamera();
-            if (sun == null || camera == null) return;
+            Camera camera = Program.RenderedViewport!.GetCamera();
+            if (sun == null) return;
             double3 ego = camera.GetPositionEgo(sun);
             if (ego.Length() >= StartShowingDistOf(sun)) return;
             mesh.Draw(view, float4x4.CreateScale((float)(4 * sun.MeanRadius)) * float4x4.CreateTranslation(float3.Pack(ref ego)));
@@ -431,21 +382,15 @@ namespace KSA.Rendering.Lighting
     public sealed class CascadedShadowSystem : IDisposable
     {
         public CascadedShadowSystem(Program program, GpuTextureSystem textures, int pointSampler, int linearSampler, CascadedShadowSettings settings)
-        {
-            CurrentSettings = settings;
-            Samplers = (pointSampler, linearSampler);
-        }
+            => CurrentSettings = settings;
 
         public CascadedShadowSettings CurrentSettings { get; }
         public int CascadeCount => CurrentSettings.CascadeCount;
         public List<int> CascadesToRenderThisFrame { get; } = new();
         public VkDescriptorSet ShadowMapSet { get; private set; } = new(Vk.NewHandle());
-        public (int Point, int Linear) Samplers { get; }
-        public double3 LightEgo { get; private set; }
 
         public void UpdateUniforms(ref Camera camera, double3 lightEgo, int frameIndex)
         {
-            LightEgo = lightEgo;
             CascadesToRenderThisFrame.Clear();
             for (int i = 0; i < CascadeCount; i++) CascadesToRenderThisFrame.Add(i);
         }

@@ -27,7 +27,7 @@ namespace KSA
                         break;
                     case "body":
                         StaticCelestial body = f.Length > 6 && f[6] == "atmosphere" ? new AtmosphericBody() : new StaticCelestial();
-                        body.Id = f[1]; body.Position = V(2); body.MeanRadius = D(5); body.Parent = Universe.WorldSun;
+                        body.Id = f[1]; body.Position = V(2); body.MeanRadius = D(5);
                         system.All.Add(body);
                         break;
                     case "vehicle":

@@ -25,10 +25,9 @@ namespace KSA
 
     public sealed class GameViewport(ViewportAllocation allocation, Camera camera) : IGameViewport
     {
-        public int Id { get; } = allocation.Id;
         public int ShaderSlot { get; } = allocation.ShaderSlot;
         public bool Visible { get; set; }
-        public CameraMode Mode { get; set; }
+        public CameraMode Mode { get; }
         public int Width { get; set; } = camera.FramebufferSize.X;
         public int Height { get; set; } = camera.FramebufferSize.Y;
         public Camera GetCamera() => camera;
@@ -59,15 +58,6 @@ namespace KSA
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void SealAllocation() => _allocationSealed = true;
-
-        internal static void Reset()
-        {
-            foreach (var view in _views) ShaderIndexPool.Free(view.ShaderSlot);
-            _views = [];
-            _nextViewportId = 1;
-            _allocationSealed = false;
-            Array.Clear(DisposalBuffer);
-        }
     }
 
     [StructLayout(LayoutKind.Sequential)]
@@ -116,16 +106,12 @@ namespace KSA
     [StructLayout(LayoutKind.Sequential)]
     public struct UboGlobalConstants { public int MaxViewports, FramesInFlight, Pad0, Pad1; }
 
-    // Sets are laid out [slot * _frameCount + frame]; each points at its block of the mapped global buffer.
+    // Sets are laid out [slot * _frameCount + frame]; the uniform data lives in Program's per-slot arrays.
     public static class GlobalShaderBindings
     {
         internal static int _currentFrame;
         private static int _frameCount;
         private static VkDescriptorSet[] _descriptorSets = [];
-        private static DescriptorPoolEx? _pool;
-        private static BufferEx? _globalBuffer, _constantsBuffer;
-        private static MappedMemory? _globalMemory;
-        private static ByteSize _stride;
         private static readonly float[] _sunTransmittance = new float[8 * 4];
         public static DescriptorSetLayoutEx? DescriptorSetLayout { get; private set; }
         public static BufferEx? SunTransmittanceBuffer { get; private set; }
@@ -136,21 +122,15 @@ namespace KSA
         public static void Initialize(Core.Renderer renderer, int frameCount)
         {
             _frameCount = frameCount;
-            _currentFrame = 0;
             Constants = new UboGlobalConstants { MaxViewports = 8, FramesInFlight = frameCount };
-            _stride = ByteSize.Of<UboCameraData>() + ByteSize.Of<UboLightingData>() + ByteSize.Of<UboCelestialData>() + ByteSize.Of<UboVesselData>();
-            _stride += ByteSize.Of((256 - (long)_stride % 256) % 256);
-            _globalBuffer = Buffer(renderer, "GlobalUbo", _stride * (8L * frameCount), VkBufferUsageFlags.UniformBuffer);
-            _globalMemory = _globalBuffer.Map();
-            _constantsBuffer = Buffer(renderer, "GlobalConstants", ByteSize.Of<UboGlobalConstants>(), VkBufferUsageFlags.UniformBuffer);
-            var constants = _constantsBuffer.Map();
-            constants.As<UboGlobalConstants>() = Constants;
-            constants.Unmap();
-            SunTransmittanceBuffer = Buffer(renderer, "SunTransmittance", ByteSize.Of<float>(_sunTransmittance.Length * frameCount), VkBufferUsageFlags.StorageBuffer);
+            SunTransmittanceBuffer = renderer.Allocator.CreateBuffer(new BufferEx.CreateInfo
+            {
+                Name = "SunTransmittance", BufferUsage = VkBufferUsageFlags.StorageBuffer, BufferSize = ByteSize.Of<float>(_sunTransmittance.Length * frameCount)
+            });
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static unsafe void CreateDescriptors(Core.Renderer renderer, VkShaderStageFlags stages)
+        public static void CreateDescriptors(Core.Renderer renderer, VkShaderStageFlags stages)
         {
             DescriptorSetLayout = renderer.Device.CreateDescriptorSetLayout(new DescriptorSetLayoutEx.CreateInfo
             {
@@ -161,30 +141,9 @@ namespace KSA
                     new() { Binding = 2, DescriptorType = VkDescriptorType.StorageBuffer, DescriptorCount = 1, StageFlags = stages },
                 ]
             });
-            int count = 8 * _frameCount;
-            _pool = renderer.Device.CreateDescriptorPool(new DescriptorPoolEx.CreateInfo
-            {
-                MaxSets = count,
-                PoolSizes =
-                [
-                    new() { Type = VkDescriptorType.UniformBuffer, DescriptorCount = (uint)(2 * count) },
-                    new() { Type = VkDescriptorType.StorageBuffer, DescriptorCount = (uint)count },
-                ]
-            });
-            _descriptorSets = new VkDescriptorSet[count];
-            var infos = stackalloc VkDescriptorBufferInfo[3];
-            Span<VkWriteDescriptorSet> writes = stackalloc VkWriteDescriptorSet[3];
-            for (int slot = 0; slot < 8; slot++)
-                for (int frame = 0; frame < _frameCount; frame++)
-                {
-                    var set = _descriptorSets[slot * _frameCount + frame] = renderer.Device.AllocateDescriptorSet(_pool, DescriptorSetLayout);
-                    infos[0] = new() { Buffer = _globalBuffer!.VkBuffer, Offset = _stride * (slot * _frameCount + frame), Range = _stride };
-                    infos[1] = new() { Buffer = _constantsBuffer!.VkBuffer, Offset = ByteSize.Zero, Range = ByteSize.Of<UboGlobalConstants>() };
-                    infos[2] = new() { Buffer = SunTransmittanceBuffer!.VkBuffer, Offset = SunTransmittanceOffset(slot, frame), Range = ByteSize.Of<float>(4) };
-                    for (int i = 0; i < 3; i++)
-                        writes[i] = new() { DstSet = set, DstBinding = i, DescriptorCount = 1, DescriptorType = i == 2 ? VkDescriptorType.StorageBuffer : VkDescriptorType.UniformBuffer, BufferInfo = infos + i };
-                    renderer.Device.UpdateDescriptorSets(writes);
-                }
+            var pool = renderer.Device.CreateDescriptorPool(new DescriptorPoolEx.CreateInfo { MaxSets = 8 * _frameCount });
+            _descriptorSets = new VkDescriptorSet[8 * _frameCount];
+            for (int i = 0; i < _descriptorSets.Length; i++) _descriptorSets[i] = renderer.Device.AllocateDescriptorSet(pool, DescriptorSetLayout);
         }
 
         public static VkDescriptorSet DescriptorSet(int viewportIndex) => _descriptorSets[viewportIndex * _frameCount + _currentFrame];
@@ -196,36 +155,5 @@ namespace KSA
         public static Span<float> SunTransmittance(int viewportIndex) => _sunTransmittance.AsSpan(viewportIndex * 4, 4);
 
         private static ByteSize SunTransmittanceOffset(int viewportIndex, int frameIndex) => ByteSize.Of<float>(4 * (frameIndex * 8 + viewportIndex));
-
-        // Copies the slot's blocks into this frame's part of the mapped global buffer.
-        public static void Upload(int slot)
-        {
-            var block = _globalMemory!.Offset(_stride * (slot * _frameCount + _currentFrame));
-            block.As<UboCameraData>() = Program._cameraData[slot];
-            block = block.Offset(ByteSize.Of<UboCameraData>());
-            block.As<UboLightingData>() = Program._lightingData[slot];
-            block = block.Offset(ByteSize.Of<UboLightingData>());
-            block.As<UboCelestialData>() = Program._celestialData[slot];
-            block.Offset(ByteSize.Of<UboCelestialData>()).As<UboVesselData>() = Program._vesselData[slot];
-        }
-
-        internal static void Dispose()
-        {
-            _globalMemory?.Unmap();
-            _globalBuffer?.Dispose();
-            _constantsBuffer?.Dispose();
-            SunTransmittanceBuffer?.Dispose();
-            _pool?.Dispose();
-            DescriptorSetLayout?.Dispose();
-            _globalMemory = null; _globalBuffer = _constantsBuffer = SunTransmittanceBuffer = null; _pool = null; DescriptorSetLayout = null;
-            _descriptorSets = [];
-        }
-
-        private static BufferEx Buffer(Core.Renderer renderer, string name, ByteSize size, VkBufferUsageFlags usage)
-            => renderer.Allocator.CreateBuffer(new BufferEx.CreateInfo
-            {
-                Name = name, BufferUsage = usage, BufferSize = size,
-                AllocRequiredProperties = VkMemoryPropertyFlags.HostVisible | VkMemoryPropertyFlags.HostCoherent
-            });
     }
 }
