@@ -21,12 +21,18 @@ internal static class HostRun
         return output + error.Result;
     }
 
+    /// <summary>The example scene as a user starts it, run once for every test that only reads it.</summary>
+    internal static readonly Lazy<string> Example = new(() => Run([]));
+
     /// <summary>The example scene with the vehicle's velocity replaced (m/s along +y).</summary>
-    internal static string Scene(double velocityY)
+    internal static string Scene(double velocityY) => Scene($"vehicle Ship 149597870700 -20000000 0 0 {velocityY:R} 0");
+
+    /// <summary>The example scene with the vehicle line replaced.</summary>
+    internal static string Scene(string vehicle)
     {
         string path = Path.Combine(Path.GetTempPath(), $"ksars-scene-{Guid.NewGuid():N}.txt");
         File.WriteAllLines(path, File.ReadAllLines(Path.Combine(AppContext.BaseDirectory, "scene.txt"))
-            .Select(line => line.StartsWith("vehicle ") ? $"vehicle Ship 149597870700 -20000000 0 0 {velocityY:R} 0" : line));
+            .Select(line => line.StartsWith("vehicle ") ? vehicle : line));
         return path;
     }
 }

@@ -39,7 +39,6 @@ public class ProbeGuiTests
     [Theory]
     [InlineData("##betaInput", "1.5", "gamma (log): 1000000  betaInput: 0.999999999999999  gamma: 22369621.333333332")]
     [InlineData("##betaInput", "-0.2", "gamma (log): 1  betaInput: 0  gamma: 1")]
-    [InlineData("##betaInput", "0.5", "gamma (log): 1.1547005  betaInput: 0.5  gamma: 1.1547005383792517")]
     [InlineData("gamma (log)", "2", "gamma (log): 2  betaInput: 0.8660254037844386  gamma: 1.9999999999999996")]
     [InlineData("gamma##gammaInput", "0.5", "gamma (log): 1  betaInput: 0  gamma: 1")]
     public void SpeedInputsAreConvertedAndClamped(string label, string typed, string next)

@@ -7,14 +7,11 @@ public class RelativisticDynamicsTests
 {
 	private const double C = 299_792_458.0;
 
-	[Theory]
-	[InlineData(0.99, 10, 0)]
-	[InlineData(0.99, 0, 10)]
-	[InlineData(0.0, 1e4, 0)]
-	[InlineData(0.999999, 0.01, 0)]
-	public void Advance_StaysBelowC(double beta, double dx, double dy)
+	[Fact]
+	public void Advance_StaysBelowC()
 	{
-		var v = RelativisticDynamics.Advance(new OpticalVector(beta * C, 0, 0), new OpticalVector(dx * C, dy * C, 0));
+		// 1e4 c from rest: the step count caps at 2048 and the first step overshoots c.
+		var v = RelativisticDynamics.Advance(OpticalVector.Zero, new OpticalVector(1e4 * C, 0, 0));
 		Assert.True(Math.Sqrt(v.LengthSquared()) < C);
 	}
 

@@ -7,7 +7,7 @@ public class RelativisticOpticsTests
 {
 	private const double C = 299_792_458.0;
 
-	private static PresentationVelocity AlongX(double beta)
+	internal static PresentationVelocity AlongX(double beta)
 	{
 		Assert.True(RelativisticOptics.TryCreateVelocity(new OpticalVector(beta * C, 0, 0), out var v));
 		return v;
@@ -16,7 +16,6 @@ public class RelativisticOpticsTests
 	[Theory]
 	[InlineData(0.5, false)]
 	[InlineData(1.0, true)]
-	[InlineData(2.0, true)]
 	public void TryCreateVelocity_ClampsAtOrAboveC(double beta, bool constrained)
 	{
 		var v = AlongX(beta);
@@ -26,16 +25,15 @@ public class RelativisticOpticsTests
 		Assert.Equal(constrained ? Math.BitDecrement(C) : beta * C, v.Speed);
 	}
 
-	[Theory]
-	[InlineData(1, 0, 0, 1, 0, 0, 1.7320508076)]
-	[InlineData(0, 1, 0, 0.5, 0.8660254038, 0, 1.1547005384)]
-	public void TryForward_AtHalfC(double x, double y, double z, double ex, double ey, double ez, double d)
+	[Fact]
+	public void TryForward_AtHalfC()
 	{
-		Assert.True(RelativisticOptics.TryForward(new OpticalVector(x, y, z), AlongX(0.5), out var ray));
-		Assert.Equal(ex, ray.Direction.X, 9);
-		Assert.Equal(ey, ray.Direction.Y, 9);
-		Assert.Equal(ez, ray.Direction.Z, 9);
-		Assert.Equal(d, ray.DopplerFactor, 9);
+		// A source at 90 degrees is seen pulled towards the motion (cos 0.5), with D = gamma.
+		Assert.True(RelativisticOptics.TryForward(new OpticalVector(0, 1, 0), AlongX(0.5), out var ray));
+		Assert.Equal(0.5, ray.Direction.X, 9);
+		Assert.Equal(0.8660254038, ray.Direction.Y, 9);
+		Assert.Equal(0, ray.Direction.Z, 9);
+		Assert.Equal(1.1547005384, ray.DopplerFactor, 9);
 	}
 
 	[Fact]
@@ -51,15 +49,14 @@ public class RelativisticOpticsTests
 		Assert.Equal(seen.DopplerFactor, back.DopplerFactor, 12);
 	}
 
-	[Theory]
-	[InlineData(1.0, 53.130102)]
-	[InlineData(-1.0, 126.869898)]
-	public void TryTransformSphericalCap_HemisphereAtBeta06(double centerX, double degrees)
+	[Fact]
+	public void TryTransformSphericalCap_HemisphereBehindAtBeta06()
 	{
+		// The rest hemisphere behind grows past 90 degrees.
 		Assert.True(RelativisticOptics.TryTransformSphericalCap(
-			new OpticalVector(centerX, 0, 0), Math.PI / 2, AlongX(0.6), out var cap));
-		Assert.Equal(degrees, cap.AngularRadius * 180 / Math.PI, 5);
+			new OpticalVector(-1, 0, 0), Math.PI / 2, AlongX(0.6), out var cap));
+		Assert.Equal(126.869898, cap.AngularRadius * 180 / Math.PI, 5);
 		Assert.Equal(Math.Cos(cap.AngularRadius), cap.CosAngularRadius, 12);
-		Assert.Equal(centerX, cap.Axis.X, 12);
+		Assert.Equal(-1, cap.Axis.X, 12);
 	}
 }

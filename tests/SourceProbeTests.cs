@@ -37,7 +37,7 @@ public class SourceProbeTests
     [Fact]
     public void MainViewOverrideCompositesEarthAndOmitsTheTinyMoon()
     {
-        string output = HostRun.Run([]);
+        string output = HostRun.Example.Value;
         Assert.Contains("KSARS: main probe first composite submission bodies=[Earth]", output);
         Assert.Contains("| main view override active: composite recorded (1/2 resolved bodies", output);
         Assert.Contains("| mainBodies=[Earth] |", output);

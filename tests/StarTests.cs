@@ -6,23 +6,20 @@ namespace KSARS.Tests;
 
 public class StarTests
 {
-	// The example scene: a red, a solar and a blue star, observer at beta 0.5.
-	private static readonly Lazy<string> Example = new(() => HostRun.Run([]));
-
 	private static readonly ThermalSpectrumTable Table = ThermalSpectrumTable.LoadEmbedded();
 
 	[Fact]
 	public void StarCatalogCapture_RecordsEveryStarOfTheScene() =>
 		Assert.Contains("star catalog capture installed: raw direction/scale/RGB records only; thermal table v2 ready; no spectral transform active"
-			+ " | 3 raw records across 1 source(s); raw | spectral cache: 3 catalog color(s) -> 3 fitted model(s)", Example.Value);
+			+ " | 3 raw records across 1 source(s); raw | spectral cache: 3 catalog color(s) -> 3 fitted model(s)", HostRun.Example.Value);
 
 	[Fact]
 	public void RelativisticStarPass_PresentsTheCatalog() =>
-		Assert.Contains("star probe presented: 3 cataloged star(s), 3 fitted;", Example.Value);
+		Assert.Contains("star probe presented: 3 cataloged star(s), 3 fitted;", HostRun.Example.Value);
 
 	[Fact]
 	public void MilkyWayPass_PresentsTheAdaptedInstalledShader() =>
-		Assert.Contains("milky way probe presented: inverse aberration + Doppler-shifted effective-temperature band active; native draw skipped", Example.Value);
+		Assert.Contains("milky way probe presented: inverse aberration + Doppler-shifted effective-temperature band active; native draw skipped", HostRun.Example.Value);
 
 	[Fact]
 	public void ZeroDirectionStar_DiscardsTheBatchAndKeepsNativeStars()

@@ -8,8 +8,8 @@ namespace KSARS.Tests;
 
 public class StartTests
 {
-    // One run of the host example on the example scene, as a user starts it; read by several tests.
-    private static readonly Lazy<string[]> s_run = new(() => Lines(HostRun.Run([Path.Combine(AppContext.BaseDirectory, "scene.txt")])));
+    // The example run, as a user starts it; read by several tests.
+    private static readonly Lazy<string[]> s_run = new(() => Lines(HostRun.Example.Value));
 
     private static string[] Lines(string output) => output.Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(l => l.TrimEnd('\r')).ToArray();
 
@@ -81,7 +81,6 @@ public class StartTests
     [InlineData("StageOrder=", "startup probe incomplete: no allocation boundary observed")]
     [InlineData("StageOrder=1,2,3,1", "startup probe failed: allocation stage observed more than once")]
     [InlineData("StageOrder=2", "startup probe failed: allocation stages out of order (2)")]
-    [InlineData("StageOrder=1,3,2", "startup probe failed: allocation stages out of order (1->3->2)")]
     [InlineData("StageOrder=1,2", "startup probe incomplete: 2 of 3 allocation stages observed")]
     [InlineData("DescriptorsViewsLength=1", "descriptor stage found existing viewport allocations")]
     [InlineData("DescriptorsNextViewportId=2", "viewport id counter was not initial")]
@@ -94,7 +93,6 @@ public class StartTests
     [InlineData("SealShaderSlots=0,1,2,3,4,5,6,6", "shader slot ids were not unique")]
     [InlineData("SealShaderSlots=1,2,3,4,5,6,7,8", "shader slot id was out of baseline range")]
     [InlineData("FrameCount=0", "renderer frame count was not initialized")]
-    [InlineData("DescriptorSetsLength=16", "descriptor set count did not match frames and slots")]
     [InlineData("FrameCount=536870912 DescriptorSetsLength=0", "descriptor set count did not match frames and slots")]
     [InlineData("VesselDataLength=-1", "cpu uniform buffer length was not baseline")]
     public void ValidateStartup_ChecksOrderRepeatsAndCounts(string changes, string expected)

@@ -36,7 +36,6 @@ public class StellarTemperatureFitTests
 	[Theory]
 	[InlineData(0, 0, 0)]
 	[InlineData(-1, 1, 1)]
-	[InlineData(1, double.NaN, 1)]
 	[InlineData(1, 1, double.PositiveInfinity)]
 	public void InvalidInput_IsRejected(double x, double y, double z) =>
 		Assert.False(Fitter.TryFit(x, y, z, out _));

@@ -12,22 +12,12 @@ namespace KSARS.Tests;
 /// <summary>The host example at about beta 0.5 (the example scene) and at rest, run once for the class.</summary>
 public sealed class VesselAndMediaRuns
 {
-	public string Moving { get; } = HostRun.Run([]);
-	public string Rest { get; }
+	public string Moving { get; } = HostRun.Example.Value;
+	public string Rest { get; } = HostRun.Run([HostRun.Scene(0)]);
 
 	// The vessel 1.5 Earth radii from Earth's centre (-y), moving along +x at beta 0.5: Earth's
 	// atmosphere, clouds and ocean are drawn from the camera's position relative to it.
-	public string NearPlanet { get; }
-
-	public VesselAndMediaRuns()
-	{
-		string scene = HostRun.Scene(0);
-		Rest = HostRun.Run([scene]);
-		File.WriteAllLines(scene, File.ReadAllLines(Path.Combine(AppContext.BaseDirectory, "scene.txt"))
-			.Select(line => line.StartsWith("vehicle ") ? "vehicle Ship 149597870700 -9556500 0 149896229 0 0" : line));
-		NearPlanet = HostRun.Run([scene]);
-		File.Delete(scene);
-	}
+	public string NearPlanet { get; } = HostRun.Run([HostRun.Scene("vehicle Ship 149597870700 -9556500 0 149896229 0 0")]);
 }
 
 /// <summary>
@@ -38,13 +28,7 @@ public sealed class VesselAndMediaRuns
 public class VesselAndMediaTests(VesselAndMediaRuns runs) : IClassFixture<VesselAndMediaRuns>
 {
 	private const double C = 299_792_458.0;
-	private static readonly PresentationVelocity HalfC = Velocity(0.5 * C, 0, 0);
-
-	private static PresentationVelocity Velocity(double x, double y, double z)
-	{
-		Assert.True(RelativisticOptics.TryCreateVelocity(new OpticalVector(x, y, z), out var v));
-		return v;
-	}
+	private static readonly PresentationVelocity HalfC = RelativisticOpticsTests.AlongX(0.5);
 
 	// Aberration at beta 0.5 along +x of a rest direction at cos(angle to +x) = cosine.
 	private static double SeenCos(double cosine) => (cosine + 0.5) / (1 + 0.5 * cosine);
