@@ -63,7 +63,6 @@ namespace Brutal.Collections
             _used[i] = true;
             return i;
         }
-        public void Free(int index) => _used[index] = false;
     }
 }
 

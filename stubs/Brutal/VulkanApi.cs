@@ -69,11 +69,11 @@ public unsafe struct VkWriteDescriptorSet
 public struct VkSpecializationMapEntry { public int ConstantID; public ByteSize32 Offset; public ByteSize64 Size; }
 public unsafe struct VkSpecializationInfo { public int MapEntryCount; public VkSpecializationMapEntry* MapEntries; public ByteSize64 DataSize; public void* Data; }
 public unsafe struct VkPipelineShaderStageCreateInfo { public VkSpecializationInfo* SpecializationInfo; }
-public struct VkPipelineVertexInputStateCreateInfo { public int VertexBindingDescriptionCount, VertexAttributeDescriptionCount; }
+public struct VkPipelineVertexInputStateCreateInfo { }
 public struct VkPipelineInputAssemblyStateCreateInfo { public VkPrimitiveTopology Topology; }
 public struct VkPipelineRasterizationStateCreateInfo { public VkPolygonMode PolygonMode; public VkCullModeFlags CullMode; public VkFrontFace FrontFace; public float LineWidth; }
-public struct VkPipelineViewportStateCreateInfo { public int ViewportCount, ScissorCount; }
-public struct VkPipelineDynamicStateCreateInfo { public int DynamicStateCount; }
+public struct VkPipelineViewportStateCreateInfo { }
+public struct VkPipelineDynamicStateCreateInfo { }
 public struct VkPipelineMultisampleStateCreateInfo { public VkSampleCountFlags RasterizationSamples; }
 public struct VkPipelineDepthStencilStateCreateInfo { public bool DepthTestEnable, DepthWriteEnable; public VkCompareOp DepthCompareOp; public bool DepthBoundsTestEnable, StencilTestEnable; }
 public struct VkPipelineColorBlendAttachmentState

@@ -279,8 +279,16 @@ namespace KSA
             _renderer.Device.WaitIdle();
         }
 
-        // The mod's prefix releases what it owns; the stand-in's own objects need no release before exit.
+        // Waits for the device and releases the frame's target; the mod's prefix releases what it owns first.
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void Dispose() { }
+        public void Dispose()
+        {
+            _renderer!.Device.WaitIdle();
+            OffscreenTarget?.Dispose();
+            Instance = null;
+            MainViewport = null;
+            OffscreenTarget = null;
+            _renderer = null;
+        }
     }
 }

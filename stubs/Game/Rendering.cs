@@ -155,7 +155,7 @@ namespace KSA
     {
         public static class ReverseZDepthStencil
         {
-            public static readonly PtrOwner<VkPipelineDepthStencilStateCreateInfo> NoDepthTest = new(new() { DepthCompareOp = VkCompareOp.Always });
+            public static readonly PtrOwner<VkPipelineDepthStencilStateCreateInfo> NoDepthTest = Presets.DepthStencil.NoDepthTest;
             public static readonly PtrOwner<VkPipelineDepthStencilStateCreateInfo> DepthTestNoWrite = new(new() { DepthTestEnable = true, DepthCompareOp = VkCompareOp.GreaterOrEqual });
             public static readonly PtrOwner<VkPipelineDepthStencilStateCreateInfo> DepthTestWrite = new(new() { DepthTestEnable = true, DepthWriteEnable = true, DepthCompareOp = VkCompareOp.GreaterOrEqual });
         }
