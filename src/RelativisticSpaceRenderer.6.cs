@@ -404,13 +404,13 @@ internal static partial class RelativisticSpaceRenderer
                 foreach (MethodInfo writer in writers)
                 {
                     harmony.Patch(writer, transpiler: new HarmonyMethod(transpiler));
+                    patched.Add(writer);
                     // Each writer is checked right after its own patch, so the first writer
                     // without exactly one anchor stops the install.
                     if (s_lightingAnchorMissed)
                     {
                         throw new InvalidOperationException($"vessel lighting probe unsupported: {writer.DeclaringType?.FullName}::{writer.Name} does not bind GlobalShaderBindings::DescriptorSet exactly once");
                     }
-                    patched.Add(writer);
                 }
             }
             catch

@@ -286,8 +286,10 @@ namespace KSARS.Visuals
             }
 
             // At or below the difference of angular radii one disk lies wholly inside the other.
-            // This returns 0 whether the body covers the sun or sits inside the sun's disk.
-            if (separation <= innerLimit)
+            // A body that covers the sun gives 0; one inside the sun's disk leaves the uncovered
+            // share of the sun's area lit, and the penumbra eases up from that floor.
+            double floor = bodyAngle < sunAngle ? 1.0 - bodyAngle * bodyAngle / (sunAngle * sunAngle) : 0.0;
+            if (separation <= innerLimit && floor <= 0.0)
             {
                 return 0.0;
             }
@@ -296,7 +298,17 @@ namespace KSARS.Visuals
             // exceeds inner. The linear fraction is eased with 3t² − 2t³: t = 0.25 gives 0.15625
             // and t = 0.5 gives 0.5.
             penumbraT = Math.Clamp((separation - innerLimit) / (outerLimit - innerLimit), 0.0, 1.0);
-            return penumbraT * penumbraT * (3.0 - 2.0 * penumbraT);
+            double eased = penumbraT * penumbraT * (3.0 - 2.0 * penumbraT);
+            if (floor <= 0.0)
+            {
+                return eased;
+            }
+
+            // Above a floor, penumbraT becomes the eased fraction's inverse, so the equal-disk
+            // occluder the encoder places reproduces the factor.
+            double factor = floor + (1.0 - floor) * eased;
+            penumbraT = 0.5 - Math.Sin(Math.Asin(1.0 - 2.0 * factor) / 3.0);
+            return factor;
         }
 
         /// <summary>

@@ -420,9 +420,9 @@ namespace KSARS.Visuals
             catch (System.Exception ex)
             {
                 // After a fault this probe stays off until ResetMilkyWayProbeState. The native
-                // draw runs for the faulting call as well.
+                // draw runs for the faulting call as well. The pass stays referenced, so a rebuild
+                // or teardown disposes it once the GPU is idle.
                 s_milkyWayFailed = true;
-                s_milkyWayPass = null;
                 s_milkyWayStatus = $"milky way probe disabled after record fault ({ex.GetType().Name}: {ex.Message}); native milky way retained";
                 System.Console.WriteLine("KSARS: " + s_milkyWayStatus);
                 return true;
@@ -563,10 +563,10 @@ namespace KSARS.Visuals
             }
             catch (Exception ex)
             {
-                // The pass is dropped and the probe stays off until ResetStarProbeState. The
-                // faulting call still draws native stars.
+                // The probe stays off until ResetStarProbeState, and the pass stays referenced so a
+                // rebuild or teardown disposes it once the GPU is idle. The faulting call still
+                // draws native stars.
                 s_starFailed = true;
-                s_starPass = null;
                 s_starStatus = $"star probe disabled after record fault ({ex.GetType().Name}: {ex.Message}); native stars retained";
                 System.Console.WriteLine("KSARS: " + s_starStatus);
                 return true;

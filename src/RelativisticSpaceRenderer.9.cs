@@ -114,18 +114,18 @@ internal static partial class RelativisticSpaceRenderer
                 foreach (var target in writers)
                 {
                     harmony.Patch(target, transpiler: new HarmonyMethod(writerTranspiler));
+                    patched.Add((target, writerTranspiler!));
                     if (s_shadowAnchorMissed)
                         throw new InvalidOperationException(
                             $"vessel shadow probe unsupported: {target.DeclaringType?.FullName}::{target.Name} does not call Program::GetCSMSystem exactly once");
-                    patched.Add((target, writerTranspiler!));
                 }
                 foreach (var target in casters)
                 {
                     harmony.Patch(target, transpiler: new HarmonyMethod(casterTranspiler));
+                    patched.Add((target, casterTranspiler!));
                     if (s_shadowAnchorMissed)
                         throw new InvalidOperationException(
                             $"vessel shadow probe unsupported: {target.DeclaringType?.FullName}::{target.Name} does not call Program::GetCSMSystem exactly once");
-                    patched.Add((target, casterTranspiler!));
                 }
                 // The ring postfix is applied last, so recording only starts once every writer and
                 // caster rewrite is in place.

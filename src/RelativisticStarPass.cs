@@ -455,6 +455,7 @@ internal sealed class RelativisticStarPass : IDisposable
         built.AsSpan().CopyTo(_catalogMemory.AsSpan<StarGpuBuilder.StarGpu>());
         _catalogCount = built.Length;
         _fittedCount = fitted;
+        CatalogOverflowed = false;
         // If the revision moved while this build ran, store -1 so the next call rebuilds instead
         // of treating this catalog as current.
         _builtRevision = revision == StarCatalog.Revision ? revision : -1;

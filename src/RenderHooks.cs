@@ -597,6 +597,7 @@ internal static class RenderHooks
         ResetStarProbeStateIfLoaded();
         ResetMilkyWayProbeStateIfLoaded();
         ResetLightingProbeStateIfLoaded();
+        ResetVesselShadowProbeStateIfLoaded();
         ResetMediaProbeStateIfLoaded();
     }
 

@@ -148,10 +148,18 @@ public class VesselAndMediaTests(VesselAndMediaRuns runs) : IClassFixture<Vessel
 		Assert.Equal(0.25, t, 9);
 	}
 
+	[Fact]
+	public void EvaluateRestEclipseFactor_SmallBodyInsideTheSunDimsByItsArea()
+	{
+		double bodyAngle = Math.Asin(2 * 0.999 / 500), sunAngle = Math.Asin(0.01);
+		Assert.Equal(1 - bodyAngle * bodyAngle / (sunAngle * sunAngle), RelativisticSpaceRenderer.EvaluateRestEclipseFactor(new OpticalVector(0, 0, 500), 2, RestSun, 10, out _), 9);
+	}
+
 	[Theory]
 	[InlineData(0, 0, 100, 5)] // full shadow
 	[InlineData(100, 0, 100, 1)] // unshadowed
 	[InlineData(0.5, 0, 100, 1)] // penumbra
+	[InlineData(0, 0, 500, 2)] // inside the sun's disk
 	public void TryEncodeEclipseOccluder_ApparentDiskTestGivesTheRestVerdict(double x, double y, double z, double radius)
 	{
 		double factor = RelativisticSpaceRenderer.EvaluateRestEclipseFactor(new OpticalVector(x, y, z), radius, RestSun, 10, out double t);
