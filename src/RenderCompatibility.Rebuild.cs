@@ -1,6 +1,0 @@
-namespace KSARS.Visuals
-{
-    internal static partial class RenderCompatibility
-    {
-    }
-}
