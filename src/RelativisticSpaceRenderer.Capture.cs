@@ -17,7 +17,7 @@ internal static partial class RelativisticSpaceRenderer
 {
     private static bool TrySelectAndCapture(ObserverSnapshot snapshot, CommandBuffer commandBuffer)
     {
-        var observed = snapshot.MainCamera.GetEffectiveNearbyCelestial();
+        var nearbyBody = snapshot.MainCamera.GetEffectiveNearbyCelestial();
         var renderer = Program.GetRenderer();
         var textureStreamer = Program.GetPlanetRenderer()?.TextureStreamer;
         if (renderer == null || textureStreamer == null)
@@ -25,7 +25,7 @@ internal static partial class RelativisticSpaceRenderer
             s_lastCandidateReason = "renderer or texture streamer unavailable";
             return false;
         }
-        if (!TryComputeMainViewCone(snapshot, out var observerForward, out var tanHalfFov, out var viewReason))
+        if (!TryComputeMainViewCone(snapshot, out var mainForward, out var viewCorner, out var viewReason))
         {
             s_lastCandidateReason = viewReason;
             return false;
@@ -37,11 +37,11 @@ internal static partial class RelativisticSpaceRenderer
         {
             // At most two body captures are taken per generation. Each call records at most one
             // and returns on the first success.
-            if (s_captures.Count >= 2) break;
+            if (s_captures.Count >= MaxCaptures) break;
             // The body the camera is near is never a source, and a body already captured is not
             // taken twice.
-            if (body == observed || s_captures.Any(capture => capture.Body == body)) continue;
-            if (!TryBuildSourceCandidate(snapshot, observer, textureStreamer, observerForward, tanHalfFov, body, requireNativeSpherePixels: false, out var candidate, out var candidateReason, out var heightFallback))
+            if (body == nearbyBody || s_captures.Any(capture => capture.Body == body)) continue;
+            if (!TryBuildSourceCandidate(snapshot, observer, textureStreamer, mainForward, viewCorner, body, requireNativeSpherePixels: false, out var candidate, out var candidateReason, out _))
             {
                 // Each rejection overwrites the reason, so after the loop it names the last body
                 // rejected.
@@ -136,8 +136,8 @@ internal static partial class RelativisticSpaceRenderer
             Console.WriteLine("KSARS: " + s_solarStatus);
             return;
         }
-        var origin = new OpticalVector(center.X, center.Y, center.Z);
-        if (!AtlasProjection.TryCreate(origin, visualRadius, SourceTileSize, 8, out var projection)) { s_solarStatus = $"solar probe waiting: {sun.Id} projection unsupported"; return; }
+        var sunCenter = new OpticalVector(center.X, center.Y, center.Z);
+        if (!AtlasProjection.TryCreate(sunCenter, visualRadius, SourceTileSize, SourceGuardPixels, out var projection)) { s_solarStatus = $"solar probe waiting: {sun.Id} projection unsupported"; return; }
         if (!TryCreateSourceCamera(snapshot, projection, out var camera, out var cameraReason)) { s_solarStatus = $"solar probe waiting: {sun.Id} {cameraReason}"; return; }
         // The mesh is scaled to 4R and placed at the camera-relative center. For example, a radius
         // of 7e8 m gives a scale of 2.8e9.
@@ -190,8 +190,8 @@ internal static partial class RelativisticSpaceRenderer
             if (!adapter.RecordingRecovered) throw;
             return;
         }
-        var estimatedOrigin = snapshot.PositionEcl;
-        s_solarStatus = $"solar probe recorded star={capture.SunId} observer={snapshot.FollowedVehicle!.Id} origin=({estimatedOrigin.X:F0},{estimatedOrigin.Y:F0},{estimatedOrigin.Z:F0}) nativeFrame={snapshot.CameraData.Frame} resourceFrame={snapshot.ResourceFrameIndex} mesh=4*MeanRadius procedural=2.75*R physical={sun.MeanRadius:F0}m; raw solar color/corona alpha only, no depth/opaque/calibration claim; commands only, GPU output unverified";
+        var origin = snapshot.PositionEcl;
+        s_solarStatus = $"solar probe recorded star={capture.SunId} observer={snapshot.FollowedVehicle!.Id} origin=({origin.X:F0},{origin.Y:F0},{origin.Z:F0}) nativeFrame={snapshot.CameraData.Frame} resourceFrame={snapshot.ResourceFrameIndex} mesh=4*MeanRadius procedural=2.75*R physical={sun.MeanRadius:F0}m; raw solar color/corona alpha only, no depth/opaque/calibration claim; commands only, GPU output unverified";
         Console.WriteLine("KSARS: " + s_solarStatus);
         TryRecordSolarCoverage(capture, renderer, commandBuffer);
     }
@@ -250,7 +250,7 @@ internal static partial class RelativisticSpaceRenderer
             s_overrideUsedCameraDirection = false;
             // Without an override, beta is the real ecliptic speed divided by c. For example,
             // 2.99792458e6 m/s gives 0.01.
-            s_effectiveBeta = snapshot.Observer.Speed / 2.99792458e+08;
+            s_effectiveBeta = snapshot.Observer.Speed / PhysicsConstants.SpeedOfLight;
             return snapshot.Observer;
         }
         var velocity = snapshot.VelocityEcl;
@@ -272,14 +272,14 @@ internal static partial class RelativisticSpaceRenderer
         // Beta is clamped below 1 so the velocity stays subluminal. For example, beta 0.5 gives
         // 1.49896229e8 m/s.
         var beta = Math.Clamp(s_betaOverride, 0.0, 0.999999999999999);
-        if (RelativisticOptics.TryCreateVelocity(direction * (beta * 2.99792458e+08), out var observer))
+        if (RelativisticOptics.TryCreateVelocity(direction * (beta * PhysicsConstants.SpeedOfLight), out var observer))
         {
             s_effectiveBeta = beta;
             return observer;
         }
         // If the override velocity is rejected, the real observer and its beta are reported
         // instead.
-        s_effectiveBeta = snapshot.Observer.Speed / 2.99792458e+08;
+        s_effectiveBeta = snapshot.Observer.Speed / PhysicsConstants.SpeedOfLight;
         return snapshot.Observer;
     }
 
@@ -293,11 +293,11 @@ internal static partial class RelativisticSpaceRenderer
         var axisUv = "n/a";
         if (observerDefined)
         {
-            var viewDirection = new float4((float)observerForward.X, (float)observerForward.Y, (float)observerForward.Z, 0f);
+            var worldDirection = new float4((float)observerForward.X, (float)observerForward.Y, (float)observerForward.Z, 0f);
             // w = 0 keeps the direction free of camera translation.
-            var viewBasis = float4.Transform(viewDirection, snapshot.CameraData.View);
-            observerAngles = ProbeAxisProjection.TryGetViewAngles(new OpticalVector(viewBasis.X, viewBasis.Y, viewBasis.Z), out var viewYaw, out var viewPitch) ? $"viewYaw={viewYaw:F2}deg viewPitch={viewPitch:F2}deg" : "view direction nonfinite";
-            var clip = float4.Transform(viewDirection, snapshot.CameraData.ViewProjection);
+            var viewSpaceDirection = float4.Transform(worldDirection, snapshot.CameraData.View);
+            observerAngles = ProbeAxisProjection.TryGetViewAngles(new OpticalVector(viewSpaceDirection.X, viewSpaceDirection.Y, viewSpaceDirection.Z), out var viewYaw, out var viewPitch) ? $"viewYaw={viewYaw:F2}deg viewPitch={viewPitch:F2}deg" : "view direction nonfinite";
+            var clip = float4.Transform(worldDirection, snapshot.CameraData.ViewProjection);
             // Clip W is passed so that a direction behind the camera is reported as behind rather
             // than given a UV.
             axisUv = ProbeAxisProjection.TryGetUv(clip.X, clip.Y, clip.W, out var axisU, out var axisV) ? $"axisUv=({axisU:F3},{axisV:F3})" : "axisUv=behind";
@@ -328,8 +328,8 @@ internal static partial class RelativisticSpaceRenderer
             {
                 // The marker direction is transformed by GetHelm2Cce before it is compared with
                 // observerForward.
-                var markerHelm = Double3Ex.Transform(controlled.NavBallMarkerData.VelocityDirHelm, controlled.GetHelm2Cce());
-                marker = ProbeAxisProjection.TryAngleDegrees(observerForward, new OpticalVector(markerHelm.X, markerHelm.Y, markerHelm.Z), out var degrees) ? $"navball parent-relative marker frame={controlledFrame} controlledParent={controlledParent} markerVsObserver={degrees:F2}deg" : $"navball parent-relative marker frame={controlledFrame} controlledParent={controlledParent} markerVsObserver=nonfinite";
+                var markerCce = Double3Ex.Transform(controlled.NavBallMarkerData.VelocityDirHelm, controlled.GetHelm2Cce());
+                marker = ProbeAxisProjection.TryAngleDegrees(observerForward, new OpticalVector(markerCce.X, markerCce.Y, markerCce.Z), out var degrees) ? $"navball parent-relative marker frame={controlledFrame} controlledParent={controlledParent} markerVsObserver={degrees:F2}deg" : $"navball parent-relative marker frame={controlledFrame} controlledParent={controlledParent} markerVsObserver=nonfinite";
             }
             if (controlled != snapshot.FollowedVehicle) marker += " (controlled != followed)";
         }
@@ -350,13 +350,13 @@ internal static partial class RelativisticSpaceRenderer
         {
             var renderer = Program.GetRenderer();
             if (renderer == null) return;
-            if (!TryResolveMainSyncSlot(renderer, commandBuffer, out var slotIndex, out var slotProof, out var slotResourcesInvalidated))
+            if (!TryResolveMainSyncSlot(renderer, commandBuffer, out var slotIndex, out var slotReason, out var slotResourcesInvalidated))
             {
                 s_compositeFailed = true;
                 // A retry after rebuild is allowed only when the ring was replaced. Other slot
                 // failures leave the composite disabled.
                 s_compositeRetryAfterRebuild = slotResourcesInvalidated;
-                s_compositeStatus = $"composite probe disabled: {slotProof}; no composite writes occurred; main probe unaffected";
+                s_compositeStatus = $"composite probe disabled: {slotReason}; no composite writes occurred; main probe unaffected";
                 Console.WriteLine("KSARS: " + s_compositeStatus);
                 return;
             }
@@ -364,7 +364,7 @@ internal static partial class RelativisticSpaceRenderer
             // 90..1440. For example, 1920x1080 gives round(640*1080/1920) = 360. A zero width
             // falls back to 360.
             var height = snapshot.MainViewport.Width > 0
-                ? Math.Clamp((int)Math.Round(640.0 * snapshot.MainViewport.Height / snapshot.MainViewport.Width), 90, 1440)
+                ? Math.Clamp((int)Math.Round((double)AtlasCompositeProbe.CompositeWidth * snapshot.MainViewport.Height / snapshot.MainViewport.Width), 90, 1440)
                 : 360;
             s_composites ??= new AtlasCompositeProbe?[renderer.MaxFramesInFlight];
             // There is one composite per frame-in-flight slot, indexed by the acquired slot.

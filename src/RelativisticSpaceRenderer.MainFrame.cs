@@ -50,27 +50,27 @@ internal static partial class RelativisticSpaceRenderer
         // before anything is added.
         var probe = s_mainFrames[syncSlot] ??= new();
         probe.Reset(); probe.SyncSlotIndex = syncSlot; probe.RendererEpoch = s_rendererEpoch;
-        var hero = snapshot.MainCamera.GetEffectiveNearbyCelestial();
-        var texturer = Program.GetPlanetRenderer()?.TextureStreamer; if (texturer is null) { s_mainStatus = "main probe waiting: texture streamer unavailable"; return; }
+        var nearbyBody = snapshot.MainCamera.GetEffectiveNearbyCelestial();
+        var textureStreamer = Program.GetPlanetRenderer()?.TextureStreamer; if (textureStreamer is null) { s_mainStatus = "main probe waiting: texture streamer unavailable"; return; }
         if (!TryComputeMainViewCone(snapshot, out var viewDirection, out var halfAngle, out var coneStatus)) { s_mainStatus = $"main probe waiting: {coneStatus}"; return; }
         probe.Snapshot = snapshot; probe.Observer = EffectiveObserver(snapshot);
-        s_mainOwnership.BeginFrame(snapshot); int eligible = 0, slots = 0; s_mainLastRejection = "none";
+        s_mainOwnership.BeginFrame(snapshot); int belowPixelThreshold = 0, slots = 0; s_mainLastRejection = "none";
         // Tiny-body omission applies only while the stored classifications match this snapshot and
         // observer. Otherwise every body is re-evaluated.
         var omitClassifications = s_tinyMainOmitted.Count > 0 && TinyClassificationsMatch(snapshot, in probe.Observer);
         foreach (StaticCelestial body in Universe.CurrentSystem.All.OfType<StaticCelestial>())
         {
             // The effective nearby body is skipped and always keeps its native rendering.
-            if (body == hero) continue;
+            if (body == nearbyBody) continue;
             if (omitClassifications && s_tinyMainOmitted.ContainsKey(body)) { probe.OmittedBodies.Add(body); continue; }
-            // A rejection that reports counted adds to eligible. That count only feeds the "below
+            // A rejection that reports limitedByPixels adds to belowPixelThreshold. That count only feeds the "below
             // native 6px" status text.
-            if (!TryBuildSourceCandidate(snapshot, in probe.Observer, texturer, viewDirection, halfAngle, body, true, out var candidate, out var rejection, out var counted)) { s_mainLastRejection = rejection; if (counted) eligible++; continue; }
+            if (!TryBuildSourceCandidate(snapshot, in probe.Observer, textureStreamer, viewDirection, halfAngle, body, true, out var candidate, out var rejection, out var limitedByPixels)) { s_mainLastRejection = rejection; if (limitedByPixels) belowPixelThreshold++; continue; }
             if (!candidate.IsObservedVisible) { probe.CulledBodies.Add(candidate.Body); continue; }
             // At most two body captures are made per frame. Later visible bodies get no capture
             // and stay stock, but the loop continues so later culled and omitted bodies are still
             // collected.
-            if (slots >= 2) continue;
+            if (slots >= MaxCaptures) continue;
             ref var slot = ref probe.Slots[slots];
             // A capture context is created once per slot, named by sync slot and slot index. On
             // later frames only WriteSnapshot refreshes its data.
@@ -93,14 +93,14 @@ internal static partial class RelativisticSpaceRenderer
             s_mainOwnership.MarkOmitted(snapshot, probe.OmittedBodies.Cast<object>());
             s_mainStatus = probe.CulledBodies.Count > 0 || probe.OmittedBodies.Count > 0
                 ? $"main probe waiting: no resolved source in the observed view; {probe.CulledBodies.Count} supported source(s) outside observed view, {probe.OmittedBodies.Count} tiny source(s) omitted (observed <=6px; nonphysical visibility simplification), native sphere suppressed (last: {s_mainLastRejection})"
-                : eligible > 0 ? $"main probe waiting: no candidate met the native sphere threshold ({eligible} below native rest 6px; rest<=6px observed>6px remains unsupported stock LOD, last: {s_mainLastRejection}); stock sprites unchanged" : $"main probe waiting: no eligible candidate (last: {s_mainLastRejection})";
+                : belowPixelThreshold > 0 ? $"main probe waiting: no candidate met the native sphere threshold ({belowPixelThreshold} below native rest 6px; rest<=6px observed>6px remains unsupported stock LOD, last: {s_mainLastRejection}); stock sprites unchanged" : $"main probe waiting: no eligible candidate (last: {s_mainLastRejection})";
             return;
         }
         if (probe.SourceCount > 0)
         {
             probe.Pass ??= new(renderer, Program.OffscreenTarget);
-            var maximumSources = new List<MainTileSource>(probe.SourceCount);
-            for (var index = 0; index < slots; index++) { var slot = probe.Slots[index]; var c = slot.Context.Target.ColorImage ?? throw new InvalidOperationException("main probe source target missing color or depth image"); var d = slot.Context.Target.DepthImage ?? throw new InvalidOperationException("main probe source target missing color or depth image"); maximumSources.Add(new() { ColorImage = c, DepthImage = d, Projection = slot.Projection }); }
+            var tileSources = new List<MainTileSource>(probe.SourceCount);
+            for (var index = 0; index < slots; index++) { var slot = probe.Slots[index]; var c = slot.Context.Target.ColorImage ?? throw new InvalidOperationException("main probe source target missing color or depth image"); var d = slot.Context.Target.DepthImage ?? throw new InvalidOperationException("main probe source target missing color or depth image"); tileSources.Add(new() { ColorImage = c, DepthImage = d, Projection = slot.Projection }); }
             if (probe.Solar.Prepared)
             {
                 var color = probe.Solar.Context?.Target.ColorImage ?? throw new InvalidOperationException("main solar source target missing color or coverage depth image");
@@ -108,16 +108,16 @@ internal static partial class RelativisticSpaceRenderer
                 // The corona is enabled when 88 × PhysicalRadiusRatio > 1, that is, ratio > 1/88 ≈
                 // 0.0114. A ratio of 0.02 gives 1.76 and enables it; 0.01 gives 0.88 and omits it.
                 // The same test is used when presenting.
-                maximumSources.Add(new() { ColorImage = color, DepthImage = coverage.DepthImage, Projection = probe.Solar.Projection, IsSolar = true, Distance = probe.Solar.Model.Distance, CoronaEnabled = 88.0 * probe.Solar.Model.PhysicalRadiusRatio > 1.0 });
+                tileSources.Add(new() { ColorImage = color, DepthImage = coverage.DepthImage, Projection = probe.Solar.Projection, IsSolar = true, Distance = probe.Solar.Model.Distance, CoronaEnabled = 88.0 * probe.Solar.Model.PhysicalRadiusRatio > 1.0 });
             }
-            probe.Pass.SyncSources(maximumSources);
+            probe.Pass.SyncSources(tileSources);
         }
         // Prepared and s_preparedMainFrame are set last. An early "waiting" return above leaves
         // the published frame as it was.
         s_mainOwnership.MarkCulled(snapshot, probe.CulledBodies.Cast<object>()); s_mainOwnership.MarkOmitted(snapshot, probe.OmittedBodies.Cast<object>()); probe.Prepared = true; s_preparedMainFrame = probe;
         var culled = probe.CulledBodies.Count > 0 ? $"; {probe.CulledBodies.Count} supported source(s) outside observed view, native sphere suppressed" : "";
         var tiny = probe.OmittedBodies.Count > 0 ? $"; {probe.OmittedBodies.Count} tiny source(s) omitted (observed <=6px; nonphysical visibility simplification), native sphere suppressed" : "";
-        s_mainStatus = $"main probe prepared {slots}/2 resolved source(s){(probe.Solar.Prepared ? "+1 solar" : "")} on syncSlot={syncSlot} resourceFrame={frame} ({eligible} below native rest >6px threshold unsupported; rest<=6px observed>6px stays stock{culled}{tiny}); diagnostic composite pending, finite HDR clamp 65504";
+        s_mainStatus = $"main probe prepared {slots}/2 resolved source(s){(probe.Solar.Prepared ? "+1 solar" : "")} on syncSlot={syncSlot} resourceFrame={frame} ({belowPixelThreshold} below native rest >6px threshold unsupported; rest<=6px observed>6px stays stock{culled}{tiny}); diagnostic composite pending, finite HDR clamp 65504";
     }
 
     private static void RunNativeDistanceAndComposite(CommandBuffer commandBuffer, IViewport viewport, int frameIndex)
@@ -187,7 +187,7 @@ internal static partial class RelativisticSpaceRenderer
     /// instance) and renderer epoch. Any change breaks the match.
     /// </summary>
     private static SolarFrameToken CurrentSolarFrameToken()
-        => new(s_lastSnapshot, Program.MainViewport, ((IViewport)Program.MainViewport)?.GetCamera(), Universe.WorldSun, Program.Instance?.ResourceFrameIndex ?? -1, s_rendererEpoch);
+        => new(s_lastSnapshot, Program.MainViewport, Program.MainViewport?.GetCamera(), Universe.WorldSun, Program.Instance?.ResourceFrameIndex ?? -1, s_rendererEpoch);
 
     private static void QueueNativeSunOrAtlas(SunRenderer sunRenderer, ViewHandle view)
     {
@@ -252,8 +252,8 @@ internal static partial class RelativisticSpaceRenderer
     {
         solar.GlareProjection = default; solar.GlareAnchored = false; solar.GlareAnchorUv = default; solar.GlareAnchorDepth = 0;
         // W = 0 transforms the camera axes as directions, ignoring the inverse view's translation.
-        var clipForward = float4.Transform(new float4(0, 0, -1, 0), snapshot.CameraData.InverseView); var clipRight = float4.Transform(new float4(1, 0, 0, 0), snapshot.CameraData.InverseView); var clipUp = float4.Transform(new float4(0, 1, 0, 0), snapshot.CameraData.InverseView);
-        if (!RelativisticOptics.TryNormalize(new(clipForward.X, clipForward.Y, clipForward.Z), out var forward) || !RelativisticOptics.TryNormalize(new(clipRight.X, clipRight.Y, clipRight.Z), out var right) || !RelativisticOptics.TryNormalize(new(clipUp.X, clipUp.Y, clipUp.Z), out var up)) return;
+        var worldForward = float4.Transform(new float4(0, 0, -1, 0), snapshot.CameraData.InverseView); var worldRight = float4.Transform(new float4(1, 0, 0, 0), snapshot.CameraData.InverseView); var worldUp = float4.Transform(new float4(0, 1, 0, 0), snapshot.CameraData.InverseView);
+        if (!RelativisticOptics.TryNormalize(new(worldForward.X, worldForward.Y, worldForward.Z), out var forward) || !RelativisticOptics.TryNormalize(new(worldRight.X, worldRight.Y, worldRight.Z), out var right) || !RelativisticOptics.TryNormalize(new(worldUp.X, worldUp.Y, worldUp.Z), out var up)) return;
         var projectionM22 = MathF.Abs(snapshot.CameraData.Projection.M22); if (!float.IsFinite(projectionM22) || projectionM22 <= 0) return;
         var viewportWidth = snapshot.MainViewport.Width; var viewportHeight = snapshot.MainViewport.Height;
         // Vertical field of view = 2·atan(1/M22). For example, M22 = 1 gives π/2, which is 90°.
@@ -283,7 +283,7 @@ internal static partial class RelativisticSpaceRenderer
         if (memoryObject is not MappedMemory memory || buffersObject is not BufferEx buffers || frameCountObject is not int frameCount || frameCount <= 0) { reason = "native flare UBO mapping unavailable"; return false; }
         // Offset = stride × (shaderSlot × frameCount + frameIndex), done in long to avoid
         // overflow. For example, stride 64, frameCount 3, slot 2 and frame 1 give 64 × 7 = 448.
-        long stride = (long)ByteSize.Of<SunFlareData>(); long offset = stride * ((long)shaderSlot * (long)frameCount + frameIndex);
+        long stride = (long)ByteSize.Of<SunFlareData>(); long offset = stride * ((long)shaderSlot * frameCount + frameIndex);
         // Negative indices, or a read past the mapped buffer's end, are rejected before the memory
         // is touched.
         if (shaderSlot < 0 || frameIndex < 0 || offset < 0 || offset + stride > (long)buffers.BufferSize) { reason = $"native flare UBO slot offset out of range (offset={offset} size={buffers.BufferSize})"; return false; }

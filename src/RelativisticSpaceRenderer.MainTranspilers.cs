@@ -31,7 +31,7 @@ internal static partial class RelativisticSpaceRenderer
     {
         // All native targets and wrappers must already be set, or the swaps below would write null
         // operands into the IL.
-        if (s_nativeClear == null || s_wrapper == null ||
+        if (s_nativeClear == null || s_clearWrapper == null ||
             s_nativeRun == null || s_nativeSphere == null ||
             s_runWrapper == null || s_sphereWrapper == null ||
             s_nativeSunDraw == null || s_sunDrawWrapper == null ||
@@ -165,8 +165,7 @@ internal static partial class RelativisticSpaceRenderer
             {
                 continue;
             }
-            var value = IntegerConstant(code[i]);
-            literals.Add(value ?? int.MinValue);
+            literals.Add(IntegerConstant(code[i]) ?? int.MinValue);
         }
 
         // The nearest value must be 0 and the one before it 1, which means the last two arguments
@@ -179,7 +178,7 @@ internal static partial class RelativisticSpaceRenderer
 
         // Clear and Run were matched as plain calls, so only the target changes, and their labels
         // stay where they are.
-        code[firstClear].operand = s_wrapper;
+        code[firstClear].operand = s_clearWrapper;
         // Draw, RenderSphere and Sunbloom may have matched as callvirt. A fresh call instruction
         // is built for each, and the original labels and exception blocks are moved onto it so
         // that branches and try regions still resolve.
@@ -192,10 +191,10 @@ internal static partial class RelativisticSpaceRenderer
         drawReplacement.blocks.AddRange(code[firstSunDraw].blocks);
         code[firstSunDraw] = drawReplacement;
         code[firstRun].operand = s_runWrapper;
-        var replacement = new CodeInstruction(OpCodes.Call, s_sphereWrapper) { labels = { }, blocks = { } };
-        replacement.labels.AddRange(code[firstSphere].labels);
-        replacement.blocks.AddRange(code[firstSphere].blocks);
-        code[firstSphere] = replacement;
+        var sphereReplacement = new CodeInstruction(OpCodes.Call, s_sphereWrapper) { labels = { }, blocks = { } };
+        sphereReplacement.labels.AddRange(code[firstSphere].labels);
+        sphereReplacement.blocks.AddRange(code[firstSphere].blocks);
+        code[firstSphere] = sphereReplacement;
         var sunbloomReplacement = new CodeInstruction(OpCodes.Call, s_sunbloomWrapper) { labels = { }, blocks = { } };
         sunbloomReplacement.labels.AddRange(code[firstSunbloom].labels);
         sunbloomReplacement.blocks.AddRange(code[firstSunbloom].blocks);
@@ -375,15 +374,15 @@ internal static partial class RelativisticSpaceRenderer
             {
                 return orbiter;
             }
-            if (!TryComputeMainViewCone(snapshot, out var coneCenter, out var coneCos, out var coneReason) ||
-                !TryBuildSourceCandidate(snapshot, s_tinyMainObserver, streamer, coneCenter, coneCos, body,
-                    false, out var candidate, out var unused, out var unusedVisibility))
+            if (!TryComputeMainViewCone(snapshot, out var coneCenter, out var viewCorner, out var coneReason) ||
+                !TryBuildSourceCandidate(snapshot, s_tinyMainObserver, streamer, coneCenter, viewCorner, body,
+                    false, out var candidate, out _, out _))
             {
                 return orbiter;
             }
             // Only a finite observed diameter of 6 px or less is omitted. NaN or infinity keeps
             // the body. For example, 5.9 px is dropped and 6.1 px is drawn.
-            if (double.IsFinite(candidate.ObservedPixelDiameter) && candidate.ObservedPixelDiameter <= 6.0)
+            if (double.IsFinite(candidate.ObservedPixelDiameter) && candidate.ObservedPixelDiameter <= TinyBodyPixelCutoff)
             {
                 s_tinyMainOmitted[body] = candidate.ObservedPixelDiameter;
                 return null;
@@ -477,7 +476,7 @@ internal static partial class RelativisticSpaceRenderer
         // Otherwise they would be labelled with another frame's observer.
         var nativeOmittedList = observerTinyMatches
             ? s_tinyMainOmitted.Where(kv => kv.Key is StaticCelestial && double.IsFinite(kv.Value))
-                .Select(kv => $"{((Astronomical)(StaticCelestial)kv.Key).Id}:{kv.Value:F2}px").ToList()
+                .Select(kv => $"{((StaticCelestial)kv.Key).Id}:{kv.Value:F2}px").ToList()
             : new List<string>();
         var nativeOmittedText = nativeOmittedList.Count > 0
             ? "nativeOmitted=[" + string.Join(",", nativeOmittedList) +
@@ -485,7 +484,7 @@ internal static partial class RelativisticSpaceRenderer
             : "nativeOmitted=none";
         var tinyText = "tinyFilterFailure=" + s_tinyFailureStatus;
         // The generation is shown 1-based against a fixed total of 3.
-        var generationText = $"frozen generation {s_captureGeneration.Generation + 1}/{3} retained={s_captureArchive.Count + s_solarArchive.Count}";
+        var generationText = $"frozen generation {s_captureGeneration.Generation + 1}/{ProbeCaptureGeneration.MaxGenerations} retained={s_captureArchive.Count + s_solarArchive.Count}";
         var epochText = $"rendererEpoch={s_rendererEpoch} boundaryVerified={s_rebuildBoundaryVerified}";
         var mainSolarText = $"mainSolarPrepared={s_mainSolarPrepared} mainSolarPresented={s_mainSolarPresented}";
         if (s_lastSnapshot == null)
@@ -513,13 +512,13 @@ internal static partial class RelativisticSpaceRenderer
         double gamma = 1.0 / Math.Sqrt(1.0 - beta * beta);
         // The slider tops out at gamma 1e6, so a larger gamma is shown at the cap. The float
         // conversion also loses the precision of beta near 1.
-        float logGamma = (float)Math.Min(gamma, 1000000.0);
+        float sliderGamma = (float)Math.Min(gamma, 1000000.0);
         ImGui.SetNextItemWidth(220.0f);
-        if (ImGui.SliderFloat("gamma (log)", ref logGamma, 1.0f, 1000000.0f, default, ImGuiSliderFlags.Logarithmic | ImGuiSliderFlags.AlwaysClamp))
+        if (ImGui.SliderFloat("gamma (log)", ref sliderGamma, 1.0f, 1000000.0f, default, ImGuiSliderFlags.Logarithmic | ImGuiSliderFlags.AlwaysClamp))
         {
             // gamma 2 gives beta = sqrt(1 - 1/4), about 0.866. Any request below 1 is raised to 1,
             // which gives beta 0.
-            double requested = Math.Max(1.0, logGamma);
+            double requested = Math.Max(1.0, sliderGamma);
             beta = Math.Sqrt(1.0 - 1.0 / (requested * requested));
         }
         ImGui.SameLine();
@@ -545,9 +544,6 @@ internal static partial class RelativisticSpaceRenderer
         // The single clamp covers all three inputs. For example, a typed beta of 1.5 is stored as
         // 0.999999999999999, and -0.2 as 0.
         s_betaOverride = Math.Clamp(beta, 0.0, 0.999999999999999);
-        beta = s_betaOverride;
-        gamma = 1.0 / Math.Sqrt(1.0 - beta * beta);
-        double dopFactor = Math.Sqrt((1.0 - beta) / (1.0 + beta));
     }
 
     internal static void DrawProbeGui()

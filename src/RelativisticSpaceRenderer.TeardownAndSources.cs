@@ -203,7 +203,7 @@ namespace KSARS.Visuals
             s_captures.Clear();
             s_lastSnapshot = null;
             s_nativeClear = null;
-            s_wrapper = null;
+            s_clearWrapper = null;
             s_nativeRun = null;
             s_nativeSphere = null;
             s_runWrapper = null;
@@ -361,7 +361,7 @@ namespace KSARS.Visuals
             TryRecordSolarSource(snapshot, commandBuffer);
             // No new body is selected once two captures exist. The generation is shown one-based
             // out of 3.
-            if (s_captures.Count >= 2)
+            if (s_captures.Count >= MaxCaptures)
             {
                 s_status = $"source probe complete: {s_captures.Count} frozen capture(s) recorded (generation {s_captureGeneration.Generation + 1}/3); commands only, GPU output unverified; {MainViewState}; object-atlas/foreground gate pending";
                 return;
@@ -486,12 +486,12 @@ namespace KSARS.Visuals
             if (!double.IsFinite(conservativeRadius) || conservativeRadius <= 0)
                 return false;
             var sourceCenter = new OpticalVector(separation.X, separation.Y, separation.Z);
-            if (!AtlasProjection.TryCreate(sourceCenter, conservativeRadius, SourceTileSize, 8, out var projection))
+            if (!AtlasProjection.TryCreate(sourceCenter, conservativeRadius, SourceTileSize, SourceGuardPixels, out var projection))
                 return false;
             // The pixel test uses the mean diameter, not the conservative radius. limitedByPixels
             // lets the caller tell this rejection apart from the others.
             bool wouldExceedNativeMagnification = snapshot.MainCamera.GetObjectDiameterPixels(
-                2d * body.MeanRadius, projection.Distance) > 6.0;
+                2d * body.MeanRadius, projection.Distance) > TinyBodyPixelCutoff;
             if (requireNativeSpherePixels && !wouldExceedNativeMagnification)
             {
                 reason = body.Id + ": below native sphere pixel threshold";
