@@ -90,7 +90,7 @@ namespace KSARS.Visuals
             resources.WriteFrame(frame, in camera, in lighting, in celestial, in vessel);
             s_lightingPresented++;
             // Beta feeds only the status text: 29,979,245.8 m/s gives beta = 0.1.
-            double beta = observer.Speed / 299792458.0;
+            double beta = observer.Speed / PhysicsConstants.SpeedOfLight;
             s_lightingStatus =
                 $"vessel lighting probe presented: aberrated sun + planet fill bound, sun + fill colors Doppler-shifted (D={s_lastSunDoppler:G4}, gainCap={SunSpectrumScale.MaxGain:G3}); " +
                 $"rest-frame eclipse verdicts encoded into occluder records; beta={beta:G6} q={observer.Q:G6} frame={frame} fills={s_lightingPresented}; planets/terrain/prepass/shadows native" +
@@ -681,7 +681,7 @@ namespace KSARS.Visuals
                 // The flare color takes the Doppler factor along the Sun-observer line of sight.
                 OpticalVector vehicleVelocity =
                     observer.Direction * observer.Speed;
-                OpticalVector sunRelativeVelocity = new(
+                OpticalVector sunVelocityVector = new(
                     sunVelocity.X,
                     sunVelocity.Y,
                     sunVelocity.Z);
@@ -689,7 +689,7 @@ namespace KSARS.Visuals
                 // the vehicle velocity alone.
                 if (!TryRelativeObserver(
                         in vehicleVelocity,
-                        in sunRelativeVelocity,
+                        in sunVelocityVector,
                         out PresentationVelocity between) ||
                     !RelativisticOptics.TryForward(
                         new OpticalVector(sunOffset.X, sunOffset.Y, sunOffset.Z),
@@ -702,17 +702,17 @@ namespace KSARS.Visuals
                 // SunColor is shifted before the later steps. If one of them returns early, the
                 // shifted color stays while the glare fields keep game values.
                 if (SunSpectrumScale.Try(__0.SunColor.X, __0.SunColor.Y, __0.SunColor.Z,
-                        sunRay.DopplerFactor, out double gr, out double gg, out double gb))
+                        sunRay.DopplerFactor, out double gainR, out double gainG, out double gainB))
                 {
                     __0.SunColor = new float3(
-                        __0.SunColor.X * (float)gr,
-                        __0.SunColor.Y * (float)gg,
-                        __0.SunColor.Z * (float)gb);
+                        __0.SunColor.X * (float)gainR,
+                        __0.SunColor.Y * (float)gainG,
+                        __0.SunColor.Z * (float)gainB);
                 }
 
-                double sunDistance = 4.0 * sun.MeanRadius;
+                double envelope = 4.0 * sun.MeanRadius;
                 OpticalVector toSun = new(sunOffset.X, sunOffset.Y, sunOffset.Z);
-                if (!AtlasProjection.TryCreate(toSun, sunDistance, SourceTileSize, 8, out AtlasProjection sunDisc))
+                if (!AtlasProjection.TryCreate(toSun, envelope, SourceTileSize, SourceGuardPixels, out AtlasProjection sunDisc))
                 {
                     return;
                 }
@@ -899,7 +899,7 @@ namespace KSARS.Visuals
                 return false;
             }
 
-            double speed = beta * 299792458.0;
+            double speed = beta * PhysicsConstants.SpeedOfLight;
             velocity = new OpticalVector(direction.X * speed, direction.Y * speed, direction.Z * speed);
             return true;
         }

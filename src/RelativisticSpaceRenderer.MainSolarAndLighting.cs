@@ -165,7 +165,7 @@ internal static partial class RelativisticSpaceRenderer
             return;
         }
         OpticalVector direction = new OpticalVector(relative.X, relative.Y, relative.Z);
-        if (!AtlasProjection.TryCreate(direction, envelope, SourceTileSize, 8, out AtlasProjection projection))
+        if (!AtlasProjection.TryCreate(direction, envelope, SourceTileSize, SourceGuardPixels, out AtlasProjection projection))
         {
             s_mainSolarStatus = "main solar waiting: " + sun.Id + " projection unsupported; native Sun path retained";
             return;

@@ -21,7 +21,7 @@ namespace KSARS.Visuals
         internal static bool TryAberrateEgo(Camera camera, object arg, double3 restEgo, out double3 aberrated)
         {
             aberrated = restEgo;
-            if (!IsMediaTransformActive(camera) || arg == null || !(arg is IVelocity) || arg == (object)camera.Following)
+            if (!IsMediaTransformActive(camera) || arg == null || !(arg is IVelocity) || arg == camera.Following)
                 return false;
 
             var following = camera.Following as Vehicle;
@@ -37,8 +37,8 @@ namespace KSARS.Visuals
             if (!IsFinite(argVelocity))
                 return false;
 
-            var argument = new OpticalVector(argVelocity.X, argVelocity.Y, argVelocity.Z);
-            if (!TryRelativeObserver(in observerVelocity, in argument, out PresentationVelocity relative))
+            var argVelocityVector = new OpticalVector(argVelocity.X, argVelocity.Y, argVelocity.Z);
+            if (!TryRelativeObserver(in observerVelocity, in argVelocityVector, out PresentationVelocity relative))
                 return false;
             double length = restEgo.Length();
             // A zero or non-finite rest distance cannot be given a direction, so the rest position
@@ -56,8 +56,8 @@ namespace KSARS.Visuals
             relative = default;
             // The relative velocity is observer minus argument. A result with Q equal to 1 is
             // refused, so the caller keeps the rest position.
-            var transformed = new OpticalVector(observerVelocity.X - argVelocity.X, observerVelocity.Y - argVelocity.Y, observerVelocity.Z - argVelocity.Z);
-            if (!RelativisticOptics.TryCreateVelocity(transformed, out PresentationVelocity value) || value.Q == 1)
+            var relativeVelocity = new OpticalVector(observerVelocity.X - argVelocity.X, observerVelocity.Y - argVelocity.Y, observerVelocity.Z - argVelocity.Z);
+            if (!RelativisticOptics.TryCreateVelocity(relativeVelocity, out PresentationVelocity value) || value.Q == 1)
                 return false;
             relative = value;
             return true;
@@ -96,7 +96,7 @@ namespace KSARS.Visuals
                 StellarBody sun = KSA.Universe.WorldSun;
                 if (sun == null)
                     return;
-                double3 sunShading = ((Astronomical)sun).GetPositionEcl() - ((Transform3D)camera).PositionEcl;
+                double3 sunShading = sun.GetPositionEcl() - camera.PositionEcl;
                 // When the camera sits at the sun's position there is no direction to restore.
                 if (!IsFinite(sunShading) || sunShading.LengthSquared() == 0)
                     return;
@@ -127,7 +127,7 @@ namespace KSARS.Visuals
                 return output;
             foreach (var instruction in output)
             {
-                if (instruction.opcode != OpCodes.Call || !(instruction.operand is MethodInfo called) || !called.Equals((object)s_sunbloomNativeSet))
+                if (instruction.opcode != OpCodes.Call || !(instruction.operand is MethodInfo called) || !called.Equals(s_sunbloomNativeSet))
                     continue;
                 instruction.operand = s_sunbloomApparentSet;
                 s_sunbloomAnchors++;
@@ -147,7 +147,7 @@ namespace KSARS.Visuals
             {
                 if (!IsCallNamed(output[index], "get_PositionEcl"))
                     continue;
-                int subtraction = -1;
+                int bodyRead = -1;
                 // The first body read within 8 instructions of the camera read is paired with it.
                 // A second camera read ends the search so that it gets its own pairing. If the
                 // rewritten stack is to be valid, everything in between must leave the camera
@@ -156,24 +156,24 @@ namespace KSARS.Visuals
                 {
                     if (IsCallNamed(output[scan], "GetPositionEcl"))
                     {
-                        subtraction = scan;
+                        bodyRead = scan;
                         break;
                     }
                     if (IsCallNamed(output[scan], "get_PositionEcl"))
                         break;
                 }
-                if (subtraction < 0 || subtraction + 1 >= output.Count || !IsSubtractionCall(output[subtraction + 1]))
+                if (bodyRead < 0 || bodyRead + 1 >= output.Count || !IsSubtractionCall(output[bodyRead + 1]))
                     continue;
 
                 // Drop both position reads so the camera and body stay on the stack, then call the helper instead of the subtraction.
                 output[index].opcode = OpCodes.Nop;
                 output[index].operand = null;
-                output[subtraction].opcode = OpCodes.Nop;
-                output[subtraction].operand = null;
+                output[bodyRead].opcode = OpCodes.Nop;
+                output[bodyRead].operand = null;
                 // The three instructions are edited in place, with the reads turned into Nop and
                 // the subtraction object reused, so any labels or exception blocks attached to
                 // them stay where they were.
-                var call = output[subtraction + 1];
+                var call = output[bodyRead + 1];
                 call.opcode = OpCodes.Call;
                 call.operand = helper;
                 patched++;
@@ -211,7 +211,7 @@ namespace KSARS.Visuals
         /// </summary>
         private static double3 RelativeCameraPosition(Camera camera, IPosition body)
         {
-            double3 restRelative = ((Transform3D)camera).PositionEcl - body.GetPositionEcl();
+            double3 restRelative = camera.PositionEcl - body.GetPositionEcl();
             try
             {
                 var sourceRest = new double3(-restRelative.X, -restRelative.Y, -restRelative.Z);
@@ -242,7 +242,7 @@ namespace KSARS.Visuals
                 foreach (var pair in planet.CelestialIndices)
                     if (pair.Value >= 0 && pair.Value < count && PackedSlotMatches(camera, pair.Key, celestial.Bodies[pair.Value]))
                     {
-                        var rest = ((Astronomical)pair.Key).GetPositionEcl() - ((Transform3D)camera).PositionEcl;
+                        var rest = pair.Key.GetPositionEcl() - camera.PositionEcl;
                         if (IsFinite(rest))
                             celestial.Bodies[pair.Value] = new CelestialBody(float3.Pack(ref rest), celestial.Bodies[pair.Value].Radius);
                     }
@@ -250,13 +250,13 @@ namespace KSARS.Visuals
             // The planet slot is touched only when its W is 1.
             if (camera.GetEffectiveNearbyCelestial() is AtmosphericBody planetBody && lighting.PlanetPosition.W == 1)
             {
-                double3 rest = ((Astronomical)planetBody).GetPositionEcl() - ((Transform3D)camera).PositionEcl;
+                double3 rest = planetBody.GetPositionEcl() - camera.PositionEcl;
                 if (IsFinite(rest) && TryAberrateEgo(camera, planetBody, rest, out double3 apparent) && ApproxMatch(lighting.PlanetPosition.X, lighting.PlanetPosition.Y, lighting.PlanetPosition.Z, apparent))
                     lighting.PlanetPosition = new float4(float3.Pack(ref rest), lighting.PlanetPosition.W);
             }
             if (KSA.Universe.WorldSun is StellarBody sun)
             {
-                double3 rest = ((Astronomical)sun).GetPositionEcl() - ((Transform3D)camera).PositionEcl;
+                double3 rest = sun.GetPositionEcl() - camera.PositionEcl;
                 if (IsFinite(rest) && TryAberrateEgo(camera, sun, rest, out double3 apparent) && ApproxMatch(lighting.SunPositionRadius.X, lighting.SunPositionRadius.Y, lighting.SunPositionRadius.Z, apparent))
                     lighting.SunPositionRadius = new float4(float3.Pack(ref rest), lighting.SunPositionRadius.W);
             }
@@ -268,9 +268,9 @@ namespace KSARS.Visuals
             // Tolerance is the larger of 1 and 0.1% of the packed radius. Example: radius 6.371e6
             // allows 6371, and radius 500 allows 1. This keeps each index tied to the body whose
             // radius it carries.
-            if (!double.IsFinite(radius) || System.Math.Abs(radius - (float)((Astronomical)body).MeanRadius) > System.Math.Max(1, System.Math.Abs(radius) * 0.001))
+            if (!double.IsFinite(radius) || System.Math.Abs(radius - (float)body.MeanRadius) > System.Math.Max(1, System.Math.Abs(radius) * 0.001))
                 return false;
-            double3 rest = ((Astronomical)body).GetPositionEcl() - ((Transform3D)camera).PositionEcl;
+            double3 rest = body.GetPositionEcl() - camera.PositionEcl;
             if (!IsFinite(rest))
                 return false;
             // The return value is ignored on purpose. On failure apparent equals rest, so a slot
@@ -351,14 +351,14 @@ namespace KSARS.Visuals
                 var holder = typeof(Program).GetField("_milkyWayRenderer", BindingFlags.Static | BindingFlags.NonPublic);
                 if (holder == null || holder.IsInitOnly)
                     throw new System.InvalidOperationException("milky way probe unsupported: KSA.Program::_milkyWayRenderer field missing");
-                var renderer = holder.FieldType;
-                var method = renderer.GetMethod("RenderMilkyWay", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
+                var rendererType = holder.FieldType;
+                var method = rendererType.GetMethod("RenderMilkyWay", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
                 var p = method?.GetParameters();
                 if (method == null || method.ReturnType != typeof(void) || p == null || p.Length != 3 || p[0].ParameterType != typeof(CommandBuffer) || p[1].ParameterType != typeof(IViewport) || p[2].ParameterType != typeof(int))
                     throw new System.InvalidOperationException("milky way probe unsupported: MilkyWayRenderer::RenderMilkyWay(CommandBuffer,IViewport,int) signature changed");
-                var textureSet = renderer.GetField("_textureSet", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
-                var textureSetLayout = renderer.GetField("_textureSetLayout", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
-                if (textureSet == null || textureSet.FieldType != typeof(VkDescriptorSet) || textureSetLayout == null || textureSetLayout.FieldType != typeof(DescriptorSetLayoutEx))
+                var textureSetField = rendererType.GetField("_textureSet", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
+                var textureSetLayoutField = rendererType.GetField("_textureSetLayout", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
+                if (textureSetField == null || textureSetField.FieldType != typeof(VkDescriptorSet) || textureSetLayoutField == null || textureSetLayoutField.FieldType != typeof(DescriptorSetLayoutEx))
                     throw new System.InvalidOperationException("milky way probe unsupported: MilkyWayRenderer texture set fields missing or mismatched");
                 var prefix = typeof(RelativisticSpaceRenderer).GetMethod(nameof(MilkyWayRenderPrefix), BindingFlags.Static | BindingFlags.NonPublic);
                 // The prefix must return bool because a Harmony prefix that returns false skips
@@ -446,7 +446,7 @@ namespace KSARS.Visuals
             if (layoutField?.GetValue(instance) is not DescriptorSetLayoutEx layout)
                 return false;
             textureSet = (VkDescriptorSet)set;
-            textureSetLayout = (VkDescriptorSetLayout)layout;
+            textureSetLayout = layout;
             return !textureSet.IsNull() && !layout.IsNull();
         }
 

@@ -346,9 +346,9 @@ internal static partial class RelativisticSpaceRenderer
         var egoOrigin = snapshot.MainCamera.GetPositionEgo(snapshot.FollowedVehicle);
         // Narrowing to float turns an out-of-range ego position into infinity, which the
         // finiteness check then rejects.
-        var o = new float3(
+        var eye = new float3(
             (float)egoOrigin.X, (float)egoOrigin.Y, (float)egoOrigin.Z);
-        if (!float.IsFinite(o.X) || !float.IsFinite(o.Y) || !float.IsFinite(o.Z))
+        if (!float.IsFinite(eye.X) || !float.IsFinite(eye.Y) || !float.IsFinite(eye.Z))
         {
             s_shadowStatus =
                 "vessel shadow probe idle: vessel ego origin not finite; native cascaded shadows retained";
@@ -357,16 +357,16 @@ internal static partial class RelativisticSpaceRenderer
         // The aberration works on the sun offset seen from the vessel, not on an absolute
         // position, so the origin is subtracted here and added back after the transform.
         var source = new OpticalVector(
-            light.SunPositionRadius.X - o.X,
-            light.SunPositionRadius.Y - o.Y,
-            light.SunPositionRadius.Z - o.Z);
+            light.SunPositionRadius.X - eye.X,
+            light.SunPositionRadius.Y - eye.Y,
+            light.SunPositionRadius.Z - eye.Z);
         if (!TryAberrateEgoOffset(source, velocity, out var observed))
         {
             s_shadowStatus =
                 "vessel shadow probe idle: aberration transform failed this frame; native cascaded shadows retained";
             return;
         }
-        var lightEgo = new double3(o.X + observed.X, o.Y + observed.Y, o.Z + observed.Z);
+        var lightEgo = new double3(eye.X + observed.X, eye.Y + observed.Y, eye.Z + observed.Z);
         if (!double.IsFinite(lightEgo.X) || !double.IsFinite(lightEgo.Y) || !double.IsFinite(lightEgo.Z))
         {
             s_shadowStatus =
@@ -416,7 +416,7 @@ internal static partial class RelativisticSpaceRenderer
         s_shadowPresented++;
         // The speed is in metres per second, so dividing by c gives beta; 149896229 m/s gives
         // beta=0.5.
-        double beta = velocity.Speed / 299792458.0;
+        double beta = velocity.Speed / PhysicsConstants.SpeedOfLight;
         s_shadowStatus =
             $"vessel shadow probe presented: owned {s_ownedCsm.CascadeCount}-cascade map recorded with aberrated sun direction; beta={beta:G6} cascades={cascades.Count} frames={s_shadowPresented}; part+spline casters only, supermesh/terrain excluded{(s_betaOverrideEnabled ? $"; OBSERVER OVERRIDE beta={s_betaOverride:G12}" : "")}";
     }
