@@ -85,8 +85,8 @@ internal readonly struct AtlasProjection
             System.Math.Max(System.Math.Abs(restPositionEgo.Y), System.Math.Abs(restPositionEgo.Z)));
         // Dividing by the largest absolute component keeps every component in [-1, 1], so
         // LengthSquared is at most 3 even for huge positions.
-        var centeredPosition = restPositionEgo / maxComponent;
-        var distance = maxComponent * System.Math.Sqrt(centeredPosition.LengthSquared());
+        var scaledPosition = restPositionEgo / maxComponent;
+        var distance = maxComponent * System.Math.Sqrt(scaledPosition.LengthSquared());
         // The negated comparison also rejects a NaN distance. An observer on or inside the
         // bounding sphere is refused because Asin below needs a ratio below 1.
         if (!(distance > enclosingRadius))
@@ -221,12 +221,12 @@ internal readonly struct AtlasProjection
             || !double.IsFinite(depth) || depth <= 0.0 || depth > 1.0)
             return false;
         var epsilon = Near / Far;
-        var scale = epsilon / (1.0 - epsilon);
-        var distance = Near / (1.0 - epsilon);
+        var depthOffset = epsilon / (1.0 - epsilon);
+        var zNumerator = Near / (1.0 - epsilon);
         // This equals z = Near / (eps + (1 - eps) * depth). Depth 1 gives Near and depth 0 would
         // give Far, so a larger raw depth means closer. With Near 1 and Far 100, depth 1 yields z
         // = 1 and depth 0.5 yields about 1.98.
-        var z = distance / (depth + scale);
+        var z = zNumerator / (depth + depthOffset);
         // The tangents are only squared below, so the V flip in TryProjectRestRay need not be
         // mirrored here. The result is the length along the ray, not the planar depth.
         var tangentX = (2.0 * u - 1.0) * TanHalfFov;
@@ -360,7 +360,7 @@ internal sealed class MainAtlasOwnership
     /// <summary>
     /// Reference comparison keeps distinct body objects apart even when they override Equals.
     /// </summary>
-    private readonly HashSet<object> _bodies =
+    private readonly HashSet<object> _presentedBodies =
         new(ReferenceEqualityComparer.Instance);
     private readonly HashSet<object> _culledBodies =
         new(ReferenceEqualityComparer.Instance);
@@ -379,7 +379,7 @@ internal sealed class MainAtlasOwnership
     internal void BeginFrame(object frameToken)
     {
         ArgumentNullException.ThrowIfNull(frameToken);
-        _bodies.Clear();
+        _presentedBodies.Clear();
         _culledBodies.Clear();
         _omittedBodies.Clear();
         _token = frameToken;
@@ -391,9 +391,9 @@ internal sealed class MainAtlasOwnership
         if (!ReferenceEquals(frameToken, _token))
             return;
         // Each call replaces the presented set rather than adding to it.
-        _bodies.Clear();
+        _presentedBodies.Clear();
         foreach (var body in bodies)
-            _bodies.Add(body);
+            _presentedBodies.Add(body);
     }
 
     internal void MarkCulled(object frameToken, IEnumerable<object> bodies)
@@ -420,13 +420,13 @@ internal sealed class MainAtlasOwnership
     /// </summary>
     internal bool Owns(object frameToken, object body) =>
         frameToken is not null && ReferenceEquals(frameToken, _token)
-        && (_bodies.Contains(body) || _culledBodies.Contains(body)
+        && (_presentedBodies.Contains(body) || _culledBodies.Contains(body)
             || _omittedBodies.Contains(body));
 
     // Ownership in the current frame's published sets, whatever its token.
     internal bool OwnsCurrent(object body) =>
         _token is not null
-        && (_bodies.Contains(body) || _culledBodies.Contains(body)
+        && (_presentedBodies.Contains(body) || _culledBodies.Contains(body)
             || _omittedBodies.Contains(body));
 
     /// <summary>
@@ -436,7 +436,7 @@ internal sealed class MainAtlasOwnership
     internal void Reset()
     {
         _token = null;
-        _bodies.Clear();
+        _presentedBodies.Clear();
         _culledBodies.Clear();
         _omittedBodies.Clear();
     }

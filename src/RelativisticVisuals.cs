@@ -17,7 +17,7 @@ internal static class RelativisticVisuals
         s_baseline = RenderCompatibility.InspectAssembly(gameAssembly);
         if (!s_baseline.BaselineMatched)
         {
-            System.Console.WriteLine("KSARS: " + s_baseline.Reason + "; visuals disabled");
+            System.Console.WriteLine("KSARS: " + s_baseline.Reason + "; " + DisabledSuffix);
             return;
         }
         RenderHooks.TryInstall(s_baseline);
@@ -36,6 +36,6 @@ internal static class RelativisticVisuals
     /// hooks' own status.
     /// </summary>
     internal static string Status => s_baseline is { } s
-        ? (s.BaselineMatched ? RenderHooks.Status : "baseline incompatible (" + s.Reason + "); visuals disabled")
-        : "visuals disabled: baseline not evaluated";
+        ? (s.BaselineMatched ? RenderHooks.Status : "baseline incompatible (" + s.Reason + "); " + DisabledSuffix)
+        : DisabledSuffix + ": baseline not evaluated";
 }

@@ -484,28 +484,28 @@ internal static class RenderHooks
         var transpiler = coordinatorType?.GetMethod(
             "TranspileMainRenderGame",
             BindingFlags.Static | BindingFlags.NonPublic);
-        var rebuilt = coordinatorType?.GetMethod(
+        var onRendererRebuilt = coordinatorType?.GetMethod(
             "OnRendererRebuilt", BindingFlags.Static | BindingFlags.NonPublic);
-        var status = coordinatorType?.GetMethod(
+        var getStatus = coordinatorType?.GetMethod(
             "GetStatus", BindingFlags.Static | BindingFlags.NonPublic);
         var shutdown = coordinatorType?.GetMethod(
             "Shutdown", BindingFlags.Static | BindingFlags.NonPublic);
         var gui = coordinatorType?.GetMethod(
             "DrawProbeGui", BindingFlags.Static | BindingFlags.NonPublic);
-        var distanceDataSource = coordinatorType?.GetMethod(
+        var transpileDistanceData = coordinatorType?.GetMethod(
             "TranspileNativeDistanceData",
             BindingFlags.Static | BindingFlags.NonPublic);
         // Harmony calls transpilers with IEnumerable<CodeInstruction> in and out, so both
         // transpilers must have exactly that shape. The distance transpiler is checked only when
         // the tiny-body filter is on.
         if (coordinatorType == null || prepare == null ||
-            transpiler == null || rebuilt == null || shutdown == null ||
+            transpiler == null || onRendererRebuilt == null || shutdown == null ||
             gui == null ||
-            status == null ||
-            status.ReturnType != typeof(string) ||
-            status.GetParameters().Length != 0 ||
-            rebuilt.ReturnType != typeof(void) ||
-            rebuilt.GetParameters().Length != 0 ||
+            getStatus == null ||
+            getStatus.ReturnType != typeof(string) ||
+            getStatus.GetParameters().Length != 0 ||
+            onRendererRebuilt.ReturnType != typeof(void) ||
+            onRendererRebuilt.GetParameters().Length != 0 ||
             shutdown.ReturnType != typeof(void) ||
             shutdown.GetParameters().Length != 0 ||
             gui.ReturnType != typeof(void) ||
@@ -516,10 +516,10 @@ internal static class RenderHooks
             transpiler.ReturnType != typeof(IEnumerable<CodeInstruction>) ||
             transpiler.GetParameters().Length != 1 ||
             transpiler.GetParameters()[0].ParameterType != typeof(IEnumerable<CodeInstruction>) ||
-            (includeTinyBody && (distanceDataSource == null ||
-                 distanceDataSource.ReturnType != typeof(IEnumerable<CodeInstruction>) ||
-                 distanceDataSource.GetParameters().Length != 1 ||
-                 distanceDataSource.GetParameters()[0].ParameterType != typeof(IEnumerable<CodeInstruction>))))
+            (includeTinyBody && (transpileDistanceData == null ||
+                 transpileDistanceData.ReturnType != typeof(IEnumerable<CodeInstruction>) ||
+                 transpileDistanceData.GetParameters().Length != 1 ||
+                 transpileDistanceData.GetParameters()[0].ParameterType != typeof(IEnumerable<CodeInstruction>))))
         {
             // Clearing these out values makes the caller skip patching. The catch-block rollback
             // also leaves these methods alone.
@@ -555,13 +555,13 @@ internal static class RenderHooks
         // rebuildRenderer are already set, so the caller's rollback tries to unpatch them. No
         // delegate is bound yet, so s_probeCleanup stays null.
         prepare.Invoke(null, new object[] { members });
-        rebuildPostfix = rebuilt;
+        rebuildPostfix = onRendererRebuilt;
         nativeDistanceData = distanceData;
-        distanceDataTranspiler = includeTinyBody ? distanceDataSource : null;
+        distanceDataTranspiler = includeTinyBody ? transpileDistanceData : null;
         // CreateDelegate throws on a signature mismatch. The checks above ensure each method
         // matches Action or Func<string>.
         s_probeCleanup = shutdown.CreateDelegate<Action>();
-        s_probeStatus = status.CreateDelegate<Func<string>>();
+        s_probeStatus = getStatus.CreateDelegate<Func<string>>();
         s_probeGui = gui.CreateDelegate<Action>();
         return transpiler;
     }

@@ -5,7 +5,7 @@ namespace KSARS;
 // Small helpers for special-relativistic velocity updates.
 internal static class RelativisticDynamics
 {
-    private const double SpeedOfLight = 299_792_458.0;
+    private const double SpeedOfLight = PhysicsConstants.SpeedOfLight;
 
     // Large velocity changes are applied piecewise in steps of c/200,
     // with an upper bound on the number of steps.
@@ -29,8 +29,8 @@ internal static class RelativisticDynamics
         // c.
         double beta2 = Math.Min(v2 / (SpeedOfLight * SpeedOfLight), 1.0 - 1e-15);
         double mu = Math.Sqrt(1.0 - beta2);
-        OpticalVector v = velocityEcl / Math.Sqrt(v2);
-        OpticalVector parallel = v * deltaVelocityEcl.Dot(v);
+        OpticalVector direction = velocityEcl / Math.Sqrt(v2);
+        OpticalVector parallel = direction * deltaVelocityEcl.Dot(direction);
         OpticalVector perpendicular = deltaVelocityEcl - parallel;
         return parallel * (mu * mu * mu) + perpendicular * (mu * mu);
     }
@@ -45,10 +45,10 @@ internal static class RelativisticDynamics
             (int)Math.Ceiling(Math.Sqrt(deltaVelocityEcl.LengthSquared()) / SubdivisionStepSpeed),
             1,
             MaxDeltaSubdivisions);
-        OpticalVector subdivision = deltaVelocityEcl / (double)subdivisions;
+        OpticalVector stepDelta = deltaVelocityEcl / subdivisions;
         for (int i = 0; i < subdivisions; i++)
         {
-            velocityEcl = LimitToLightSpeed(velocityEcl + ApplyAcceleration(velocityEcl, subdivision));
+            velocityEcl = LimitToLightSpeed(velocityEcl + ApplyAcceleration(velocityEcl, stepDelta));
         }
 
         return velocityEcl;
