@@ -392,7 +392,7 @@ void main()
                 int length = checked((int)result.GetLength().Value);
                 // The bytes are copied into an array before the result is disposed at the end of
                 // the scope.
-                var spirv = new ReadOnlySpan<byte>((void*)result.GetBytes(), length).ToArray();
+                var spirv = new ReadOnlySpan<byte>(result.GetBytes(), length).ToArray();
                 return _renderer.Device.FromSpirv(spirv);
             }
             finally
@@ -447,31 +447,31 @@ void main()
             // Slots past count reuse the last source, and the shader loop stops at count.
             for (int i = 0; i < MaxBodies; i++)
             {
-                var sourceI = sources[Math.Min(i, count - 1)]; // inactive slots mirror the last active one (masked by count)
+                var source = sources[Math.Min(i, count - 1)]; // inactive slots mirror the last active one (masked by count)
                 ref var body = ref gpu[i];
                 body = default;
-                body.RightTan = new float4((float)sourceI.Projection.Right.X, (float)sourceI.Projection.Right.Y, (float)sourceI.Projection.Right.Z,
-                    (float)sourceI.Projection.TanHalfFov);
-                body.UpCos = new float4((float)sourceI.Projection.Up.X, (float)sourceI.Projection.Up.Y, (float)sourceI.Projection.Up.Z,
-                    (float)Math.Cos(Math.Atan(sourceI.Projection.TanHalfFov)));
-                body.FwdDist = new float4((float)sourceI.Projection.Forward.X, (float)sourceI.Projection.Forward.Y, (float)sourceI.Projection.Forward.Z,
-                    (float)sourceI.Projection.Distance);
+                body.RightTan = new float4((float)source.Projection.Right.X, (float)source.Projection.Right.Y, (float)source.Projection.Right.Z,
+                    (float)source.Projection.TanHalfFov);
+                body.UpCos = new float4((float)source.Projection.Up.X, (float)source.Projection.Up.Y, (float)source.Projection.Up.Z,
+                    (float)Math.Cos(Math.Atan(source.Projection.TanHalfFov)));
+                body.FwdDist = new float4((float)source.Projection.Forward.X, (float)source.Projection.Forward.Y, (float)source.Projection.Forward.Z,
+                    (float)source.Projection.Distance);
                 // x is the enclosing radius, sin(angular radius) × distance. For example, 0.1 rad
                 // at distance 1000 gives ≈ 99.83. z must be nonzero, and near must differ from
                 // far, because the shader divides by both.
-                body.Misc = new float4((float)(Math.Sin(sourceI.Projection.RestAngularRadius) * sourceI.Projection.Distance),
-                    (float)sourceI.Projection.Near, (float)sourceI.Projection.Far, 0f);
+                body.Misc = new float4((float)(Math.Sin(source.Projection.RestAngularRadius) * source.Projection.Distance),
+                    (float)source.Projection.Near, (float)source.Projection.Far, 0f);
 
                 tileInfos[i] = new VkDescriptorImageInfo
                 {
                     Sampler = Program.LinearClampedSampler,
-                    ImageView = sourceI.Image.ImageView,
+                    ImageView = source.Image.ImageView,
                     ImageLayout = VkImageLayout.ShaderReadOnlyOptimal,
                 };
                 depthInfos[i] = new VkDescriptorImageInfo
                 {
                     Sampler = Program.PointClampedSampler,
-                    ImageView = sourceI.DepthImage.ImageView,
+                    ImageView = source.DepthImage.ImageView,
                     ImageLayout = VkImageLayout.DepthStencilReadOnlyOptimal,
                 };
             }
@@ -522,7 +522,7 @@ void main()
                         VkAttachmentLoadOp.Clear, VkAttachmentLoadOp.Clear);
                     rendering = true;
                     commandBuffer.BindPipeline(VkPipelineBindPoint.Graphics, _pipeline);
-                    var viewport = new VkViewport { Width = CompositeWidth, Height = (uint)CompositeHeight, MinDepth = 0, MaxDepth = 1 };
+                    var viewport = new VkViewport { Width = CompositeWidth, Height = CompositeHeight, MinDepth = 0, MaxDepth = 1 };
                     commandBuffer.SetViewport(0, new ReadOnlySpan<VkViewport>(&viewport, 1));
                     var scissor = new VkRect2D(_target.Extent);
                     commandBuffer.SetScissor(0, new ReadOnlySpan<VkRect2D>(&scissor, 1));

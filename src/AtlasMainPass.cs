@@ -101,7 +101,7 @@ namespace KSARS.Visuals
                 {
                     Name = "KSARS_AtlasMain_Thermal",
                     BufferUsage = VkBufferUsageFlags.StorageBuffer,
-                    BufferSize = Brutal.ByteSize.Of<float4>() * 1027,
+                    BufferSize = Brutal.ByteSize.Of<float4>() * ThermalSpectrumTable.GpuRows,
                     AllocRequiredProperties = VkMemoryPropertyFlags.HostVisible | VkMemoryPropertyFlags.HostCoherent
                 });
                 // The table is written once here. The memory is host-coherent, so no explicit
@@ -150,7 +150,7 @@ void main()
                 _set = DescriptorPoolExExtensions.AllocateDescriptorSet(_renderer.Device, _pool, _setLayout);
                 var bufferInfo = new VkDescriptorBufferInfo { Buffer = _bodyBuffer.VkBuffer, Offset = Brutal.ByteSize.Zero, Range = Brutal.ByteSize.Of<AtlasBodyGpu>() * MaxSources };
                 WriteBufferDescriptor(_set, 0, VkDescriptorType.UniformBuffer, bufferInfo);
-                var thermalInfo = new VkDescriptorBufferInfo { Buffer = _thermalBuffer.VkBuffer, Offset = Brutal.ByteSize.Zero, Range = Brutal.ByteSize.Of<float4>() * 1027 };
+                var thermalInfo = new VkDescriptorBufferInfo { Buffer = _thermalBuffer.VkBuffer, Offset = Brutal.ByteSize.Zero, Range = Brutal.ByteSize.Of<float4>() * ThermalSpectrumTable.GpuRows };
                 WriteBufferDescriptor(_set, 3, VkDescriptorType.StorageBuffer, thermalInfo);
                 // The stage flags must equal those used in Record's PushConstants call, or the
                 // push does not match this range.
@@ -295,7 +295,7 @@ void main()
                     throw new InvalidOperationException($"shader compile failed for {name}: status={result.GetCompilationStatus()} errors={result.GetNumErrors().Value} {result.GetErrorMessage()}");
                 // The checked cast throws on a SPIR-V size beyond int range instead of truncating.
                 int length = checked((int)result.GetLength().Value);
-                byte[] bytes = new ReadOnlySpan<byte>((void*)result.GetBytes(), length).ToArray();
+                byte[] bytes = new ReadOnlySpan<byte>(result.GetBytes(), length).ToArray();
                 return ShaderModuleExtensions.FromSpirv(_renderer.Device, bytes);
             }
             finally { compiler.Dispose(); }
@@ -322,7 +322,7 @@ void main()
             var state = new VkPipelineColorBlendStateCreateInfo
             {
                 AttachmentCount = 1,
-                Attachments = (VkPipelineColorBlendAttachmentState*)_premulAttachment
+                Attachments = _premulAttachment
             };
             _premulBlend = new PtrOwner<VkPipelineColorBlendStateCreateInfo>(state);
         }

@@ -185,8 +185,8 @@ internal sealed class NativeSolarCaptureAdapter : RenderTechnique
         // Stays false unless EndRendering runs. An exception before BeginRendering leaves it
         // false.
         RecordingRecovered = false;
-        var frameRecorded = false;
-        var finalStateApplied = false;
+        var renderingBegun = false;
+        var renderingEnded = false;
         try
         {
             try
@@ -217,7 +217,7 @@ internal sealed class NativeSolarCaptureAdapter : RenderTechnique
                     VkAttachmentLoadOp.Clear, VkAttachmentLoadOp.Clear);
                 // Set only after BeginRendering returns, so EndRendering is never issued for a
                 // pass that was not begun.
-                frameRecorded = true;
+                renderingBegun = true;
 
                 commandBuffer.BindPipeline(VkPipelineBindPoint.Graphics, Pipeline);
 
@@ -250,10 +250,10 @@ internal sealed class NativeSolarCaptureAdapter : RenderTechnique
             }
             finally
             {
-                if (frameRecorded)
+                if (renderingBegun)
                 {
                     context.Target.EndRendering(commandBuffer);
-                    finalStateApplied = true;
+                    renderingEnded = true;
                 }
             }
         }
@@ -262,7 +262,7 @@ internal sealed class NativeSolarCaptureAdapter : RenderTechnique
             // Runs on every path, even when the pass never began, so the game's viewport is always
             // back in place.
             Program.SetViewport(commandBuffer);
-            if (finalStateApplied) RecordingRecovered = true;
+            if (renderingEnded) RecordingRecovered = true;
         }
     }
 

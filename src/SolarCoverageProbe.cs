@@ -138,7 +138,7 @@ void main()
             {
                 StageFlags = VkShaderStageFlags.Vertex | VkShaderStageFlags.Fragment,
                 Offset = ByteSize.Zero,
-                Size = (ByteSize32)ByteSize.Of<SolarCoveragePush>()
+                Size = ByteSize.Of<SolarCoveragePush>()
             };
             _pipelineLayout = renderer.Device.CreatePipelineLayout(
                 ReadOnlySpan<VkDescriptorSetLayout>.Empty, stackalloc[] { push });
@@ -287,13 +287,13 @@ void main()
             Subpass = 0,
             StageCount = stages.Length,
             Stages = stages.AsPointer(),
-            DynamicState = (VkPipelineDynamicStateCreateInfo*)_renderer.DynamicStateInfo,
-            ViewportState = (VkPipelineViewportStateCreateInfo*)_renderer.ViewportState,
-            VertexInputState = (VkPipelineVertexInputStateCreateInfo*)new VertexInput(0, 0),
-            InputAssemblyState = (VkPipelineInputAssemblyStateCreateInfo*)Presets.InputAssembly.TriangleList,
-            RasterizationState = (VkPipelineRasterizationStateCreateInfo*)Presets.Rasterization.Fill.CullNone,
-            DepthStencilState = (VkPipelineDepthStencilStateCreateInfo*)_depthState,
-            ColorBlendState = (VkPipelineColorBlendStateCreateInfo*)Presets.BlendState.BlendNone,
+            DynamicState = _renderer.DynamicStateInfo,
+            ViewportState = _renderer.ViewportState,
+            VertexInputState = new VertexInput(0, 0),
+            InputAssemblyState = Presets.InputAssembly.TriangleList,
+            RasterizationState = Presets.Rasterization.Fill.CullNone,
+            DepthStencilState = _depthState,
+            ColorBlendState = Presets.BlendState.BlendNone,
         };
         _target!.SetupGraphicsPipeline(ref create);
         _pipeline = _renderer.Device.CreateGraphicsPipeline(Core.PipelineCaches.Shared, create);

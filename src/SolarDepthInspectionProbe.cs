@@ -19,8 +19,8 @@ namespace KSARS.Visuals {
     /// Three panes side by side, each as wide as the 512-pixel source. The shader picks the pane as
     /// gl_FragCoord.x / source width, so this width must stay exactly three source widths.
     /// </summary>
-    internal const int InspectionWidth = 512 * 3;
-    internal const int InspectionHeight = 512;
+    internal const int InspectionWidth = SolarCoverageProbe.SourceTileSize * 3;
+    internal const int InspectionHeight = SolarCoverageProbe.SourceTileSize;
 
     internal struct SolarInspectionPush {
       internal float4 Geometry;
@@ -167,7 +167,7 @@ void main()
             StageFlags = VkShaderStageFlags.Vertex | VkShaderStageFlags.Fragment,
             Offset = ByteSize.Zero, Size = ByteSize.Of<SolarInspectionPush>() };
           var ranges = new Span<VkPushConstantRange>(&range, 1);
-          VkDescriptorSetLayout setLayout = (VkDescriptorSetLayout)_setLayout;
+          VkDescriptorSetLayout setLayout = _setLayout;
           var layouts = new Span<VkDescriptorSetLayout>(&setLayout, 1);
           _pipelineLayout = renderer.Device.CreatePipelineLayout(layouts, ranges);
         }
@@ -200,7 +200,7 @@ void main()
       RecordingRecovered = false;
       bool started = false;
       bool rendering = false;
-      bool viewportRestored = false;
+      bool renderingEnded = false;
       try {
         try {
           // This is set before BeginRendering, so a failure inside BeginRendering still counts as
@@ -227,13 +227,13 @@ void main()
           if (rendering) {
             _target!.EndRendering(commandBuffer);
             // This is set only once rendering has actually ended.
-            viewportRestored = true;
+            renderingEnded = true;
           }
         }
       } finally {
         // This always runs, so the shared viewport is restored even when the draw fails.
         Program.SetViewport(commandBuffer);
-        if (SolarCoverageProbe.RecordingRecoveredState(viewportRestored, started))
+        if (SolarCoverageProbe.RecordingRecoveredState(renderingEnded, started))
           RecordingRecovered = true;
       }
     }
@@ -278,7 +278,7 @@ void main()
         // A length that does not fit in an int throws instead of wrapping.
         int byteLength = checked((int)result.GetLength().Value);
         // The SPIR-V is copied into a managed array before the compile result is disposed.
-        byte[] spirv = new ReadOnlySpan<byte>((void*)result.GetBytes(), byteLength).ToArray();
+        byte[] spirv = new ReadOnlySpan<byte>(result.GetBytes(), byteLength).ToArray();
         return _renderer.Device.FromSpirv(spirv);
       } finally {
         compiler.Dispose();

@@ -46,7 +46,7 @@ namespace KSARS.Visuals {
         return false;
       }
       double tanHalf = Math.Tan(verticalFov * 0.5);
-      double aspect = (double)width / (double)height;
+      double aspect = (double)width / height;
       if (!double.IsFinite(tanHalf) || tanHalf <= 0d || !double.IsFinite(aspect)
           || !(aspect > 0d)) {
         return false;
@@ -71,16 +71,16 @@ namespace KSARS.Visuals {
       }
       // The angular radius is kept below 0.25. Asin then turns radius/distance into the
       // tangent-cone half-angle, for example 0.1 becomes about 0.1002 rad.
-      double angularRadius = physicalRadius / source.Distance;
-      if (!double.IsFinite(angularRadius) || angularRadius <= 0d
-          || angularRadius >= 0.25) {
+      double radiusRatio = physicalRadius / source.Distance;
+      if (!double.IsFinite(radiusRatio) || radiusRatio <= 0d
+          || radiusRatio >= 0.25) {
         return false;
       }
       if (!RelativisticOptics.TryForward(source.Forward, observer,
             out OpticalRay observedCenter)) return false;
       // The cap is the observed, transformed disk and must stay narrower than pi.
       if (!RelativisticOptics.TryTransformSphericalCap(source.Forward,
-            Math.Asin(angularRadius), observer, out ObservedSphericalCap cap)
+            Math.Asin(radiusRatio), observer, out ObservedSphericalCap cap)
           || !double.IsFinite(cap.AngularRadius)
           || cap.AngularRadius < 0d || cap.AngularRadius >= Math.PI) {
         return false;

@@ -213,7 +213,7 @@ internal sealed partial class SolarGlowFlarePass : IDisposable
             // at 3 keeps the atlas at index 4, as in the blur layout, where 3 holds the flare set.
             _graphicsLayout = renderer.Device.CreatePipelineLayout(stackalloc VkDescriptorSetLayout[]
             {
-                (VkDescriptorSetLayout)GlobalShaderBindings.DescriptorSetLayout,
+                GlobalShaderBindings.DescriptorSetLayout,
                 KSAProgram.Instance.TextureSystem.Layout,
                 _graphicsSet2Layout,
                 _emptySetLayout,
@@ -221,7 +221,7 @@ internal sealed partial class SolarGlowFlarePass : IDisposable
             }, PushRanges(VkShaderStageFlags.Fragment), null);
             _blurLayout = renderer.Device.CreatePipelineLayout(stackalloc VkDescriptorSetLayout[]
             {
-                (VkDescriptorSetLayout)GlobalShaderBindings.DescriptorSetLayout,
+                GlobalShaderBindings.DescriptorSetLayout,
                 KSAProgram.Instance.TextureSystem.Layout,
                 _blurSet2Layout,
                 _flareSetLayout,
@@ -230,7 +230,7 @@ internal sealed partial class SolarGlowFlarePass : IDisposable
             }, PushRanges(VkShaderStageFlags.Compute), null);
             _mergeLayout = renderer.Device.CreatePipelineLayout(stackalloc VkDescriptorSetLayout[]
             {
-                (VkDescriptorSetLayout)GlobalShaderBindings.DescriptorSetLayout,
+                GlobalShaderBindings.DescriptorSetLayout,
                 KSAProgram.Instance.TextureSystem.Layout,
                 _mergeSet2Layout,
                 KSAProgram.Instance.UiCoverageMask.MaskSetLayout,
@@ -341,10 +341,10 @@ internal sealed partial class SolarGlowFlarePass : IDisposable
             Stages = stages.AsPointer(),
             DynamicState = _renderer.DynamicStateInfo,
             ViewportState = _renderer.ViewportState,
-            VertexInputState = (VkPipelineVertexInputStateCreateInfo*)new VertexInput(0, 0),
-            InputAssemblyState = (VkPipelineInputAssemblyStateCreateInfo*)Presets.InputAssembly.TriangleList,
-            RasterizationState = (VkPipelineRasterizationStateCreateInfo*)Presets.Rasterization.Fill.CullNone,
-            DepthStencilState = (VkPipelineDepthStencilStateCreateInfo*)RenderingPresets.ReverseZDepthStencil.NoDepthTest,
+            VertexInputState = new VertexInput(0, 0),
+            InputAssemblyState = Presets.InputAssembly.TriangleList,
+            RasterizationState = Presets.Rasterization.Fill.CullNone,
+            DepthStencilState = RenderingPresets.ReverseZDepthStencil.NoDepthTest,
             MultisampleState = &multisample,
             ColorBlendState = &colorBlend,
         };
@@ -445,16 +445,16 @@ internal sealed partial class SolarGlowFlarePass : IDisposable
         // are checked for it.
         if (GameSettings.GetSampleCount() != VkSampleCountFlags._1)
         {
-            var msaaTarget = GetTransparenciesMsaaColorTarget()?.ColorImage;
-            if (msaaTarget != null)
+            var msaaColor = GetTransparenciesMsaaColorTarget()?.ColorImage;
+            if (msaaColor != null)
             {
-                if (msaaTarget.Format != _sceneColorFormat
-                    || msaaTarget.Width != _extent.Width || msaaTarget.Height != _extent.Height)
+                if (msaaColor.Format != _sceneColorFormat
+                    || msaaColor.Width != _extent.Width || msaaColor.Height != _extent.Height)
                 {
                     throw new RendererTargetChangedException("solar glare pass unsupported: transparencies MSAA color signature changed");
                 }
 
-                mainColor = msaaTarget;
+                mainColor = msaaColor;
             }
         }
 
@@ -476,8 +476,7 @@ internal sealed partial class SolarGlowFlarePass : IDisposable
         _push = push;
 
         // The buffer is host-coherent, so this write needs no explicit flush before use.
-        var flareMapped = _flareMap.Offset(ByteSize.Zero);
-        flareMapped.As<SunFlareData>() = flareData;
+        _flareMap.Offset(ByteSize.Zero).As<SunFlareData>() = flareData;
 
         var depthInfo = new VkDescriptorImageInfo
         {
