@@ -75,7 +75,7 @@ namespace KSARS.Visuals
                 {
                     Name = "KSARS_RelativisticMilkyWay_Thermal",
                     BufferUsage = VkBufferUsageFlags.StorageBuffer,
-                    BufferSize = ByteSize.Of<float4>() * 1027,
+                    BufferSize = ByteSize.Of<float4>() * ThermalSpectrumTable.GpuRows,
                     AllocRequiredProperties =
                         VkMemoryPropertyFlags.HostVisible | VkMemoryPropertyFlags.HostCoherent,
                 });
@@ -143,8 +143,8 @@ namespace KSARS.Visuals
                 VkDescriptorBufferInfo thermalInfo = new()
                 {
                     Buffer = _thermalBuffer.VkBuffer,
-                    Offset = (ByteSize64)ByteSize.Zero,
-                    Range = (ByteSize64)(ByteSize.Of<float4>() * 1027),
+                    Offset = ByteSize.Zero,
+                    Range = ByteSize.Of<float4>() * ThermalSpectrumTable.GpuRows,
                 };
                 WriteBufferDescriptor(_set, binding: 0, in thermalInfo);
 
@@ -153,16 +153,16 @@ namespace KSARS.Visuals
                 VkPushConstantRange pushRange = new()
                 {
                     StageFlags = VkShaderStageFlags.Fragment,
-                    Offset = (ByteSize32)ByteSize.Zero,
-                    Size = (ByteSize32)ByteSize.Of<float4>(),
+                    Offset = ByteSize.Zero,
+                    Size = ByteSize.Of<float4>(),
                 };
                 // Set order is fixed: 0 is the global bindings, 1 the borrowed texture set, 2 the
                 // thermal table. Record binds its sets in this same order, starting at 0.
                 Span<VkDescriptorSetLayout> layouts =
                 [
-                    (VkDescriptorSetLayout)GlobalShaderBindings.DescriptorSetLayout,
+                    GlobalShaderBindings.DescriptorSetLayout,
                     textureSetLayout,
-                    (VkDescriptorSetLayout)_setLayout,
+                    _setLayout,
                 ];
                 Span<VkPushConstantRange> ranges = [pushRange];
                 _pipelineLayout = renderer.Device.CreatePipelineLayout(layouts, ranges);
@@ -256,7 +256,7 @@ namespace KSARS.Visuals
                         // SPIR-V is copied into a managed array while the result that owns the
                         // pointer is still alive.
                         byte[] bytes = new ReadOnlySpan<byte>(
-                            (void*)result.GetBytes(), byteLength).ToArray();
+                            result.GetBytes(), byteLength).ToArray();
                         return _renderer.Device.FromSpirv(bytes);
                     }
                 }
@@ -279,15 +279,15 @@ namespace KSARS.Visuals
             };
             // Read once, at pipeline build. BuildPipeline runs only from the constructor, so a
             // later change to the setting needs a new pass.
-            int msQuality = GameSettings.GetMilkyWayQuality();
-            // mapEntry and msQuality live on this stack frame. The pointers stored here are valid
+            int milkyWayQuality = GameSettings.GetMilkyWayQuality();
+            // mapEntry and milkyWayQuality live on this stack frame. The pointers stored here are valid
             // only until this method returns, which is after pipeline creation.
             VkSpecializationInfo specInfo = new()
             {
                 MapEntryCount = 1,
                 MapEntries = &mapEntry,
                 DataSize = (ByteSize64)ByteSize.Of<int>(),
-                Data = &msQuality,
+                Data = &milkyWayQuality,
             };
             VkPipelineShaderStageCreateInfo fragStage = Presets.ShaderStage.Fragment(_fragmentModule);
             fragStage.SpecializationInfo = &specInfo;
@@ -303,15 +303,15 @@ namespace KSARS.Visuals
                 Subpass = 0,
                 StageCount = stages.Length,
                 Stages = stages.AsPointer(),
-                DynamicState = (VkPipelineDynamicStateCreateInfo*)_renderer.DynamicStateInfo,
-                ViewportState = (VkPipelineViewportStateCreateInfo*)_renderer.ViewportState,
-                VertexInputState = (VkPipelineVertexInputStateCreateInfo*)new VertexInput(0, 0),
-                InputAssemblyState = (VkPipelineInputAssemblyStateCreateInfo*)Presets.InputAssembly.TriangleStrip,
-                RasterizationState = (VkPipelineRasterizationStateCreateInfo*)Presets.Rasterization.Fill.CullNone,
+                DynamicState = _renderer.DynamicStateInfo,
+                ViewportState = _renderer.ViewportState,
+                VertexInputState = new VertexInput(0, 0),
+                InputAssemblyState = Presets.InputAssembly.TriangleStrip,
+                RasterizationState = Presets.Rasterization.Fill.CullNone,
 
                 // z = 0 sky is behind every stock fragment in this reverse-Z view.
-                DepthStencilState = (VkPipelineDepthStencilStateCreateInfo*)RenderingPresets.ReverseZDepthStencil.DepthTestNoWrite,
-                ColorBlendState = (VkPipelineColorBlendStateCreateInfo*)RenderingPresets.BlendState.BlendAdditive,
+                DepthStencilState = RenderingPresets.ReverseZDepthStencil.DepthTestNoWrite,
+                ColorBlendState = RenderingPresets.BlendState.BlendAdditive,
             };
             // Runs after every field above is set, so whatever the target writes into createInfo
             // takes precedence.

@@ -189,7 +189,7 @@ namespace KSARS.Visuals
             // and direction (0.6, 0.8, 0).
             double speed = scale * scaledMagnitude;
 
-            const double c = 299_792_458.0;
+            const double c = PhysicsConstants.SpeedOfLight;
             // This is the largest double below c, so speed < c holds for IsValid and Q stays
             // positive. c - cappedSpeed is one ulp of c, 2^-24, which gives Q of about 1e-8.
             double cappedSpeed = Math.BitDecrement(c);
@@ -365,7 +365,7 @@ namespace KSARS.Visuals
         /// </summary>
         private static bool IsValid(in PresentationVelocity observer)
         {
-            const double c = 299_792_458.0;
+            const double c = PhysicsConstants.SpeedOfLight;
             if (!double.IsFinite(observer.Speed) || observer.Speed < 0.0 || observer.Speed >= c ||
                 !double.IsFinite(observer.Q) || observer.Q <= 0.0 || observer.Q > 1.0)
                 return false;

@@ -97,7 +97,7 @@ internal sealed class RelativisticStarPass : IDisposable
             {
                 Name = "KSARS_RelativisticStars_Catalog",
                 BufferUsage = VkBufferUsageFlags.StorageBuffer,
-                BufferSize = ByteSize.Of<StarGpuBuilder.StarGpu>() * (long)MaxStars,
+                BufferSize = ByteSize.Of<StarGpuBuilder.StarGpu>() * MaxStars,
                 AllocRequiredProperties = VkMemoryPropertyFlags.HostVisible
                     | VkMemoryPropertyFlags.HostCoherent
             });
@@ -345,7 +345,7 @@ internal sealed class RelativisticStarPass : IDisposable
                 DescriptorType = VkDescriptorType.StorageBuffer,
                 StageFlags = VkShaderStageFlags.Vertex
             };
-            _setLayout = ((Device)renderer.Device).CreateDescriptorSetLayout(new DescriptorSetLayoutEx.CreateInfo
+            _setLayout = renderer.Device.CreateDescriptorSetLayout(new DescriptorSetLayoutEx.CreateInfo
             {
                 Bindings = new Span<VkDescriptorSetLayoutBinding>(bindings, 2)
             }, allocator: null);
@@ -358,12 +358,12 @@ internal sealed class RelativisticStarPass : IDisposable
             };
             // The pool holds exactly one set with two storage-buffer descriptors, so allocating
             // any further set from it would fail.
-            _pool = ((Device)renderer.Device).CreateDescriptorPool(new DescriptorPoolEx.CreateInfo
+            _pool = renderer.Device.CreateDescriptorPool(new DescriptorPoolEx.CreateInfo
             {
                 MaxSets = 1,
                 PoolSizes = new Span<VkDescriptorPoolSize>(poolSizes, 1)
             }, allocator: null);
-            _set = ((Device)renderer.Device).AllocateDescriptorSet(_pool, _setLayout);
+            _set = renderer.Device.AllocateDescriptorSet(_pool, _setLayout);
 
             // The range of 1027 float4 values covers samples[1024] plus hot[3] exactly; keep it in
             // step with the buffer size and the GLSL block.
@@ -371,14 +371,14 @@ internal sealed class RelativisticStarPass : IDisposable
             {
                 Buffer = _thermalBuffer.VkBuffer,
                 Offset = ByteSize.Zero,
-                Range = ByteSize.Of<float4>() * 1027
+                Range = ByteSize.Of<float4>() * ThermalSpectrumTable.GpuRows
             };
             WriteBufferDescriptor(_set, 0, in thermalInfo);
             VkDescriptorBufferInfo catalogInfo = new VkDescriptorBufferInfo
             {
                 Buffer = _catalogBuffer.VkBuffer,
                 Offset = ByteSize.Zero,
-                Range = ByteSize.Of<StarGpuBuilder.StarGpu>() * (long)MaxStars
+                Range = ByteSize.Of<StarGpuBuilder.StarGpu>() * MaxStars
             };
             WriteBufferDescriptor(_set, 1, in catalogInfo);
 
@@ -389,7 +389,7 @@ internal sealed class RelativisticStarPass : IDisposable
             {
                 StageFlags = VkShaderStageFlags.Vertex,
                 Offset = ByteSize.Zero,
-                Size = (ByteSize32)ByteSize.Of<float4>()
+                Size = ByteSize.Of<float4>()
             };
             // Set 0 is the shared global layout (camera UBO) and set 1 is this pass's storage
             // buffers. The order must match the shaders' set indices and the firstSet of 0 used in
@@ -397,11 +397,11 @@ internal sealed class RelativisticStarPass : IDisposable
             VkDescriptorSetLayout* setLayouts = stackalloc VkDescriptorSetLayout[2];
             setLayouts[0] = GlobalShaderBindings.DescriptorSetLayout;
             setLayouts[1] = _setLayout;
-            ReadOnlySpan<VkDescriptorSetLayout> layoutsSpan = new Span<VkDescriptorSetLayout>((void*)
+            ReadOnlySpan<VkDescriptorSetLayout> layoutsSpan = new Span<VkDescriptorSetLayout>(
                 setLayouts, 2);
-            ReadOnlySpan<VkPushConstantRange> pushSpan = new Span<VkPushConstantRange>((void*)
+            ReadOnlySpan<VkPushConstantRange> pushSpan = new Span<VkPushConstantRange>(
                 pushRanges, 1);
-            _pipelineLayout = ((Device)renderer.Device).CreatePipelineLayout(
+            _pipelineLayout = renderer.Device.CreatePipelineLayout(
                 layoutsSpan, pushSpan, allocator: null);
             BuildPipeline();
         }
@@ -489,11 +489,10 @@ internal sealed class RelativisticStarPass : IDisposable
         Program.SetViewport(commandBuffer);
         // The global set is chosen per viewport, so the camera matrices match the viewport being
         // drawn.
-        var globalSet = GlobalShaderBindings.DescriptorSet(viewport.ShaderSlot);
         VkDescriptorSet* sets = stackalloc VkDescriptorSet[2];
-        sets[0] = globalSet;
+        sets[0] = GlobalShaderBindings.DescriptorSet(viewport.ShaderSlot);
         sets[1] = _set;
-        ReadOnlySpan<VkDescriptorSet> setsSpan = new Span<VkDescriptorSet>((void*)
+        ReadOnlySpan<VkDescriptorSet> setsSpan = new Span<VkDescriptorSet>(
             sets, 2);
         commandBuffer.BindDescriptorSets(
             VkPipelineBindPoint.Graphics, _pipelineLayout, 0, setsSpan, default(Span<ByteSize32>));
@@ -531,9 +530,9 @@ internal sealed class RelativisticStarPass : IDisposable
             int length = checked((int)result.GetLength().Value);
             // The SPIR-V bytes are copied out before the compilation result is disposed at the end
             // of this scope.
-            byte[] copy = new ReadOnlySpan<byte>((void*)
+            byte[] copy = new ReadOnlySpan<byte>(
                 result.GetBytes(), length).ToArray();
-            return ((Device)_renderer.Device).FromSpirv(copy, allocator: null);
+            return _renderer.Device.FromSpirv(copy, allocator: null);
         }
         finally
         {
@@ -549,7 +548,7 @@ internal sealed class RelativisticStarPass : IDisposable
         VkPipelineShaderStageCreateInfo* stages = stackalloc VkPipelineShaderStageCreateInfo[2];
         stages[0] = Presets.ShaderStage.Vertex(_vertexModule);
         stages[1] = Presets.ShaderStage.Fragment(_fragmentModule);
-        var stagesSpan = new Span<VkPipelineShaderStageCreateInfo>((void*)
+        var stagesSpan = new Span<VkPipelineShaderStageCreateInfo>(
             stages, 2);
         // Cull none keeps the quad visible whatever its winding. The reverse-Z test without depth
         // writes hides stars behind geometry while letting stars overlap. Additive blending sums
@@ -571,7 +570,7 @@ internal sealed class RelativisticStarPass : IDisposable
         // The target adjusts the create info by reference, so this call must come after every
         // other field is filled and before the pipeline is created.
         _target.SetupGraphicsPipeline(ref create);
-        _pipeline = ((Device)_renderer.Device).CreateGraphicsPipeline(
+        _pipeline = _renderer.Device.CreateGraphicsPipeline(
             PipelineCaches.Shared, create, allocator: null);
     }
 
@@ -591,7 +590,7 @@ internal sealed class RelativisticStarPass : IDisposable
                     DstSet = set,
                     BufferInfo = infoPointer
                 };
-                ((Device)_renderer.Device).UpdateDescriptorSets(
+                _renderer.Device.UpdateDescriptorSets(
                     new ReadOnlySpan<VkWriteDescriptorSet>(in write),
                     default);
             }
@@ -609,10 +608,10 @@ internal sealed class RelativisticStarPass : IDisposable
         _disposed = true;
         List<Exception>? failures = null;
         try { if (!_pipeline.IsNull())
-                ((Device)_renderer.Device).DestroyPipeline(_pipeline, null); }
+                _renderer.Device.DestroyPipeline(_pipeline, null); }
         catch (Exception ex) { (failures ??= []).Add(ex); }
         try { if (!_pipelineLayout.IsNull())
-                ((Device)_renderer.Device).DestroyPipelineLayout(
+                _renderer.Device.DestroyPipelineLayout(
                     _pipelineLayout, null); }
         catch (Exception ex) { (failures ??= []).Add(ex); }
         try { _pool?.Dispose(); } catch (Exception ex) { (failures ??= []).Add(ex); }
@@ -633,11 +632,11 @@ internal sealed class RelativisticStarPass : IDisposable
         try { if (!_thermalBuffer.IsNull()) _thermalBuffer.Dispose(); }
         catch (Exception ex) { (failures ??= []).Add(ex); }
         try { if (!_vertexModule.IsNull())
-                ((Device)_renderer.Device).DestroyShaderModule(
+                _renderer.Device.DestroyShaderModule(
                     _vertexModule, null); }
         catch (Exception ex) { (failures ??= []).Add(ex); }
         try { if (!_fragmentModule.IsNull())
-                ((Device)_renderer.Device).DestroyShaderModule(
+                _renderer.Device.DestroyShaderModule(
                     _fragmentModule, null); }
         catch (Exception ex) { (failures ??= []).Add(ex); }
         // All per-resource failures are reported together, only after every release has been

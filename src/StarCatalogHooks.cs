@@ -163,13 +163,13 @@ internal static class StarCatalogHooks
             throw new InvalidOperationException("star catalog unsupported: capture wrapper missing or mismatched");
         var technique = Expression.Parameter(typeof(object), "technique");
         var direction = Expression.Parameter(typeof(float3), "direction");
-        var parsecs = Expression.Parameter(typeof(float), "inverseParsecs");
+        var inverseParsecs = Expression.Parameter(typeof(float), "inverseParsecs");
         var scale = Expression.Parameter(typeof(byte), "scale");
         var color = Expression.Parameter(typeof(byte4), "color");
         // Casts the instance back to the declaring type so the delegate reaches the original
         // AddStar, which the patched loader no longer calls.
-        var call = Expression.Call(Expression.Convert(technique, addStar.DeclaringType!), addStar, direction, parsecs, scale, color);
-        s_nativeAddStar = Expression.Lambda<Action<object, float3, float, byte, byte4>>(call, technique, direction, parsecs, scale, color).Compile();
+        var call = Expression.Call(Expression.Convert(technique, addStar.DeclaringType!), addStar, direction, inverseParsecs, scale, color);
+        s_nativeAddStar = Expression.Lambda<Action<object, float3, float, byte, byte4>>(call, technique, direction, inverseParsecs, scale, color).Compile();
         s_addStar = addStar;
         s_wrapper = wrapper;
     }

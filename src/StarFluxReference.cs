@@ -43,8 +43,8 @@ internal static class StarFluxReference
         // Angles span only 0..π/4, and the factor 2 counts that span twice.
         double steradians = 2.0 * radial * da / 3.0;
         // For example, scale 255 gives 1920/39 ≈ 49.2.
-        double pixelSolidAngle = sizeControl * ReferenceWidth / 39.0;
-        return steradians * pixelSolidAngle * pixelSolidAngle;
+        double pixelsPerOffset = sizeControl * ReferenceWidth / 39.0;
+        return steradians * pixelsPerOffset * pixelsPerOffset;
     }
 
     private static double Smooth(double low, double high, double value)

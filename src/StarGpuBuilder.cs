@@ -56,7 +56,7 @@ internal static class StarGpuBuilder
             float flux = (float)StarFluxReference.Integrate(entry.Scale);
             // -1 means this catalog colour has no accepted fit.
             float temperature = -1;
-            float xb = 0, yb = 0, zb = 0, logRestLuminance = 0;
+            float thermalX = 0, thermalY = 0, thermalZ = 0, logRestLuminance = 0;
             // May run a fit on a cache miss. Without a model the thermal fields stay zero and
             // Temperature stays -1.
             if (cache.TryGet(packedRgb, out var model) && model != null)
@@ -64,9 +64,9 @@ internal static class StarGpuBuilder
                 var thermal = model.ThermalRest;
                 var fit = model.Fit;
                 temperature = (float)fit.TemperatureKelvin;
-                xb = (float)thermal.X;
-                yb = (float)thermal.Y;
-                zb = (float)thermal.Z;
+                thermalX = (float)thermal.X;
+                thermalY = (float)thermal.Y;
+                thermalZ = (float)thermal.Z;
                 logRestLuminance = (float)thermal.LogLuminance;
                 fittedCount++;
             }
@@ -81,9 +81,9 @@ internal static class StarGpuBuilder
                 ColorG = green,
                 ColorB = blue,
                 Flux = flux,
-                ThermalX = xb,
-                ThermalY = yb,
-                ThermalZ = zb,
+                ThermalX = thermalX,
+                ThermalY = thermalY,
+                ThermalZ = thermalZ,
                 LogRestLuminance = logRestLuminance,
                 Scale01 = entry.Scale / 255.0f
             };

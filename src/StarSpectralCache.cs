@@ -62,8 +62,8 @@ internal sealed class StarSpectralCache
             double blue = ((rgb >> 16) & 0xFFu) / 255.0;
             // The bytes go in as linear RGB with no transfer curve removed. The fit runs under the
             // lock, so concurrent callers wait.
-            if (!SpectralColorSpace.TryLinearRgbToXyz(red, green, blue, out var linear) ||
-                !StellarSpectrumModel.TryCreate(_table, _fitter, linear.Item1, linear.Item2, linear.Item3, out model))
+            if (!SpectralColorSpace.TryLinearRgbToXyz(red, green, blue, out var xyz) ||
+                !StellarSpectrumModel.TryCreate(_table, _fitter, xyz.Item1, xyz.Item2, xyz.Item3, out model))
             {
                 // Holds only the latest rejection.
                 _failure = $"spectral fit rejected catalog color 0x{rgb:x6}; cache retains prior entries";
@@ -81,8 +81,8 @@ internal sealed class StarSpectralCache
         {
             int fitted = 0;
             foreach (var model in _models.Values) if (model != null) fitted++;
-            string cache = _failure == null ? "" : "; degraded: " + _failure;
-            return $"{_models.Count} catalog color(s) -> {fitted} fitted model(s), linear Rec709/D65 prior, fitted not measured" + cache;
+            string degradedSuffix = _failure == null ? "" : "; degraded: " + _failure;
+            return $"{_models.Count} catalog color(s) -> {fitted} fitted model(s), linear Rec709/D65 prior, fitted not measured" + degradedSuffix;
         }
     }
 }

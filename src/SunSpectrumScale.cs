@@ -61,7 +61,7 @@ internal static class SunSpectrumScale
 				return false;
 			// The table is loaded here, outside Fit's try block, so a load failure throws out of
 			// Try. Failed fits are cached too and are not retried until Reset.
-			fit = Fit(table(), fitter(), xyz);
+			fit = Fit(Table(), Fitter(), xyz);
 			s_fits[key] = fit;
 		}
 		if (fit.Failed || fit.Model == null)
@@ -127,17 +127,17 @@ internal static class SunSpectrumScale
 		return fit;
 	}
 
-	private static ThermalSpectrumTable table()
+	private static ThermalSpectrumTable Table()
 	{
 		// If loading throws, s_table stays null and the next call tries again.
 		return s_table ??= ThermalSpectrumTable.LoadEmbedded();
 	}
 
-	private static StellarTemperatureFitter fitter()
+	private static StellarTemperatureFitter Fitter()
 	{
 		return s_fitter ??= new StellarTemperatureFitter(t =>
 		{
-			ThermalSample s = table().Evaluate(t);
+			ThermalSample s = Table().Evaluate(t);
 			return (s.X, s.Y, s.Z);
 		});
 	}

@@ -108,9 +108,9 @@ internal sealed class ThermalSpectrumTable
 			double hotX = HotChannel(0, ratio);
 			double hotY = HotChannel(1, ratio);
 			double hotZ = HotChannel(2, ratio);
-			double hotRunningTotal = hotX + hotY + hotZ;
+			double hotSum = hotX + hotY + hotZ;
 			// Luminance is hotY scaled by T/Tmax, added in log form.
-			return new ThermalSample(hotX / hotRunningTotal, hotY / hotRunningTotal, hotZ / hotRunningTotal,
+			return new ThermalSample(hotX / hotSum, hotY / hotSum, hotZ / hotSum,
 				Math.Log(hotY) + Math.Log(temperatureKelvin) - LogRange);
 		}
 		// Maps ln T linearly onto indices 0..1023. For example, 10^4 K gives 9.21 / 18.42 × 1023 ≈
