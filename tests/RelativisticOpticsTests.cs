@@ -5,7 +5,7 @@ namespace KSARS.Tests;
 
 public class RelativisticOpticsTests
 {
-	private const double C = 299_792_458.0;
+	private const double C = PhysicsConstants.SpeedOfLight;
 
 	internal static PresentationVelocity AlongX(double beta)
 	{

@@ -27,7 +27,7 @@ public sealed class VesselAndMediaRuns
 [Collection("Mod statics")]
 public class VesselAndMediaTests(VesselAndMediaRuns runs) : IClassFixture<VesselAndMediaRuns>
 {
-	private const double C = 299_792_458.0;
+	private const double C = PhysicsConstants.SpeedOfLight;
 	private static readonly PresentationVelocity HalfC = RelativisticOpticsTests.AlongX(0.5);
 
 	// Aberration at beta 0.5 along +x of a rest direction at cos(angle to +x) = cosine.
@@ -62,12 +62,12 @@ public class VesselAndMediaTests(VesselAndMediaRuns runs) : IClassFixture<Vessel
 	}
 
 	// Eye at the origin; sun at +y (seen at 60 degrees from the motion), planet behind at 135 degrees.
-	private static (UboLightingData, UboCelestialData) Lighting(double sunY, double planet)
+	private static (UboLightingData, UboCelestialData) Lighting(double sunY, double planetOffset)
 	{
 		var lighting = new UboLightingData
 		{
 			SunPositionRadius = new float4(0, (float)sunY, 0, 7e8f), SunColor = new float4(1, 1, 1, 1), OcclusionColor = new float4(0.5f, 0.5f, 0.5f, 1),
-			PlanetPosition = new float4((float)-planet, 0, (float)planet, 1), PlanetColor = new float4(0.1f, 0.1f, 0.1f, 1), NearestCelestialColor = new float3(0.2f, 0.2f, 0.2f)
+			PlanetPosition = new float4((float)-planetOffset, 0, (float)planetOffset, 1), PlanetColor = new float4(0.1f, 0.1f, 0.1f, 1), NearestCelestialColor = new float3(0.2f, 0.2f, 0.2f)
 		};
 		var celestial = new UboCelestialData { BodyCount = 2 };
 		celestial.Bodies[0] = new CelestialBody(new float3(0, 1e9f, 0), 1e8f);
@@ -112,9 +112,9 @@ public class VesselAndMediaTests(VesselAndMediaRuns runs) : IClassFixture<Vessel
 	[InlineData(1e39, 1e11, 1e7, false)] // eye beyond float range
 	[InlineData(0, 0, 1e7, false)] // sun at the eye
 	[InlineData(0, 1e11, 0, true)] // planet at the eye: the fill keeps its game values
-	public void TryAberrateLighting_NeedsEyeAndSunButNotTheFill(double vehicleX, double sunY, double planet, bool expected)
+	public void TryAberrateLighting_NeedsEyeAndSunButNotTheFill(double vehicleX, double sunY, double planetOffset, bool expected)
 	{
-		var (lighting, celestial) = Lighting(sunY, planet);
+		var (lighting, celestial) = Lighting(sunY, planetOffset);
 		var before = lighting;
 		var vehicle = new Vehicle { Position = new double3(vehicleX, 0, 0) };
 		Assert.Equal(expected, RelativisticSpaceRenderer.TryAberrateLighting(new Camera(), vehicle, ref lighting, ref celestial, in HalfC));

@@ -39,11 +39,11 @@ foreach (string line in ImGui.Frame) Console.WriteLine("gui: " + line);
 // The push constants that the last frame recorded, as 32-bit words, and the camera positions that its
 // planet media passes used (the stand-in command buffer keeps them).
 var records = KSA.Program.GetRenderer()!.AllSyncObjects[game.ResourceFrameIndex].CommandBuffer.Records;
-foreach (var (_, record) in records.Where(r => r.Name == "PushConstants"))
-    Console.WriteLine("push: " + string.Join(" ", System.Runtime.InteropServices.MemoryMarshal.Cast<byte, int>((byte[])record[3]!).ToArray()));
-foreach (var (name, record) in records.Where(r => r.Args is [string, Brutal.Numerics.double3]))
-    if (record[1] is Brutal.Numerics.double3 p)
-        Console.WriteLine(FormattableString.Invariant($"media: {name} {record[0]} camera=({p.X:F0}, {p.Y:F0}, {p.Z:F0})"));
+foreach (var (_, commandArgs) in records.Where(r => r.Name == "PushConstants"))
+    Console.WriteLine("push: " + string.Join(" ", System.Runtime.InteropServices.MemoryMarshal.Cast<byte, int>((byte[])commandArgs[3]!).ToArray()));
+foreach (var (name, commandArgs) in records.Where(r => r.Args is [string, Brutal.Numerics.double3]))
+    if (commandArgs[1] is Brutal.Numerics.double3 p)
+        Console.WriteLine(FormattableString.Invariant($"media: {name} {commandArgs[0]} camera=({p.X:F0}, {p.Y:F0}, {p.Z:F0})"));
 Console.WriteLine("status: " + KsarsMod.Status);
 game.Dispose();
 KsarsMod.Unload();

@@ -1,4 +1,4 @@
-// Writes KSARS.ThermalTable.v2.bin (src/ThermalSpectrumTable.cs Read; host contract section 9)
+// Writes KSARS.ThermalTable.v2.bin (the format src/ThermalSpectrumTable.cs Read reads)
 // from a CIE 1931 2° colour-matching-function file in colord's CMF format.
 // Usage: dotnet run --project tools/ThermalTableGen -- <cmf path> <out path>
 using System.Globalization;
